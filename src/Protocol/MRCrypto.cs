@@ -764,7 +764,7 @@ public static class MRCrypto
             Span<byte> expected = stackalloc byte[32];
             HMACSHA256.HashData(secretBytes, Encoding.UTF8.GetBytes(message), expected);
             // The signature is checked before the time, so a forged stale request reports
-            // InvalidSignature and Expired is returned only for an authentic request.
+            // InvalidSignature and StaleTimestamp is returned only for an authentic request.
             if (!CryptographicOperations.FixedTimeEquals(signature, expected))
             {
                 return MRHmacStatus.InvalidSignature;
@@ -774,10 +774,10 @@ public static class MRCrypto
             var skew = double.IsFinite(maxSkewSeconds) && maxSkewSeconds >= 0 ? maxSkewSeconds : 300;
             var current = now ?? DateTimeOffset.UtcNow;
             // Milliseconds keep the fraction: with timestamp 1000, a current time of 1300.5 s
-            // differs by 300.5 and gives Expired, while 1300.0 s is still Valid; the absolute
+            // differs by 300.5 and gives StaleTimestamp, while 1300.0 s is still Valid; the absolute
             // value limits future timestamps the same way.
             return Math.Abs(current.ToUnixTimeMilliseconds() / 1000.0 - timestamp) > skew
-                ? MRHmacStatus.Expired
+                ? MRHmacStatus.StaleTimestamp
                 : MRHmacStatus.Valid;
         }
         finally

@@ -9,6 +9,10 @@ namespace HiddenPadWin.Protocol;
 public readonly record struct MRFrameHeader(byte Version, ulong DeviceIdHash, ulong Seq)
 {
     public const int ByteCount = 19;
+    public const int HeaderSize = ByteCount;
+    public const int TagSize = ChaCha20Poly1305Aead.TagSize;
+    public const int NonceSize = ChaCha20Poly1305Aead.NonceSize;
+    public const byte DefaultVersion = MRConstants.WireVersion;
     /// <summary>
     /// Parsing needs at least 16 bytes after the header, so a 34-byte frame fails.
     /// </summary>
