@@ -1,0 +1,11 @@
+/*
+ * Outcome of reading a media or file item for a device.
+ */
+namespace HiddenPadWin.Native;
+
+public enum MediaReadStatus
+{
+    Ok,
+    NotFound,
+    TooLarge
+}
