@@ -22,6 +22,8 @@ using System.Windows.Threading;
 using HiddenPadWin.Protocol;
 using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;
+using Color = System.Windows.Media.Color;
+using Brushes = System.Windows.Media.Brushes;
 
 namespace HiddenPadWin.Native;
 
