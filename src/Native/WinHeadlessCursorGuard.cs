@@ -1,0 +1,45 @@
+/*
+ * On a PC with no mouse attached Windows hides the pointer, so input from the phone moves an
+ * invisible cursor. While enabled, the guard checks on pointer input whether the cursor is
+ * suppressed and, if so, sets it to where it already is, which makes Windows draw it.
+ */
+using System.Runtime.InteropServices;
+
+namespace HiddenPadWin.Native;
+
+public sealed class WinHeadlessCursorGuard : IDisposable
+{
+    [StructLayout(LayoutKind.Sequential)]
+    private struct CURSORINFO
+    {
+        public int cbSize;
+        public int flags;
+        public nint hCursor;
+        public Win32Native.POINT ptScreenPos;
+    }
+
+    private const int CURSOR_SHOWING = 0x1;
+
+    [DllImport("user32.dll")]
+    private static extern bool GetCursorInfo(ref CURSORINFO pci);
+
+    [DllImport("user32.dll")]
+    private static extern bool SetCursorPos(int x, int y);
+
+    public WinHeadlessCursorGuard(bool enabled)
+    {
+        Enabled = enabled;
+    }
+
+    public bool Enabled { get; set; }
+
+    public void OnPointerInput()
+    {
+        if (!Enabled) return;
+        var info = new CURSORINFO { cbSize = Marshal.SizeOf<CURSORINFO>() };
+        if (GetCursorInfo(ref info) && (info.flags & CURSOR_SHOWING) == 0)
+            SetCursorPos(info.ptScreenPos.X, info.ptScreenPos.Y);
+    }
+
+    public void Dispose() => Enabled = false;
+}
