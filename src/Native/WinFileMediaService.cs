@@ -1318,7 +1318,7 @@ public sealed class WinFileMediaService
 
             // After the loop, the clipboard is left holding the full file list. The overall result
             // counts as success if at least one file was pasted, even when this final write fails.
-            result = _clipboard.WriteFileList(paths).Success;
+            result = _clipboard.WriteFileList(paths).Ok;
             pasted = pastedCount > 0;
             if (pasted)
                 result = true;
@@ -1356,7 +1356,7 @@ public sealed class WinFileMediaService
                 if (info.Exists && info.Length > 0 && info.Length <= MaxDirectImageClipboardBytes)
                 {
                     var pngBytes = ReadAllBytesShared(path);
-                    if (_clipboard.WritePngImage(pngBytes, path).Success)
+                    if (_clipboard.WritePngImage(pngBytes, path).Ok)
                         return (true, null);
                 }
             }
