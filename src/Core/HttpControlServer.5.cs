@@ -1,6 +1,6 @@
 /*
  * Writes one HTTP/1.1 response to a network stream and declares the result shapes for request
- * authentication, Range header parsing and remote streaming plans. WriteResponseAsync opens and
+ * authentication, Range header parsing and remote streaming plans. SendResponseAsync opens and
  * positions any file to stream before anything is written. If that fails, the response becomes an
  * Err response and the connection is marked to close. It then writes the status line and headers,
  * followed by either file bytes copied through a pooled buffer or the buffered body. It returns
@@ -56,7 +56,7 @@ public sealed partial class HttpControlServer : IDisposable
         Malformed = 3,
     }
 
-    private static async Task<bool> WriteResponseAsync(NetworkStream stream, HttpResp resp, bool keepAlive, CancellationToken ct)
+    private static async Task<bool> SendResponseAsync(NetworkStream stream, HttpResp resp, bool keepAlive, CancellationToken ct)
     {
         // Streaming support. When resp.StreamFilePath is set, the body bytes
         // are streamed from disk in 256 KB chunks instead of being buffered in

@@ -1,0 +1,143 @@
+/*
+ * The phone's gamepad on the PC. A native virtual pad needs a ViGEm-style bus driver and client,
+ * which this build does not ship, so NativeAvailable is false and the pad runs on the "kbm"
+ * backend: frames from HPGamepadMailbox become keyboard and mouse input. The left stick holds
+ * W/A/S/D, the right stick moves the mouse, the right and left triggers hold the left and right
+ * mouse buttons, and button A holds Space. A release frame lets everything go.
+ */
+using HiddenPadWin.Protocol;
+
+namespace HiddenPadWin.Native;
+
+public sealed class WinGamepadService : IDisposable
+{
+    private const short StickThreshold = (short)(short.MaxValue * 0.30);
+    private const byte TriggerThreshold = 80;
+    private const double MouseGain = 18.0;
+
+    private readonly HPGamepadMailbox _mailbox = new();
+    private readonly object _lock = new();
+    private readonly HashSet<ushort> _heldKeys = new();
+    private readonly bool[] _heldMouse = new bool[2];
+    private string _profile = MRGamepadProfile.Auto.ToWireString();
+    private long _received, _submitted;
+
+    public bool IsActive { get; private set; }
+    public event Action? StateChanged;
+
+    public GamepadStatusResponse HandleControlRequest(GamepadControlRequest request, string deviceId)
+    {
+        string action = (request.Action ?? "").Trim().ToLowerInvariant();
+        if (request.Profile is { } p && MRGamepadProfileExtensions.Parse(p) is { } parsed) _profile = parsed.ToWireString();
+        switch (action)
+        {
+            case "install_driver":
+                return Status("driver_unavailable");
+            case "start" or "activate":
+                SetActive(true);
+                break;
+            case "stop" or "deactivate":
+                SetActive(false);
+                break;
+            case "" or "status":
+                if (request.Active is bool active) SetActive(active);
+                break;
+            default:
+                return Status("unknown action");
+        }
+        return Status(null);
+    }
+
+    public GamepadMetricsResponse GetMetrics()
+    {
+        long received = Interlocked.Read(ref _received), submitted = Interlocked.Read(ref _submitted);
+        return new GamepadMetricsResponse(true, IsActive, "kbm", received, submitted, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0);
+    }
+
+    /// <summary>A gamepad frame from a device; applied in arrival order, stale or coalesced frames dropped.</summary>
+    public void Submit(string deviceId, MRPacket.GamepadState packet, ulong? frameSeq = null)
+    {
+        Interlocked.Increment(ref _received);
+        if (!IsActive || !_mailbox.Enqueue(deviceId, packet, frameSeq)) return;
+        lock (_lock)
+        {
+            while (_mailbox.TryDequeue(out var entry))
+            {
+                Apply(entry.IsRelease ? null : entry.Packet);
+                Interlocked.Increment(ref _submitted);
+            }
+        }
+    }
+
+    public void ReleaseAll()
+    {
+        _mailbox.ClearForDevice(null);
+        lock (_lock) Apply(null);
+    }
+
+    public void Dispose()
+    {
+        ReleaseAll();
+        IsActive = false;
+    }
+
+    private void SetActive(bool active)
+    {
+        if (IsActive == active) return;
+        IsActive = active;
+        if (!active) ReleaseAll();
+        StateChanged?.Invoke();
+    }
+
+    private GamepadStatusResponse Status(string? error) =>
+        new(error == null, IsActive, "kbm", false, false, false, _profile, "default", false, "virtual gamepad driver not installed", error);
+
+    private void Apply(MRPacket.GamepadState? p)
+    {
+        var wanted = new HashSet<ushort>();
+        if (p != null)
+        {
+            if (p.LeftY >= StickThreshold) wanted.Add('W');
+            if (p.LeftY <= -StickThreshold) wanted.Add('S');
+            if (p.LeftX <= -StickThreshold) wanted.Add('A');
+            if (p.LeftX >= StickThreshold) wanted.Add('D');
+            if ((p.Buttons & 1) != 0) wanted.Add(0x20);
+        }
+        var inputs = new List<Win32Native.INPUT>();
+        foreach (var k in _heldKeys.Where(k => !wanted.Contains(k)).ToList()) { inputs.Add(Key(k, true)); _heldKeys.Remove(k); }
+        foreach (var k in wanted.Where(k => _heldKeys.Add(k))) inputs.Add(Key(k, false));
+        SetMouse(0, p != null && p.RightTrigger >= TriggerThreshold, 0x0002, 0x0004, inputs);
+        SetMouse(1, p != null && p.LeftTrigger >= TriggerThreshold, 0x0008, 0x0010, inputs);
+        if (p != null && (Math.Abs((int)p.RightX) >= StickThreshold || Math.Abs((int)p.RightY) >= StickThreshold))
+        {
+            inputs.Add(new Win32Native.INPUT
+            {
+                type = Win32Native.INPUT_MOUSE,
+                U = new Win32Native.InputUnion { mi = new Win32Native.MOUSEINPUT
+                {
+                    dx = (int)(p.RightX / (double)short.MaxValue * MouseGain),
+                    dy = (int)(-p.RightY / (double)short.MaxValue * MouseGain),
+                    dwFlags = Win32Native.MOUSEEVENTF_MOVE,
+                } },
+            });
+        }
+        if (inputs.Count > 0) Win32Native.SendInput((uint)inputs.Count, inputs.ToArray(), WinInputEngine.NativeInputStructSize);
+    }
+
+    private void SetMouse(int i, bool down, uint downFlag, uint upFlag, List<Win32Native.INPUT> inputs)
+    {
+        if (_heldMouse[i] == down) return;
+        _heldMouse[i] = down;
+        inputs.Add(new Win32Native.INPUT
+        {
+            type = Win32Native.INPUT_MOUSE,
+            U = new Win32Native.InputUnion { mi = new Win32Native.MOUSEINPUT { dwFlags = down ? downFlag : upFlag } },
+        });
+    }
+
+    private static Win32Native.INPUT Key(ushort vk, bool up) => new()
+    {
+        type = Win32Native.INPUT_KEYBOARD,
+        U = new Win32Native.InputUnion { ki = new Win32Native.KEYBDINPUT { wVk = vk, dwFlags = up ? Win32Native.KEYEVENTF_KEYUP : 0 } },
+    };
+}
