@@ -496,6 +496,12 @@ public sealed class DeviceStore
         }
     }
 
+    /// <summary>Id, secret and name of every paired device; the WAN link opens envelopes with them.</summary>
+    public List<(string Id, string Secret, string Name)> PairedSecrets()
+    {
+        lock (_lock) return _devices.Values.Select(d => (d.DeviceId, d.Secret, d.Name)).ToList();
+    }
+
     public bool RemoveDevice(string deviceId)
     {
         bool removed;

@@ -30,9 +30,8 @@ public sealed partial class HttpControlServer : IDisposable
     {
         var poll = head.Query.GetValueOrDefault("sync_poll") == "1";
         var p = _clipboard.ReadFull(
-            includeBinary: false,
-            includeText: true,
-            forSyncPoll: poll
+            includeBinaryData: false,
+            skipSyncOrigin: poll
         );
         var preview = p.Text is null ? null : (p.Text.Length > 200 ? p.Text[..200] : p.Text);
         return JsonResp(
@@ -368,7 +367,7 @@ public sealed partial class HttpControlServer : IDisposable
         {
             for (var i = 0; i < paths.Count; i++)
             {
-                var (_, ok, _) = _clipboard.PrepareUploadedFile(paths[i], "", clearAfter: true, allowPasteHistory: false);
+                var (_, ok, _) = _clipboard.PrepareUploadedFile(paths[i], "", preferImagePaste: true, markSyncOrigin: false);
                 if (!ok) continue;
                 await Task.Delay(45);
                 _inputEngine.PasteCommand();
@@ -380,7 +379,7 @@ public sealed partial class HttpControlServer : IDisposable
 
         if (paths.Count == 1)
         {
-            var (_, ok, error) = _clipboard.PrepareUploadedFile(paths[0], "", clearAfter: !isExplorer, allowPasteHistory: false);
+            var (_, ok, error) = _clipboard.PrepareUploadedFile(paths[0], "", preferImagePaste: !isExplorer, markSyncOrigin: false);
             if (!ok)
                 return Err(error ?? "clipboard write failed", 500, false);
         }
@@ -612,8 +611,8 @@ public sealed partial class HttpControlServer : IDisposable
                 prep = _clipboard.PrepareUploadedFile(
                     dstPath,
                     head.ContentType,
-                    clearAfter: !dec.IsExplorer,
-                    allowPasteHistory: false
+                    preferImagePaste: !dec.IsExplorer,
+                    markSyncOrigin: false
                 );
                 if (prep.ok)
                 {
@@ -632,8 +631,8 @@ public sealed partial class HttpControlServer : IDisposable
                 prep = _clipboard.PrepareUploadedFile(
                     dstPath,
                     head.ContentType,
-                    clearAfter: false,
-                    allowPasteHistory: false
+                    preferImagePaste: false,
+                    markSyncOrigin: false
                 );
                 handling = "vaulted";
             }
@@ -647,13 +646,13 @@ public sealed partial class HttpControlServer : IDisposable
                 : _clipboard.PrepareUploadedFile(
                     dstPath,
                     head.ContentType,
-                    clearAfter: false,
-                    allowPasteHistory: sync
+                    preferImagePaste: false,
+                    markSyncOrigin: sync
                 );
             if (prep.kind == "image" && !sync)
             {
                 // Non-smart phone previews/imports belong in the Windows vault too.
-                vaultItem = WinMediaVaultStore.Shared.RecordReceivedImage(dstPath, sourceAppName, written, handling: "vaulted");
+                vaultItem = WinMediaVaultStore.Shared.RecordReceivedImage(dstPath, sourceAppName, written, smartAction: "vaulted");
                 handling = "vaulted";
             }
         }

@@ -35,8 +35,8 @@ public sealed partial class HttpControlServer : IDisposable
         string? DeviceId,
         string? ExpectedBodySha256,
         bool    HasNonce,
-        string? Nonce,
-        string? ErrorCode,
+        string? Nonce = null,
+        string? ErrorCode = null,
         long?   SkewServerTime = null,
         string? SkewServerProof = null);
 

@@ -434,7 +434,7 @@ public sealed partial class HttpControlServer : IDisposable
                 var proof = _deviceStore.ClockSkewProof(deviceId, nonce, nowUnix);
                 return new AuthResult(false, null, null, false, null, status.ToErrorCode() ?? "stale ts", nowUnix, proof);
             }
-            if (status != MRHmacStatus.Ok)
+            if (status != MRHmacStatus.Valid)
                 return new AuthResult(false, null, null, false, null, status.ToErrorCode() ?? "unauthorized");
             // The declared body hash and the nonce flag flow back to the caller, which enforces
             // them after reading the body.

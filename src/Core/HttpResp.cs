@@ -1,6 +1,6 @@
 /*
  * The two shapes the HTTP server passes around: a parsed request head and a response, either a
- * buffered body or a file region that WriteResponseAsync streams from disk.
+ * buffered body or a file region that SendResponseAsync streams from disk.
  */
 namespace HiddenPadWin.Core;
 

@@ -247,6 +247,8 @@ public sealed class WinClipboardService : IDisposable
         // Windows.Forms 的 Clipboard 必须在 STA 线程上调用，
         // 所以 Forms API 全部集中在这条专用 STA 线程上执行。
         _staThread = new Thread(StaLoop) { Name = "WinClipboard-STA", IsBackground = true };
+        // The STA pump needs Windows; elsewhere the thread stays unstarted and calls time out.
+        if (!OperatingSystem.IsWindows()) return;
         _staThread.SetApartmentState(ApartmentState.STA);
         _staThread.Start();
     }

@@ -106,8 +106,8 @@ public sealed class WinMediaVaultStore
         string sourceFilePath,
         string sourceName,
         long byteCount,
-        string smartAction,
-        string? targetApp)
+        string smartAction = "vaulted",
+        string? targetApp = null)
     {
         // Missing sources return null before the lock is taken, and no event fires.
         if (string.IsNullOrWhiteSpace(sourceFilePath) || !File.Exists(sourceFilePath))

@@ -63,9 +63,13 @@ public sealed class WinWindowManager : IDisposable
     }
 
     /// <summary>"preview" brings the window forward; other actions are refused.</summary>
+    /// <summary>begin and end bracket a peek on the phone; preview raises the named window, if any.</summary>
     public bool HandleWindowPeek(string action, string? windowId)
     {
-        if (action != "preview" || !TryParseWindowId(windowId, out var hwnd)) return false;
+        if (action is "begin" or "end") return true;
+        if (action != "preview") return false;
+        if (windowId is null) return true;
+        if (!TryParseWindowId(windowId, out var hwnd)) return false;
         ActivateWindow(hwnd);
         return true;
     }
