@@ -6,7 +6,7 @@
  * a base64 envelope sealed with that device's secret: a wan_probe is answered with a sealed
  * {"ts","reqId"}, a wan_rpc is opened, checked for a fresh timestamp and handed to the attached
  * dispatcher, and the sealed reply goes back as wan_rpc_result. Binary messages are realtime frames
- * for the UDP server. When no signal URL is saved, HIDDENPADWIN_SIGNAL_URL stands in for the setting.
+ * for the UDP server, answered on the same socket. When no signal URL is saved, HIDDENPADWIN_SIGNAL_URL stands in for the setting.
  */
 using System.Buffers.Binary;
 using System.Net;
@@ -38,7 +38,7 @@ public sealed class RemoteWanService : IDisposable
     private readonly WanSettings _settings;
     private Func<WANInnerRequest, string?, Task<WANInnerResponse>>? _dispatcher;
     private HttpControlServer? _httpServer;
-    private Action<byte[]>? _realtimeHandler;
+    private Action<byte[], Action<byte[]>>? _realtimeHandler;
     private CancellationTokenSource? _cts;
     private Timer? _keepAwakeTimer;
     private int _liveLinks;
@@ -93,7 +93,7 @@ public sealed class RemoteWanService : IDisposable
 
     public void AttachDispatcher(Func<WANInnerRequest, string?, Task<WANInnerResponse>> dispatcher) => _dispatcher = dispatcher;
     public void AttachHttpServer(HttpControlServer server) => _httpServer = server;
-    public void SetRealtimeUdpHandler(Action<byte[]> handler) => _realtimeHandler = handler;
+    public void SetRealtimeUdpHandler(Action<byte[], Action<byte[]>> handler) => _realtimeHandler = handler;
 
     public void Start()
     {
@@ -245,6 +245,14 @@ public sealed class RemoteWanService : IDisposable
     {
         var buffer = new byte[64 * 1024];
         using var message = new MemoryStream();
+        // Realtime replies come from the UDP server's thread while RPC replies come from here; one send at a time.
+        using var sendGate = new SemaphoreSlim(1, 1);
+        async Task SendAsync(byte[] data, WebSocketMessageType type)
+        {
+            await sendGate.WaitAsync(ct);
+            try { await ws.SendAsync(data, type, true, ct); }
+            finally { sendGate.Release(); }
+        }
         while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
         {
             message.SetLength(0);
@@ -259,7 +267,7 @@ public sealed class RemoteWanService : IDisposable
 
             if (result.MessageType == WebSocketMessageType.Binary)
             {
-                _realtimeHandler?.Invoke(message.ToArray());
+                _realtimeHandler?.Invoke(message.ToArray(), frame => _ = SendAsync(frame, WebSocketMessageType.Binary));
                 continue;
             }
             WANSignalPayload? payload;
@@ -267,7 +275,7 @@ public sealed class RemoteWanService : IDisposable
             catch (JsonException) { continue; }
             var reply = payload is null ? null : await HandleSignalAsync(payload, deviceId, secret, name);
             if (reply is not null)
-                await ws.SendAsync(JsonSerializer.SerializeToUtf8Bytes(reply, MRJson.Options), WebSocketMessageType.Text, true, ct);
+                await SendAsync(JsonSerializer.SerializeToUtf8Bytes(reply, MRJson.Options), WebSocketMessageType.Text);
         }
     }
 

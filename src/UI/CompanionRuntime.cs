@@ -128,10 +128,9 @@ public sealed class CompanionRuntime : IDisposable
             FileMediaService,
             ExtrasService,
             udpPortProvider: () => UdpServer.BoundPort,
-            hostNameProvider: null,
-            speakerControlApply: (cmd, enabled, rt) => UdpServer.ApplySpeakerControl(cmd, enabled, rt),
-            gamepad: GamepadService,
-            mixer: _mixerDispatcher);
+            speakerControl: (cmd, enabled, rt) => UdpServer.ApplySpeakerControl(cmd, enabled, rt),
+            gamepadService: GamepadService,
+            mixerDispatcher: _mixerDispatcher);
 
         // Gets ports through lambdas for the same reason as the HTTP server: they are only known
         // after Start.
