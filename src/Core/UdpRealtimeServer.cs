@@ -179,7 +179,7 @@ public sealed class UdpRealtimeServer : IDisposable
             case MRPacket.WinDrag d: _input.DragWindow(d.Dx, d.Dy, d.Scale); break;
             case MRPacket.TypeDelta t: _input.TypeDelta(t.Backspaces, t.Text, t.PressReturn); break;
             case MRPacket.KeyCombo k: _input.KeyCombo(k.Spec, Math.Max(1, (int)k.RepeatCount)); break;
-            case MRPacket.MixerControl mc: _mixer.Apply(mc); break;
+            case MRPacket.MixerControl mc: _mixer.Apply(mc, deviceId, frameSeq); break;
             case MRPacket.ShieldState sh: _extras.SetPrivacyShield(sh.Active, sh.MuteAudio, _audio); break;
             case MRPacket.PresenterPointer pp: _extras.UpdatePresenterPointer(pp.Mode, pp.X, pp.Y); break;
             case MRPacket.SpeakerControl sc: ApplySpeakerControl(deviceId, sc.Active, sc.MuteHost); break;
@@ -220,6 +220,7 @@ public sealed class UdpRealtimeServer : IDisposable
         }
         if (_pointerDeviceId == deviceId) _pointerDeviceId = null;
         if (_speakerDeviceId == deviceId) ApplySpeakerControl(deviceId, false, false);
+        _mixer.ResetSequenceForDevice(deviceId);
         _gamepad.ReleaseAll();
     }
 

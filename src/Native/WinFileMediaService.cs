@@ -559,7 +559,7 @@ public sealed class WinFileMediaService
     /// Rejects paths that traverse symlinks or junctions outside the approved root even when
     /// the resolved path string still appears to be inside the root.
     /// </summary>
-    internal static bool HasSymlinkOrJunctionInRelativePath(string rootFull, string candidateFull, bool candidateIsDirectory)
+    internal static bool HasSymlinkOrJunctionInRelativePath(string rootFull, string candidateFull, bool candidateIsDirectory = false)
     {
         var root = NormalizeDirPath(rootFull);
         var candidate = NormalizeDirPath(candidateFull);

@@ -1,9 +1,10 @@
 /*
- * The phone's gamepad on the PC. A native virtual pad needs a ViGEm-style bus driver and client,
- * which this build does not ship, so NativeAvailable is false and the pad runs on the "kbm"
- * backend: frames from HPGamepadMailbox become keyboard and mouse input. The left stick holds
- * W/A/S/D, the right stick moves the mouse, the right and left triggers hold the left and right
- * mouse buttons, and button A holds Space. A release frame lets everything go.
+ * The phone's gamepad on the PC. When the ViGEm bus driver is installed and the profile is a pad
+ * profile, frames from HPGamepadMailbox feed a virtual Xbox 360 or DualShock 4 pad through
+ * ViGEmBusSession ("vigem" backend). Otherwise the "kbm" backend turns them into keyboard and mouse
+ * input: the left stick holds W/A/S/D, the right stick moves the mouse, the right and left triggers
+ * hold the left and right mouse buttons, and button A holds Space. A release frame lets everything
+ * go. The driver itself is never installed from here; install_driver only reports whether it is.
  */
 using HiddenPadWin.Protocol;
 
@@ -20,7 +21,8 @@ public sealed class WinGamepadService : IDisposable
     private readonly HashSet<ushort> _heldKeys = new();
     private readonly bool[] _heldMouse = new bool[2];
     private string _profile = MRGamepadProfile.Auto.ToWireString();
-    private long _received, _submitted;
+    private ViGEmBusSession? _bus;
+    private long _received, _submitted, _plugs, _unplugs;
 
     public bool IsActive { get; private set; }
     public event Action? StateChanged;
@@ -32,7 +34,7 @@ public sealed class WinGamepadService : IDisposable
         switch (action)
         {
             case "install_driver":
-                return Status("driver_unavailable");
+                return Status(ViGEmBusSession.IsBusPresent() ? null : "driver_unavailable");
             case "start" or "activate":
                 SetActive(true);
                 break;
@@ -51,7 +53,8 @@ public sealed class WinGamepadService : IDisposable
     public GamepadMetricsResponse GetMetrics()
     {
         long received = Interlocked.Read(ref _received), submitted = Interlocked.Read(ref _submitted);
-        return new GamepadMetricsResponse(true, IsActive, "kbm", received, submitted, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0);
+        return new GamepadMetricsResponse(true, IsActive, Backend, received, submitted, 0, 0, 0, 0, 0, 0, 0, 0,
+            Interlocked.Read(ref _plugs), Interlocked.Read(ref _unplugs), 0);
     }
 
     /// <summary>A gamepad frame from a device; applied in arrival order, stale or coalesced frames dropped.</summary>
@@ -86,14 +89,39 @@ public sealed class WinGamepadService : IDisposable
         if (IsActive == active) return;
         IsActive = active;
         if (!active) ReleaseAll();
+        lock (_lock)
+        {
+            if (active && MRGamepadProfileExtensions.Parse(_profile) is var profile && profile?.IsKbmOnly() != true)
+            {
+                _bus = ViGEmBusSession.TryOpen(profile == MRGamepadProfile.DS4);
+                if (_bus != null) Interlocked.Increment(ref _plugs);
+            }
+            else if (!active && _bus != null)
+            {
+                _bus.Dispose();
+                _bus = null;
+                Interlocked.Increment(ref _unplugs);
+            }
+        }
         StateChanged?.Invoke();
     }
 
-    private GamepadStatusResponse Status(string? error) =>
-        new(error == null, IsActive, "kbm", false, false, false, _profile, "default", false, "virtual gamepad driver not installed", error);
+    private string Backend => _bus != null ? "vigem" : "kbm";
+
+    private GamepadStatusResponse Status(string? error)
+    {
+        bool native = ViGEmBusSession.IsBusPresent();
+        return new(error == null, IsActive, Backend, native, native, false, _profile, "default", false,
+            native ? null : "virtual gamepad driver not installed", error);
+    }
 
     private void Apply(MRPacket.GamepadState? p)
     {
+        if (_bus != null)
+        {
+            _bus.Submit(p ?? new MRPacket.GamepadState(MRGamepadProfile.Auto, 0, 0, 0, 0, 0, 0, 0, 0));
+            return;
+        }
         var wanted = new HashSet<ushort>();
         if (p != null)
         {

@@ -16,7 +16,7 @@ namespace HiddenPadWin.Native;
 
 public sealed class WinInputEngine : IDisposable
 {
-    public readonly record struct KeyComboSpec(ushort? MainKey, ushort[] Modifiers, string? WindowAction, bool IsNoOp);
+    public readonly record struct KeyComboSpec(ushort? MainKey, int[] Modifiers, string? WindowAction, bool IsNoOp);
 
     private const ushort VK_LSHIFT = 0xA0, VK_LCONTROL = 0xA2, VK_LMENU = 0xA4, VK_LWIN = 0x5B;
 
@@ -153,10 +153,10 @@ public sealed class WinInputEngine : IDisposable
         for (int n = 0; n < Math.Max(1, repeat); n++)
         {
             var inputs = new List<Win32Native.INPUT>();
-            foreach (var m in spec.Modifiers) inputs.Add(Key(m, false));
+            foreach (var m in spec.Modifiers) inputs.Add(Key((ushort)m, false));
             inputs.Add(Key(main, false));
             inputs.Add(Key(main, true));
-            for (int i = spec.Modifiers.Length - 1; i >= 0; i--) inputs.Add(Key(spec.Modifiers[i], true));
+            for (int i = spec.Modifiers.Length - 1; i >= 0; i--) inputs.Add(Key((ushort)spec.Modifiers[i], true));
             Send(inputs.ToArray());
         }
     }
@@ -205,7 +205,7 @@ public sealed class WinInputEngine : IDisposable
             mods = parts[..^1];
         }
 
-        var modifiers = new List<ushort>();
+        var modifiers = new List<int>();
         foreach (var m in mods)
         {
             ushort vk = m switch

@@ -1,7 +1,11 @@
 /*
  * Serializes volume and brightness changes that arrive from HTTP (/api/v2/mixer, /api/v2/vol) and
  * from realtime mixer packets, so two writers never interleave on the endpoint or the display.
- * A mixer packet names a rail and carries either an absolute scalar (0..1) or signed steps of 1/16.
+ * Each rail has its own worker, so a slow brightness write never holds up volume. Realtime values
+ * coalesce into one pending slot per rail (a new absolute value replaces the pending one, steps of
+ * 1/16 add up), and a value whose frame sequence is not newer than the device's last one is
+ * dropped. An authoritative (HTTP) write fences the rail: it bumps the rail's epoch, so realtime
+ * values submitted before it, queued or already dequeued, are dropped instead of written after it.
  */
 using HiddenPadWin.Protocol;
 
@@ -9,43 +13,159 @@ namespace HiddenPadWin.Native;
 
 public sealed class WinMixerControlDispatcher : IDisposable
 {
-    private readonly WasapiAudioEngine _audio;
-    private readonly WinExtrasService _extras;
-    private readonly object _gate = new();
-    private bool _disposed;
+    private const double StepScalar = 1.0 / 16;
+
+    private sealed class Rail
+    {
+        public readonly object WriteLock = new();
+        public readonly object SlotLock = new();
+        public readonly SemaphoreSlim Signal = new(0);
+        public long Epoch;
+        public bool HasPending;
+        public bool Busy;
+        public double? PendingAbsolute;
+        public int PendingSteps;
+        public long PendingEpoch;
+    }
+
+    private readonly Action<double, bool> _writeVolume;
+    private readonly Action<double> _adjustVolume;
+    private readonly Action<double> _writeBrightness;
+    private readonly Action<double> _adjustBrightness;
+    private readonly Action? _onFenceRegistered;
+    private readonly Action? _afterDequeue;
+    private readonly Rail _volume = new();
+    private readonly Rail _brightness = new();
+    private readonly Dictionary<string, ulong> _lastSeq = new(StringComparer.Ordinal);
+    private readonly CancellationTokenSource _cts = new();
 
     public WinMixerControlDispatcher(WasapiAudioEngine audio, WinExtrasService extras)
+        : this((v, mute) => audio.SetVolume(v, mute), d => audio.AdjustVolume(d),
+            b => extras.SetBrightness(b), d => extras.AdjustBrightness(d), null, null)
     {
-        _audio = audio;
-        _extras = extras;
     }
 
-    public SystemVolumeState ExecuteAuthoritativeVolume(Func<SystemVolumeState> op)
+    /// <summary>Writers for absolute and relative volume and brightness, a hook run once a fence is registered, and one run after each dequeue.</summary>
+    public WinMixerControlDispatcher(Action<double, bool> writeVolume, Action<double> adjustVolume, Action<double> writeBrightness,
+        Action<double> adjustBrightness, Action? onFenceRegistered, Action? afterDequeue)
     {
-        lock (_gate) return op();
+        _writeVolume = writeVolume;
+        _adjustVolume = adjustVolume;
+        _writeBrightness = writeBrightness;
+        _adjustBrightness = adjustBrightness;
+        _onFenceRegistered = onFenceRegistered;
+        _afterDequeue = afterDequeue;
+        _ = Task.Run(() => WorkerAsync(_volume, (abs, steps) =>
+        {
+            if (abs is { } v) _writeVolume(v, v <= 0.005);
+            else _adjustVolume(steps * StepScalar);
+        }));
+        _ = Task.Run(() => WorkerAsync(_brightness, (abs, steps) =>
+        {
+            if (abs is { } b) _writeBrightness(b);
+            else _adjustBrightness(steps * StepScalar);
+        }));
     }
 
-    public (double Value, bool SupportedAndWrote) ExecuteAuthoritativeBrightness(Func<(double Value, bool Applied)> op)
+    public T ExecuteAuthoritativeVolume<T>(Func<T> op) => ExecuteAuthoritative(_volume, op);
+    public T ExecuteAuthoritativeBrightness<T>(Func<T> op) => ExecuteAuthoritative(_brightness, op);
+
+    public T ReadBrightnessSerialized<T>(Func<T> read)
     {
-        lock (_gate) return op();
+        lock (_brightness.WriteLock) return read();
     }
 
-    public (double Value, bool Supported) ReadBrightnessSerialized(Func<(double Value, bool Applied)> read)
+    private T ExecuteAuthoritative<T>(Rail rail, Func<T> op)
     {
-        lock (_gate) return read();
+        Interlocked.Increment(ref rail.Epoch);
+        _onFenceRegistered?.Invoke();
+        lock (rail.WriteLock) return op();
     }
 
-    /// <summary>A realtime mixer packet: a scalar in 0..1 wins, otherwise steps clamped to ±32.</summary>
-    public void Apply(MRPacket.MixerControl packet)
+    public void SubmitUdpVolume(double? absolute, int deltaSteps, string deviceId, ulong seq) => Submit(_volume, absolute, deltaSteps, deviceId, seq);
+    public void SubmitUdpBrightness(double? absolute, int deltaSteps, string deviceId, ulong seq) => Submit(_brightness, absolute, deltaSteps, deviceId, seq);
+
+    /// <summary>A realtime mixer packet: a scalar in 0..1 is absolute, otherwise steps clamped to ±32.</summary>
+    public void Apply(MRPacket.MixerControl packet, string deviceId, ulong seq)
     {
-        if (_disposed) return;
-        bool hasScalar = float.IsFinite(packet.Scalar) && packet.Scalar >= 0 && packet.Scalar <= 1;
-        double delta = Math.Clamp((int)packet.DeltaSteps, -32, 32) / 16.0;
-        if (packet.Rail == MRMixerRail.Output)
-            ExecuteAuthoritativeVolume(() => hasScalar ? _audio.SetVolume(packet.Scalar, packet.Scalar <= 0.005) : _audio.AdjustVolume(delta));
-        else
-            ExecuteAuthoritativeBrightness(() => hasScalar ? _extras.SetBrightness(packet.Scalar) : _extras.AdjustBrightness(delta));
+        double? absolute = float.IsFinite(packet.Scalar) && packet.Scalar >= 0 && packet.Scalar <= 1 ? packet.Scalar : null;
+        int steps = Math.Clamp((int)packet.DeltaSteps, -32, 32);
+        if (packet.Rail == MRMixerRail.Output) SubmitUdpVolume(absolute, steps, deviceId, seq);
+        else SubmitUdpBrightness(absolute, steps, deviceId, seq);
     }
 
-    public void Dispose() => _disposed = true;
+    /// <summary>A new session starts its sequence again.</summary>
+    public void ResetSequenceForDevice(string deviceId)
+    {
+        lock (_lastSeq) _lastSeq.Remove(deviceId);
+    }
+
+    private void Submit(Rail rail, double? absolute, int deltaSteps, string deviceId, ulong seq)
+    {
+        if (absolute is null && deltaSteps == 0) return;
+        lock (_lastSeq)
+        {
+            if (_lastSeq.TryGetValue(deviceId, out var last) && seq <= last) return;
+            _lastSeq[deviceId] = seq;
+        }
+        lock (rail.SlotLock)
+        {
+            long epoch = Interlocked.Read(ref rail.Epoch);
+            if (!rail.HasPending || rail.PendingEpoch != epoch)
+            {
+                rail.PendingAbsolute = null;
+                rail.PendingSteps = 0;
+            }
+            if (absolute.HasValue) { rail.PendingAbsolute = absolute; rail.PendingSteps = 0; }
+            else rail.PendingSteps += deltaSteps;
+            rail.PendingEpoch = epoch;
+            rail.HasPending = true;
+        }
+        rail.Signal.Release();
+    }
+
+    private async Task WorkerAsync(Rail rail, Action<double?, int> write)
+    {
+        while (!_cts.IsCancellationRequested)
+        {
+            try { await rail.Signal.WaitAsync(_cts.Token); }
+            catch (OperationCanceledException) { return; }
+            double? absolute; int steps; long epoch;
+            lock (rail.SlotLock)
+            {
+                if (!rail.HasPending) continue;
+                (absolute, steps, epoch) = (rail.PendingAbsolute, rail.PendingSteps, rail.PendingEpoch);
+                rail.HasPending = false;
+                rail.Busy = true;
+            }
+            try
+            {
+                _afterDequeue?.Invoke();
+                lock (rail.WriteLock)
+                    if (epoch == Interlocked.Read(ref rail.Epoch)) write(absolute, steps);
+            }
+            catch { }
+            finally
+            {
+                lock (rail.SlotLock) rail.Busy = false;
+            }
+        }
+    }
+
+    /// <summary>True once both rails have nothing pending or being written, within the timeout.</summary>
+    public bool WaitForIdle(int timeoutMs)
+    {
+        var deadline = Environment.TickCount64 + timeoutMs;
+        while (true)
+        {
+            bool idle;
+            lock (_volume.SlotLock) lock (_brightness.SlotLock)
+                idle = !_volume.HasPending && !_volume.Busy && !_brightness.HasPending && !_brightness.Busy;
+            if (idle) return true;
+            if (Environment.TickCount64 >= deadline) return false;
+            Thread.Sleep(5);
+        }
+    }
+
+    public void Dispose() => _cts.Cancel();
 }

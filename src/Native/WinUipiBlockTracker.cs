@@ -153,7 +153,7 @@ public sealed class WinUipiBlockTracker
         nint fgHwnd,
         bool isElevated,
         string appName,
-        bool selfElevated)
+        bool selfElevated = false)
     {
         lock (_lock)
         {

@@ -53,6 +53,7 @@ public static partial class SelfTestRunner
             // Every request through this client fails with an exception after 5 seconds, and
             // nothing here catches it, so one hung route aborts the whole run.
             HttpClient http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{tcpPort}"), Timeout = TimeSpan.FromSeconds(5) };
+            _http = http;
             try
             {
                 // 1. Ping
@@ -173,7 +174,7 @@ public static partial class SelfTestRunner
                         bool replayBlocked = replayResp.StatusCode == System.Net.HttpStatusCode.Forbidden;
 
                         // 3b. Signed WAN request contract: LAN-only routes, replay protection and the remote-access switch.
-                        var wanStatusRequest = WanRequest("GET", "/api/v2/status");
+                        var wanStatusRequest = CreateInnerRequest("GET", "/api/v2/status");
                         string wanStatusBody = WanBody(wanStatusRequest);
                         var wanStatus = await InvokeWanRequestAsync(wanStatusBody);
                         // The tuple's first item must be true and the inner response must carry
@@ -188,7 +189,7 @@ public static partial class SelfTestRunner
                         // The speaker route is expected to be LAN-only, so over WAN it must be
                         // refused even with a valid request.
                         var speakerJson = """{"active":false,"mute_host":false}""";
-                        var wanSpeaker = await InvokeWanRequestAsync(WanBody(WanRequest("POST", "/api/v2/speaker", speakerJson)));
+                        var wanSpeaker = await InvokeWanRequestAsync(WanBody(CreateInnerRequest("POST", "/api/v2/speaker", speakerJson)));
                         string wanSpeakerBody = "";
                         string? wanSpeakerEncoded = wanSpeaker.Item2?.BodyBase64;
                         if (!string.IsNullOrEmpty(wanSpeakerEncoded))
@@ -217,7 +218,7 @@ public static partial class SelfTestRunner
                         // from the disabled switch. The switch is turned back on right after so
                         // the rest of the run sees remote access enabled again.
                         runtime.SetRemoteAccessEnabled(false);
-                        using var wanDisabledResp = await http.PostAsync("/api/v2/wan_e2ee", new StringContent(WanBody(WanRequest("GET", "/api/v2/status")), System.Text.Encoding.UTF8, "application/json"));
+                        using var wanDisabledResp = await http.PostAsync("/api/v2/wan_e2ee", new StringContent(WanBody(CreateInnerRequest("GET", "/api/v2/status")), System.Text.Encoding.UTF8, "application/json"));
                         bool wanDisabledBlocked = wanDisabledResp.StatusCode == System.Net.HttpStatusCode.Forbidden;
                         runtime.SetRemoteAccessEnabled(true);
 

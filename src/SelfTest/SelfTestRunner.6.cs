@@ -71,7 +71,7 @@ public static partial class SelfTestRunner
                 "9.9.9", "https://updates.example/releases/HiddenPadSetup.exe", digest, null, null, null));
             // A null message makes the "== true" comparison false, so the check fails.
             updateBlocked = !install.ok &&
-                            install.message?.Contains("Microsoft Store", StringComparison.OrdinalIgnoreCase) == true;
+                            install.error?.Contains("Microsoft Store", StringComparison.OrdinalIgnoreCase) == true;
             var check = await WinAutoUpdateService.CheckForUpdatesAsync("https://updates.example/releases/hiddenpad-win-appcast.json");
             checkBlocked = !check.UpdateAvailable &&
                            check.Error?.Contains("Microsoft Store", StringComparison.OrdinalIgnoreCase) == true;

@@ -31,18 +31,18 @@ public static partial class SelfTestRunner
         var sampleDrag = new MRPacket.WinDrag(100.5f, -50.25f, 1.15f);
         // The text mixes ASCII, CJK characters and an emoji, so the encoded payload carries
         // multi-byte UTF-8 and a UTF-16 surrogate pair.
-        var sampleKey = new MRPacket.TypeDelta(2, "Hello 世界 🚀", Backspace: true);
+        var sampleKey = new MRPacket.TypeDelta(2, "Hello 世界 🚀", PressReturn: true);
         var sampleShortcut = new MRPacket.KeyCombo("cmd+c", 1);
         var sampleHeartbeat = new MRPacket.Heartbeat(42, 1_732_279_200_123UL);
-        var sampleAck = new MRPacket.Ack(42, 1_732_279_200_123UL, "Visual Studio Code", "code.exe", true, MRTransportKind.LanTcp, "Program.cs");
+        var sampleAck = new MRPacket.Ack(42, 1_732_279_200_123UL, "Visual Studio Code", "code.exe", true, MRTransportKind.Lan, "Program.cs");
         var sampleShot = new MRPacket.ShotFrame(true, 1, 0.1f, 0.2f, 0.5f, 0.5f);
-        var sampleSession = new MRPacket.SessionState(MRSessionMode.Strict, false);
+        var sampleSession = new MRPacket.SessionState(MRSessionMode.Desktop, false);
         var sampleSiri = new MRPacket.SiriState(false);
         var sampleSpeaker = new MRPacket.SpeakerControl(true, true, 0);
         var sampleSpeakerAudio = new MRPacket.SpeakerAudio(1, 48000, 2, 0, 0, [1, 2, 3, 4]);
         var sampleMixer = new MRPacket.MixerControl(MRMixerRail.Output, 1, 0.5f);
         var samplePointer = new MRPacket.PresenterPointer(MRPresenterPointerMode.Remote, 0.5f, 0.5f);
-        var sampleMediaBegan = new MRPacket.MediaScrub(MRMediaScrubPhase.Began);
+        var sampleMediaBegan = new MRPacket.MediaScrub(MRMediaScrubPhase.Began, 0, 0);
         var sampleMediaChanged = new MRPacket.MediaScrub(MRMediaScrubPhase.Changed, -24.5f, 0.8f);
         var sampleShield = new MRPacket.ShieldState(true, true);
         var sampleGamepad = new MRPacket.GamepadState(MRGamepadProfile.Xbox360, 1, 0x1011, 0xB4, 0xFF, -16384, 32767, 500, -500, 12, -34);
@@ -81,7 +81,7 @@ public static partial class SelfTestRunner
     {
         // The left stick is set to short.MinValue and short.MaxValue, so the report mapping is
         // tested at both ends of the signed range.
-        var sample = new MRPacket.GamepadState(MRGamepadProfile.Dualshock4, 5, 0xB109, 0x80, 0xFF, short.MinValue, short.MaxValue, 16384, -16384, 100, -200);
+        var sample = new MRPacket.GamepadState(MRGamepadProfile.DS4, 5, 0xB109, 0x80, 0xFF, short.MinValue, short.MaxValue, 16384, -16384, 100, -200);
         var payload = sample.EncodePayload();
         // The decoded value is compared with == against the sample, so every field of the gamepad
         // state must survive the round trip.

@@ -4,9 +4,6 @@
  * fixed priority order: required permission, demo mode, an existing session, deferral, optional
  * permission, paired device, then channel reachability.
  */
-using HiddenPadWin.DeviceTrust;
-using HiddenPadWin.Models;
-using HiddenPadWin.Session;
 
 namespace HiddenPadWin.UI;
 

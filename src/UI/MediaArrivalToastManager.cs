@@ -9,7 +9,6 @@
 using System.Threading;
 using System.Windows.Forms;
 using HiddenPadWin.Core;
-using HiddenPadWin.DeviceTrust;
 using HiddenPadWin.Native;
 
 namespace HiddenPadWin.UI;

@@ -22,6 +22,7 @@ using System.Windows.Threading;
 using HiddenPadWin.Core;
 using HiddenPadWin.Protocol;
 using QRCoder;
+using Button = System.Windows.Controls.Button;
 
 namespace HiddenPadWin.UI
 {

@@ -12,7 +12,6 @@
 using HiddenPadWin.Core;
 using HiddenPadWin.Native;
 using HiddenPadWin.Protocol;
-using HiddenPadWin.Services;
 using Microsoft.Win32;
 using QRCoder;
 using System.IO;
@@ -29,6 +28,7 @@ using System.Windows.Threading;
 using WpfApplication = System.Windows.Application;
 using WpfColor = System.Windows.Media.Color;
 using WpfBrushes = System.Windows.Media.Brushes;
+using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace HiddenPadWin.UI;
 

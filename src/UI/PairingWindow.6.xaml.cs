@@ -10,13 +10,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using HiddenPadWin.Audio;
 using HiddenPadWin.Core;
-using HiddenPadWin.Devices;
-using HiddenPadWin.Elevation;
-using HiddenPadWin.Network;
 using HiddenPadWin.Protocol;
-using HiddenPadWin.Updates;
 using LanguageManager = HiddenPadWin.Localization.LocalizationManager;
 
 namespace HiddenPadWin.UI;

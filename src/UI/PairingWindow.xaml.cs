@@ -20,6 +20,7 @@ using System.Windows.Threading;
 using HiddenPadWin.Core;
 using HiddenPadWin.Native;
 using HiddenPadWin.Profiles;
+using Point = System.Windows.Point;
 
 namespace HiddenPadWin.UI
 {
@@ -252,11 +253,11 @@ namespace HiddenPadWin.UI
                 }
                 // Called on every visibility change, activation, deactivation and state change, as
                 // well as at the end of construction.
-                nr();
+                UpdateRuntimeTimerState();
             };
             Activated += (_, _) =>
             {
-                nr();
+                UpdateRuntimeTimerState();
                 // The firewall probe is started on each activation, but only when not running as a
                 // packaged MSIX.
                 if (!MsixPackagingHelper.IsPackagedMsix())
@@ -264,15 +265,15 @@ namespace HiddenPadWin.UI
                     TriggerFirewallProbeAsync();
                 }
             };
-            Deactivated += (_, _) => nr();
-            StateChanged += (_, _) => nr();
+            Deactivated += (_, _) => UpdateRuntimeTimerState();
+            StateChanged += (_, _) => UpdateRuntimeTimerState();
 
             // Initial pass so the window has content before it is first shown.
             StartDotBreathing();
             ApplyLocalizationAndPrefs();
             RefreshQr(false);
             RefreshStatus();
-            nr();
+            UpdateRuntimeTimerState();
         }
 
         private static DispatcherTimer MakeOneShotTimer(TimeSpan interval, Action onTick)

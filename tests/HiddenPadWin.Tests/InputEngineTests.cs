@@ -10,9 +10,9 @@ public class InputEngineTests
     {
         var plus = WinInputEngine.ResolveKeyComboSpec("cmd++");
         Assert.Equal((ushort)0xBB, plus.MainKey);
-        Assert.Equal(new ushort[] { 0xA2 }, plus.Modifiers);
+        Assert.Equal(new[] { 0xA2 }, plus.Modifiers);
         Assert.Equal((ushort)'Y', WinInputEngine.ResolveKeyComboSpec("cmd+shift+z").MainKey);
-        Assert.Equal(new ushort[] { 0xA4, 0xA0 }, WinInputEngine.ResolveKeyComboSpec("cmd+shift+`").Modifiers);
+        Assert.Equal(new[] { 0xA4, 0xA0 }, WinInputEngine.ResolveKeyComboSpec("cmd+shift+`").Modifiers);
         Assert.Equal("minimize", WinInputEngine.ResolveKeyComboSpec("cmd+m").WindowAction);
         Assert.True(WinInputEngine.ResolveKeyComboSpec("cmd+nosuchkey").IsNoOp);
     }
