@@ -16,17 +16,27 @@ public static class Program
         if (args.Contains("--selftest", StringComparer.OrdinalIgnoreCase))
             return await SelfTestRunner.RunAllAsync();
 
-        var tray = new Thread(RunTray);
+        var tray = new Thread(() => RunTray(args.Contains("--replace", StringComparer.OrdinalIgnoreCase)));
         tray.SetApartmentState(ApartmentState.STA);
         tray.Start();
         tray.Join();
         return 0;
     }
 
-    private static void RunTray()
+    /// <summary>
+    /// replace: this start (the elevated restart behind "Dialog help") asks the running instance to
+    /// quit through its replace event and takes over once it has released the mutex.
+    /// </summary>
+    private static void RunTray(bool replace)
     {
         var profile = AppProfile.CompileTimeDefault;
         using var mutex = new Mutex(true, profile.MutexName, out var firstInstance);
+        if (!firstInstance && replace && EventWaitHandle.TryOpenExisting(profile.ReplaceEventName, out var replaceRunning))
+        {
+            using (replaceRunning) replaceRunning.Set();
+            try { firstInstance = mutex.WaitOne(TimeSpan.FromSeconds(15)); }
+            catch (AbandonedMutexException) { firstInstance = true; }
+        }
         if (!firstInstance)
         {
             // Another instance owns the tray: ask it to show its window and leave.

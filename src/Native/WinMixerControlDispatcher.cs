@@ -45,7 +45,7 @@ public sealed class WinMixerControlDispatcher : IDisposable
     {
     }
 
-    /// <summary>Writers for absolute and relative volume and brightness, a hook run once a fence is registered, and one run after each dequeue.</summary>
+    /// <summary>Writers for absolute and relative volume and brightness, a hook run once a brightness fence is registered, and one run after each dequeue.</summary>
     public WinMixerControlDispatcher(Action<double, bool> writeVolume, Action<double> adjustVolume, Action<double> writeBrightness,
         Action<double> adjustBrightness, Action? onFenceRegistered, Action? afterDequeue)
     {
@@ -75,10 +75,11 @@ public sealed class WinMixerControlDispatcher : IDisposable
         lock (_brightness.WriteLock) return read();
     }
 
+    /// <summary>The fence hook reports brightness fences, the ones that wait behind slow display writes.</summary>
     private T ExecuteAuthoritative<T>(Rail rail, Func<T> op)
     {
         Interlocked.Increment(ref rail.Epoch);
-        _onFenceRegistered?.Invoke();
+        if (rail == _brightness) _onFenceRegistered?.Invoke();
         lock (rail.WriteLock) return op();
     }
 

@@ -36,8 +36,9 @@ namespace HiddenPadWin.SelfTest
             // The same delegate is passed to every Verify method, which lets each helper report
             // any number of rows without returning a value.
             Action<string, bool, string> record = (name, passed, detail) => results.Add((name, passed, detail));
-            // One try covers the whole sequence, so the first exception skips every later check;
-            // the catch then adds a single failing row and the summary still prints.
+            // Each Verify check runs through Checked, so an exception inside one (a Windows-only
+            // call on another system, say) becomes a failing row under that check's name and the
+            // later checks still run; the catch below covers the inline checks.
             try
             {
                 var release = AppProfile.Resolve("hiddenpad");
@@ -56,13 +57,13 @@ namespace HiddenPadWin.SelfTest
 
                 // From here down, the order of calls is the order of rows in the output. The
                 // awaited checks run one at a time, so no two checks overlap.
-                VerifyRfc8439Aead(record);
-                VerifySwiftCryptoKitGoldenVectors(record);
-                VerifyWanE2EEProtocolVector(record);
-                VerifyWakeOnLanMagicPacket(record);
-                VerifyHttpRangeParser(record);
-                VerifyWanSecurityInvariants(record);
-                await VerifyPipeReadAsync(record);
+                Checked(record, VerifyRfc8439Aead);
+                Checked(record, VerifySwiftCryptoKitGoldenVectors);
+                Checked(record, VerifyWanE2EEProtocolVector);
+                Checked(record, VerifyWakeOnLanMagicPacket);
+                Checked(record, VerifyHttpRangeParser);
+                Checked(record, VerifyWanSecurityInvariants);
+                await CheckedAsync(record, VerifyPipeReadAsync);
 
                 // A probe body carrying both a timestamp and a request id, used to show that the
                 // two fields are checked together.
@@ -86,26 +87,26 @@ namespace HiddenPadWin.SelfTest
                     && !MRConstants.IsFreshWanTimestamp(91L, 0L),
                     "inclusive skew without signed overflow");
 
-                VerifyV1PacketWhitelist(record);
-                VerifyGamepadProtocolAndVigemContract(record);
-                VerifyGamepadMailboxAndOnboardingPolicy(record);
-                VerifyReplayWindow(record);
-                VerifyKeyComboAndSurrogates(record);
-                VerifyCursorPhysicsAndScroll(record);
-                VerifyDpapiSecretStore(record);
-                VerifyNativeUiaAndNetwork(record);
-                VerifyWinFileMediaJsonContract(record);
-                VerifyBugfixRegressionGuards(record);
-                VerifyUipiEvidenceAndClickIntegrity(record);
-                VerifyMixerCoalescingAndFinalFence(record);
-                VerifyWinCursorTerrainSteppingAndUia(record);
-                VerifyWinLocalTerrainFieldAndWire(record);
-                VerifyWinEditModeAndNativeLiveRestore(record);
-                VerifyUdpHotPathNonBlockingGuards(record);
-                await VerifyR2DeepAuditRegressionsAsync(record);
-                await VerifyMsixStoreCertificationGuardsAsync(record);
-                await VerifyLiveServersAsync(record);
-                await VerifyScreenCaptureAndRecordingMemoryReleaseAsync(record);
+                Checked(record, VerifyV1PacketWhitelist);
+                Checked(record, VerifyGamepadProtocolAndVigemContract);
+                Checked(record, VerifyGamepadMailboxAndOnboardingPolicy);
+                Checked(record, VerifyReplayWindow);
+                Checked(record, VerifyKeyComboAndSurrogates);
+                Checked(record, VerifyCursorPhysicsAndScroll);
+                Checked(record, VerifyDpapiSecretStore);
+                Checked(record, VerifyNativeUiaAndNetwork);
+                Checked(record, VerifyWinFileMediaJsonContract);
+                Checked(record, VerifyBugfixRegressionGuards);
+                Checked(record, VerifyUipiEvidenceAndClickIntegrity);
+                Checked(record, VerifyMixerCoalescingAndFinalFence);
+                Checked(record, VerifyWinCursorTerrainSteppingAndUia);
+                Checked(record, VerifyWinLocalTerrainFieldAndWire);
+                Checked(record, VerifyWinEditModeAndNativeLiveRestore);
+                Checked(record, VerifyUdpHotPathNonBlockingGuards);
+                await CheckedAsync(record, VerifyR2DeepAuditRegressionsAsync);
+                await CheckedAsync(record, VerifyMsixStoreCertificationGuardsAsync);
+                await CheckedAsync(record, VerifyLiveServersAsync);
+                await CheckedAsync(record, VerifyScreenCaptureAndRecordingMemoryReleaseAsync);
 
                 // The using block disposes the audio engine right after one read. Only Available
                 // decides the result; volume and mute are shown for information.

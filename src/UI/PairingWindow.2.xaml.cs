@@ -316,23 +316,18 @@ namespace HiddenPadWin.UI
             var onlineDevice = devices.FirstOrDefault(d => d.IsOnline && d.DeviceId == _verifiedDeviceId)
                 ?? devices.FirstOrDefault(d => d.IsOnline && _runtime.UdpServer.HasLiveClient(d.DeviceId))
                 ?? devices.FirstOrDefault(d => d.IsOnline);
-            // Several facts are fixed here. Route and listenable address both come from the local
-            // channel plus service checks. Authenticated means at least one stored device exists.
-            // Connected authority requires the chosen device to have a live UDP client. Pointer
-            // verification requires it to be the verified device with no UIPI block.
+            // The pairing channel and the pair URI both come from the local channel plus service
+            // checks. A paired device means at least one stored device exists. A fresh live session
+            // requires the chosen device to have a live UDP client. Verified control requires it to
+            // be the verified device with no UIPI block, and a UIPI block restricts control.
             var state = HPOnboardingPolicy.Evaluate(new HPOnboardingFacts(
-                ServicesReady: true,
-                ReadinessFresh: true,
-                IdentityStable: true,
-                IdentityChanged: false,
-                HasRoute: legacyChannelReady && servicesOk,
-                HasListenableAddress: legacyChannelReady && servicesOk,
-                RemoteRouteEligible: remoteConnected && onlineDevice is not null,
-                HasAuthenticatedDevice: devices.Count > 0,
-                HasConnectedAuthority: onlineDevice is not null && _runtime.UdpServer.HasLiveClient(onlineDevice.DeviceId),
-                HasPointerVerification: onlineDevice is not null && onlineDevice.DeviceId == _verifiedDeviceId && !_runtime.InputEngine.IsInputBlockedByUipi,
-                UipiBlocked: _runtime.InputEngine.IsInputBlockedByUipi,
-                DegradedSubsystem: false));
+                HasReachablePairingChannel: legacyChannelReady && servicesOk,
+                HasValidPairUri: legacyChannelReady && servicesOk,
+                HasActiveRemoteSession: remoteConnected && onlineDevice is not null,
+                HasPairedDevice: devices.Count > 0,
+                HasFreshLiveSession: onlineDevice is not null && _runtime.UdpServer.HasLiveClient(onlineDevice.DeviceId),
+                ControlVerified: onlineDevice is not null && onlineDevice.DeviceId == _verifiedDeviceId && !_runtime.InputEngine.IsInputBlockedByUipi,
+                IsControlRestricted: _runtime.InputEngine.IsInputBlockedByUipi));
             // The verify button appears only in the ConnectedPendingVerification state.
             VerifyPointerButton.Visibility = state.State == HPOnboardingReadinessState.ConnectedPendingVerification
                 ? Visibility.Visible : Visibility.Collapsed;

@@ -23,6 +23,11 @@ using HiddenPadWin.Core;
 using HiddenPadWin.Protocol;
 using QRCoder;
 using Button = System.Windows.Controls.Button;
+using Cursors = System.Windows.Input.Cursors;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using Orientation = System.Windows.Controls.Orientation;
+using Point = System.Windows.Point;
+using Size = System.Windows.Size;
 
 namespace HiddenPadWin.UI
 {

@@ -13,6 +13,7 @@ using System.Windows.Threading;
 using HiddenPadWin.Core;
 using HiddenPadWin.Protocol;
 using LanguageManager = HiddenPadWin.Localization.LocalizationManager;
+using Color = System.Windows.Media.Color;
 
 namespace HiddenPadWin.UI;
 

@@ -15,6 +15,9 @@ using System.Windows.Input;
 using HiddenPadWin.Native;
 using Point = System.Windows.Point;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
+using DataFormats = System.Windows.DataFormats;
+using DataObject = System.Windows.DataObject;
+using DragDropEffects = System.Windows.DragDropEffects;
 
 namespace HiddenPadWin.UI
 {

@@ -21,6 +21,9 @@ using HiddenPadWin.Core;
 using HiddenPadWin.Native;
 using HiddenPadWin.Profiles;
 using Point = System.Windows.Point;
+using Application = System.Windows.Application;
+using Color = System.Windows.Media.Color;
+using ColorConverter = System.Windows.Media.ColorConverter;
 
 namespace HiddenPadWin.UI
 {
