@@ -55,16 +55,17 @@ public sealed class WinMixerControlDispatcher : IDisposable
         _adjustBrightness = adjustBrightness;
         _onFenceRegistered = onFenceRegistered;
         _afterDequeue = afterDequeue;
-        _ = Task.Run(() => WorkerAsync(_volume, (abs, steps) =>
+        // Each rail's writes can block (display DDC/CI, audio endpoint), so each gets its own thread.
+        new Thread(() => Worker(_volume, (abs, steps) =>
         {
             if (abs is { } v) _writeVolume(v, v <= 0.005);
             else _adjustVolume(steps * StepScalar);
-        }));
-        _ = Task.Run(() => WorkerAsync(_brightness, (abs, steps) =>
+        })) { IsBackground = true, Name = "Mixer-Volume" }.Start();
+        new Thread(() => Worker(_brightness, (abs, steps) =>
         {
             if (abs is { } b) _writeBrightness(b);
             else _adjustBrightness(steps * StepScalar);
-        }));
+        })) { IsBackground = true, Name = "Mixer-Brightness" }.Start();
     }
 
     public T ExecuteAuthoritativeVolume<T>(Func<T> op) => ExecuteAuthoritative(_volume, op);
@@ -125,11 +126,11 @@ public sealed class WinMixerControlDispatcher : IDisposable
         rail.Signal.Release();
     }
 
-    private async Task WorkerAsync(Rail rail, Action<double?, int> write)
+    private void Worker(Rail rail, Action<double?, int> write)
     {
         while (!_cts.IsCancellationRequested)
         {
-            try { await rail.Signal.WaitAsync(_cts.Token); }
+            try { rail.Signal.Wait(_cts.Token); }
             catch (OperationCanceledException) { return; }
             double? absolute; int steps; long epoch;
             lock (rail.SlotLock)
