@@ -5,7 +5,8 @@
  * speaker as its kind says, and a heartbeat is answered with an Ack. Frames relayed over the WAN
  * link enter through ProcessExternalUdpDatagram with a send callback for the replies. Server to
  * device packets (acks, clipboard changes, cursor terrain, speaker audio) are sealed with the next
- * server sequence from DeviceStore and go back to the endpoint the device last used.
+ * server sequence from DeviceStore and go back to the endpoint the device last used; a heartbeat
+ * also brings the session state (desktop or locked) whenever it changed.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -29,6 +30,7 @@ public sealed class UdpRealtimeServer : IDisposable
     private readonly object _lock = new();
     private readonly Dictionary<string, (IPEndPoint remote, MRTransportKind transport, DateTimeOffset lastSeenUtc, Action<byte[]>? send)> _endpoints = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTimeOffset> _lastClick = new(StringComparer.Ordinal);
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, MRSessionMode> _sessionModeSent = new(StringComparer.Ordinal);
     private Socket? _socket;
     private CancellationTokenSource? _cts;
     private WinCursorTerrainProbe? _terrain;
@@ -163,6 +165,13 @@ public sealed class UdpRealtimeServer : IDisposable
             case MRPacket.Heartbeat hb:
                 var fg = OperatingSystem.IsWindows() ? _windows.GetForegroundInfo() : default;
                 Send(deviceId, new MRPacket.Ack(hb.Seq, hb.ClientTimeMs, fg.AppName ?? "", fg.BundleId ?? "", true, transport, fg.WindowTitle ?? ""));
+                // The session state follows the ack whenever the desktop locks or unlocks.
+                if (OperatingSystem.IsWindows() && PowerAndSystemService.DetectSessionMode() is var mode
+                    && (!_sessionModeSent.TryGetValue(deviceId, out var sent) || sent != mode))
+                {
+                    _sessionModeSent[deviceId] = mode;
+                    Send(deviceId, new MRPacket.SessionState(mode, false));
+                }
                 break;
             case MRPacket.Move m:
                 _pointerDeviceId = deviceId;
@@ -217,6 +226,7 @@ public sealed class UdpRealtimeServer : IDisposable
         {
             _endpoints.Remove(deviceId);
             _lastClick.Remove(deviceId);
+            _sessionModeSent.TryRemove(deviceId, out _);
         }
         if (_pointerDeviceId == deviceId) _pointerDeviceId = null;
         if (_speakerDeviceId == deviceId) ApplySpeakerControl(deviceId, false, false);
