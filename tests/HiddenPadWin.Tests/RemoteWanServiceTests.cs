@@ -76,3 +76,48 @@ public class RemoteWanServiceTests
         await Assert.ThrowsAnyAsync<System.Security.Cryptography.CryptographicException>(() => RemoteWanService.ReadPipeFrameAsync(new MemoryStream(frame), key));
     }
 }
+
+public class RelayLinkTests
+{
+    [Fact]
+    public async Task RpcThroughTheSignalSocketReachesTheRouterAndComesBackSealed()
+    {
+        using var h = new HttpServerHarness();
+        (await h.PairAsync()).Dispose();
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+
+        var wan = new RemoteWanService(AppProfile.CompileTimeDefault, h.Dir, h.Store, () => 1, () => 2);
+        wan.SetSignalUrl($"http://127.0.0.1:{port}");
+        wan.AttachDispatcher(h.Server.DispatchWanRequestAsync);
+        wan.Start();
+        try
+        {
+            var context = await listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("/ws", context.Request.Url!.AbsolutePath);
+            Assert.Equal(MRCrypto.DeriveWanTopic(h.Secret, wan.WanHostId), context.Request.QueryString["topic"]);
+            var ws = (await context.AcceptWebSocketAsync(null)).WebSocket;
+
+            var inner = new WANInnerRequest("relay-1", DateTimeOffset.UtcNow.ToUnixTimeSeconds(), "GET", "/api/v2/ping");
+            var sealedInner = MRCrypto.SealWanEnvelope(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(inner, MRJson.Options), h.Secret);
+            var rpc = new WANSignalPayload(WANSignalPayload.KindRpc, wan.WanHostId, h.DeviceId, "relay-1", inner.Ts, Convert.ToBase64String(sealedInner));
+            await ws.SendAsync(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(rpc, MRJson.Options), System.Net.WebSockets.WebSocketMessageType.Text, true, default);
+
+            var buffer = new byte[64 * 1024];
+            var got = await ws.ReceiveAsync(buffer, default).WaitAsync(TimeSpan.FromSeconds(10));
+            var reply = System.Text.Json.JsonSerializer.Deserialize<WANSignalPayload>(buffer.AsSpan(0, got.Count), MRJson.Options)!;
+            Assert.Equal(WANSignalPayload.KindRpcResult, reply.Kind);
+            var opened = MRCrypto.OpenWanEnvelope(Convert.FromBase64String(reply.Data!), h.Secret);
+            var response = System.Text.Json.JsonSerializer.Deserialize<WANInnerResponse>(opened, MRJson.Options)!;
+            Assert.Equal(("relay-1", 200), (response.ReqId, response.Status));
+            Assert.Equal("relay", wan.WanLinkState);
+            Assert.Equal("Test Phone", wan.ActiveRemoteClientName);
+        }
+        finally { wan.Dispose(); }
+    }
+}
