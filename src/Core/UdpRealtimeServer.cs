@@ -37,6 +37,7 @@ public sealed class UdpRealtimeServer : IDisposable
     private string? _pointerDeviceId;
     private string? _speakerDeviceId;
     private long _packetsReceived;
+    private bool _terrainEnabled = true;
 
     public ushort BoundPort { get; private set; }
     public bool IsRunning => _socket is not null && !(_cts?.IsCancellationRequested ?? true);
@@ -88,7 +89,7 @@ public sealed class UdpRealtimeServer : IDisposable
             {
                 if (_pointerDeviceId is { } id) Send(id, new MRPacket.CursorTerrain(kind, edgeMask));
             });
-            _terrain.SetEnabled(true);
+            _terrain.SetEnabled(_terrainEnabled);
         }
         _ = Task.Run(() => ReceiveLoopAsync(socket, cts.Token));
         return BoundPort;
@@ -210,6 +211,14 @@ public sealed class UdpRealtimeServer : IDisposable
         }
         catch (SocketException) { }
         catch (ObjectDisposedException) { }
+    }
+
+    /// <summary>The phone turns cursor terrain feedback on or off (either spelling of the flag).</summary>
+    public void ApplySensoryConfig(SensoryConfigRequest config)
+    {
+        if ((config.TerrainEnabled ?? config.TerrainEnabledSnake) is not { } enabled) return;
+        _terrainEnabled = enabled;
+        _terrain?.SetEnabled(enabled);
     }
 
     public void BroadcastClipboardChanged(uint seq, byte kind, byte isSensitive, ulong fileSizeBytes)

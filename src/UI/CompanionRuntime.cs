@@ -151,6 +151,7 @@ public sealed class CompanionRuntime : IDisposable
         // Drop per-device UDP state the moment a paired device is removed —
         // otherwise it accumulates as devices come and go.
         DeviceStore.DeviceRemoved += UdpServer.OnDeviceRevoked;
+        HttpServer.SensoryConfigChanged += UdpServer.ApplySensoryConfig;
         InputEngine.UipiBlockedChanged += () => StateChanged?.Invoke();
         // Goes through the throttle below instead of raising StateChanged per packet.
         UdpServer.Activity += HandleUdpActivityThrottled;

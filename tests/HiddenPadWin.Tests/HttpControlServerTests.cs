@@ -139,7 +139,7 @@ public class HttpControlServerTests
     }
 
     [Fact]
-    public async Task UnknownPathAnswers404AndBadJsonAnswers400()
+    public async Task UnknownPathAnswers404BadJson400AndSensoryConfigIsHandedOn()
     {
         using var h = new HttpServerHarness();
         (await h.PairAsync()).Dispose();
@@ -147,6 +147,12 @@ public class HttpControlServerTests
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
         using var badShield = await h.SignedAsync(HttpMethod.Post, "/api/v2/shield", "{bad_json");
         Assert.Equal(HttpStatusCode.BadRequest, badShield.StatusCode);
+
+        SensoryConfigRequest? sensory = null;
+        h.Server.SensoryConfigChanged += c => sensory = c;
+        using var config = await h.SignedAsync(HttpMethod.Post, "/api/v2/sensory/config", "{\"terrain_enabled\":false}");
+        Assert.Equal(HttpStatusCode.OK, config.StatusCode);
+        Assert.False(sensory!.TerrainEnabledSnake);
     }
 
     [Fact]
