@@ -3,8 +3,8 @@
  * each check appends a (name, passed, detail) row through a shared record delegate. Inline checks
  * here cover connection profiles, crypto known-answer vectors, wake-on-LAN packet building, HTTP
  * Range parsing, address classification, WAN JSON shape and audio endpoint access. Rows accumulate
- * in one list that lives only for the duration of the call. After the checks, the runner prints a
- * summary of passed and failed rows and returns 1 if any row failed, otherwise 0.
+ * in one list that lives only for the duration of the call. After the checks, the runner prints
+ * each row and a summary of passed and failed rows and returns 1 if any row failed, otherwise 0.
  */
 using HiddenPadWin.Core;
 using HiddenPadWin.Native;
@@ -125,6 +125,8 @@ namespace HiddenPadWin.SelfTest
 
             // Counted after the try/catch, so an UnhandledException row is included among the
             // failures.
+            foreach (var (name, passed, detail) in results)
+                Console.WriteLine($"[{(passed ? "PASS" : "FAIL")}] {name}: {detail}");
             int failed = results.Count(r => !r.Passed);
             Console.WriteLine();
             // For example, 40 rows with 2 failures prints 38/40 PASSED, 2 FAILED.
