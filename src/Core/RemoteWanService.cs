@@ -166,8 +166,9 @@ public sealed class RemoteWanService : IDisposable
 
     public void NoteRemoteRequest(string deviceId, string? deviceName, string transportLabel)
     {
-        bool changed = !IsRemoteClientActive || _activeClient != (deviceName ?? deviceId) || _activeTransport != transportLabel;
-        _activeClient = string.IsNullOrWhiteSpace(deviceName) ? deviceId : deviceName;
+        var client = string.IsNullOrWhiteSpace(deviceName) ? deviceId : deviceName;
+        bool changed = !IsRemoteClientActive || _activeClient != client || _activeTransport != transportLabel;
+        _activeClient = client;
         _activeTransport = transportLabel;
         Interlocked.Exchange(ref _activeAtTicks, Environment.TickCount64);
         if (changed) StatusChanged?.Invoke();

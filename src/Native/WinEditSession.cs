@@ -79,7 +79,7 @@ public sealed class WinEditSession
             if (request.StepSeq <= _lastStepSeq)
                 return new(true, false, true, _selected, _selected == 0, "stale_step");
             _lastStepSeq = request.StepSeq;
-            if (ReadSignals().Focus != _focus)
+            if (ReadFocus().Focus != _focus)
             {
                 _sessionId = null;
                 return new(false, false, false, _selected, _selected == 0, "focus_changed");
@@ -136,10 +136,7 @@ public sealed class WinEditSession
     private (StrictEditSignals Signals, nint Focus) ReadSignals()
     {
         if (!OperatingSystem.IsWindows()) return (default, 0);
-        var fg = _windows.GetForegroundInfo();
-        var info = new Win32Native.GUITHREADINFO { cbSize = Marshal.SizeOf<Win32Native.GUITHREADINFO>() };
-        Win32Native.GetGUIThreadInfo(Win32Native.GetWindowThreadProcessId(fg.Hwnd, out _), ref info);
-        nint focus = info.hwndFocus;
+        var (fg, focus) = ReadFocus();
         Win32Native.GetWindowThreadProcessId(focus, out uint focusPid);
         var cls = new StringBuilder(96);
         Win32Native.GetClassNameW(focus, cls, cls.Capacity);
@@ -163,6 +160,16 @@ public sealed class WinEditSession
             editable.Editable,
             plainEdit && (style & 0x0800) != 0, // ES_READONLY
             editable.Secure == true), focus);
+    }
+
+    /// <summary>The foreground window and its thread's focused control (0 when none or off Windows).</summary>
+    private (ForegroundAppSnapshot Foreground, nint Focus) ReadFocus()
+    {
+        if (!OperatingSystem.IsWindows()) return (default, 0);
+        var fg = _windows.GetForegroundInfo();
+        var info = new Win32Native.GUITHREADINFO { cbSize = Marshal.SizeOf<Win32Native.GUITHREADINFO>() };
+        Win32Native.GetGUIThreadInfo(Win32Native.GetWindowThreadProcessId(fg.Hwnd, out _), ref info);
+        return (fg, info.hwndFocus);
     }
 
     [StructLayout(LayoutKind.Sequential)]
