@@ -1,4 +1,6 @@
 using System.Windows.Forms;
+using Hidden.Windows;
+using HiddenPadWin.Core;
 using HiddenPadWin.Profiles;
 using HiddenPadWin.SelfTest;
 using HiddenPadWin.UI;
@@ -13,23 +15,33 @@ public static class Program
 {
     public static async Task<int> Main(string[] args)
     {
+        // Retired starts (admin auto-start, local dialog assist) only answer their guard code.
+        if (WinAutoStartService.IsRetiredRequest(args) || args.Contains("--local-dialog-assist", StringComparer.OrdinalIgnoreCase))
+            return WindowAssist.RunLocal(MsixPackagingHelper.IsPackagedMsix(), args);
         if (args.Contains("--selftest", StringComparer.OrdinalIgnoreCase))
             return await SelfTestRunner.RunAllAsync();
 
-        var tray = new Thread(() => RunTray(args.Contains("--replace", StringComparer.OrdinalIgnoreCase)));
+        var profile = ProfileFromArgs(args);
+        var tray = new Thread(() => RunTray(profile, args.Contains("--replace", StringComparer.OrdinalIgnoreCase)));
         tray.SetApartmentState(ApartmentState.STA);
         tray.Start();
         tray.Join();
         return 0;
     }
 
+    /// <summary>The edition named by --profile NAME; without it (or with an empty name) the release edition.</summary>
+    public static AppProfile ProfileFromArgs(string[] args)
+    {
+        var at = Array.FindIndex(args, a => a.Equals("--profile", StringComparison.OrdinalIgnoreCase));
+        return AppProfile.Resolve(at >= 0 && at + 1 < args.Length ? args[at + 1] : null);
+    }
+
     /// <summary>
     /// replace: this start (the elevated restart behind "Dialog help") asks the running instance to
     /// quit through its replace event and takes over once it has released the mutex.
     /// </summary>
-    private static void RunTray(bool replace)
+    private static void RunTray(AppProfile profile, bool replace)
     {
-        var profile = AppProfile.CompileTimeDefault;
         using var mutex = new Mutex(true, profile.MutexName, out var firstInstance);
         if (!firstInstance && replace && EventWaitHandle.TryOpenExisting(profile.ReplaceEventName, out var replaceRunning))
         {

@@ -359,7 +359,7 @@ public sealed partial class HttpControlServer : IDisposable
     private async Task<HttpResp> DeliverPathsToClipboardAsync(List<string> paths, bool paste,
         int interDelayMs, int finalDelayMs, string okMsg)
     {
-        var isExplorer = _windowManager.GetForegroundInfo().BundleId
+        var isExplorer = Path.GetFileName(_windowManager.GetForegroundInfo().BundleId)
             .Equals("explorer.exe", StringComparison.OrdinalIgnoreCase);
         var sequential = paste && paths.Count > 1 && !isExplorer;
 

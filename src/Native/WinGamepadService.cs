@@ -6,6 +6,7 @@
  * hold the left and right mouse buttons, and button A holds Space. A release frame lets everything
  * go. The driver itself is never installed from here; install_driver only reports whether it is.
  */
+using System.Diagnostics;
 using HiddenPadWin.Protocol;
 
 namespace HiddenPadWin.Native;
@@ -15,6 +16,7 @@ public sealed class WinGamepadService : IDisposable
     private const short StickThreshold = (short)(short.MaxValue * 0.30);
     private const byte TriggerThreshold = 80;
     private const double MouseGain = 18.0;
+    private const int SubmitSampleCount = 256;
 
     private readonly HPGamepadMailbox _mailbox = new();
     private readonly object _lock = new();
@@ -22,7 +24,11 @@ public sealed class WinGamepadService : IDisposable
     private readonly bool[] _heldMouse = new bool[2];
     private string _profile = MRGamepadProfile.Auto.ToWireString();
     private ViGEmBusSession? _bus;
-    private long _received, _submitted, _plugs, _unplugs;
+    private string _preset = "default";
+    private long _received, _submitted, _plugs, _unplugs, _inline, _ioctls, _over100Us;
+    // Apply durations: running total and maximum, plus the last SubmitSampleCount for the percentiles.
+    private readonly double[] _recentUs = new double[SubmitSampleCount];
+    private double _totalUs, _maxUs;
 
     public bool IsActive { get; private set; }
     public event Action? StateChanged;
@@ -30,7 +36,11 @@ public sealed class WinGamepadService : IDisposable
     public GamepadStatusResponse HandleControlRequest(GamepadControlRequest request, string deviceId)
     {
         string action = (request.Action ?? "").Trim().ToLowerInvariant();
+        string previous = _profile;
         if (request.Profile is { } p && MRGamepadProfileExtensions.Parse(p) is { } parsed) _profile = parsed.ToWireString();
+        if (!string.IsNullOrWhiteSpace(request.Preset)) _preset = request.Preset.Trim();
+        if (IsActive && _profile != previous)
+            lock (_lock) { Apply(null); Plug(true); }
         switch (action)
         {
             case "install_driver":
@@ -52,9 +62,14 @@ public sealed class WinGamepadService : IDisposable
 
     public GamepadMetricsResponse GetMetrics()
     {
-        long received = Interlocked.Read(ref _received), submitted = Interlocked.Read(ref _submitted);
-        return new GamepadMetricsResponse(true, IsActive, Backend, received, submitted, 0, 0, 0, 0, 0, 0, 0, 0,
-            Interlocked.Read(ref _plugs), Interlocked.Read(ref _unplugs), 0);
+        lock (_lock)
+        {
+            var recent = _recentUs.Take((int)Math.Min(_submitted, SubmitSampleCount)).Order().ToArray();
+            double Percentile(double q) => recent.Length == 0 ? 0 : recent[(int)Math.Ceiling(q * recent.Length) - 1];
+            return new GamepadMetricsResponse(true, IsActive, Backend, _received, _submitted, _inline,
+                _submitted == 0 ? 0 : (double)_inline / _submitted, _ioctls, _submitted == 0 ? 0 : _totalUs / _submitted,
+                Percentile(0.50), Percentile(0.95), _maxUs, _over100Us, _plugs, _unplugs, 0);
+        }
     }
 
     /// <summary>A gamepad frame from a device; applied in arrival order, stale or coalesced frames dropped.</summary>
@@ -66,7 +81,15 @@ public sealed class WinGamepadService : IDisposable
         {
             while (_mailbox.TryDequeue(out var entry))
             {
+                long started = Stopwatch.GetTimestamp();
                 Apply(entry.IsRelease ? null : entry.Packet);
+                double us = Stopwatch.GetElapsedTime(started).TotalMicroseconds;
+                // Inline: the frame went out on the call that brought it, not drained for a later one.
+                if (ReferenceEquals(entry.Packet, packet)) _inline++;
+                if (us > 100) _over100Us++;
+                _recentUs[_submitted % SubmitSampleCount] = us;
+                _totalUs += us;
+                _maxUs = Math.Max(_maxUs, us);
                 Interlocked.Increment(ref _submitted);
             }
         }
@@ -89,21 +112,24 @@ public sealed class WinGamepadService : IDisposable
         if (IsActive == active) return;
         IsActive = active;
         if (!active) ReleaseAll();
-        lock (_lock)
-        {
-            if (active && MRGamepadProfileExtensions.Parse(_profile) is var profile && profile?.IsKbmOnly() != true)
-            {
-                _bus = ViGEmBusSession.TryOpen(profile == MRGamepadProfile.DS4);
-                if (_bus != null) Interlocked.Increment(ref _plugs);
-            }
-            else if (!active && _bus != null)
-            {
-                _bus.Dispose();
-                _bus = null;
-                Interlocked.Increment(ref _unplugs);
-            }
-        }
+        lock (_lock) Plug(active);
         StateChanged?.Invoke();
+    }
+
+    /// <summary>Unplugs the current virtual pad, then (open) plugs one for the current profile unless it is keyboard-and-mouse only.</summary>
+    private void Plug(bool open)
+    {
+        if (_bus != null)
+        {
+            _bus.Dispose();
+            _bus = null;
+            Interlocked.Increment(ref _unplugs);
+        }
+        if (open && MRGamepadProfileExtensions.Parse(_profile) is var profile && profile?.IsKbmOnly() != true)
+        {
+            _bus = ViGEmBusSession.TryOpen(profile == MRGamepadProfile.DS4);
+            if (_bus != null) Interlocked.Increment(ref _plugs);
+        }
     }
 
     private string Backend => _bus != null ? "vigem" : "kbm";
@@ -111,7 +137,7 @@ public sealed class WinGamepadService : IDisposable
     private GamepadStatusResponse Status(string? error)
     {
         bool native = ViGEmBusSession.IsBusPresent();
-        return new(error == null, IsActive, Backend, native, native, false, _profile, "default", false,
+        return new(error == null, IsActive, Backend, native, native, false, _profile, _preset, false,
             native ? null : "virtual gamepad driver not installed", error);
     }
 
@@ -120,6 +146,7 @@ public sealed class WinGamepadService : IDisposable
         if (_bus != null)
         {
             _bus.Submit(p ?? new MRPacket.GamepadState(MRGamepadProfile.Auto, 0, 0, 0, 0, 0, 0, 0, 0));
+            _ioctls++;
             return;
         }
         var wanted = new HashSet<ushort>();

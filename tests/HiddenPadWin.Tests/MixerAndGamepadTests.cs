@@ -43,4 +43,17 @@ public class MixerAndGamepadTests
         Assert.NotEqual(0, down.wButtons & 0x800);
         Assert.Equal(255, down.bThumbLY);
     }
+
+    [Fact]
+    public void GamepadMetricsCountAndTimeEachAppliedFrameAndStatusKeepsThePreset()
+    {
+        using var pad = new WinGamepadService();
+        var status = pad.HandleControlRequest(new GamepadControlRequest("start", null, "kbm_fps", "fps"), "d");
+        Assert.Equal("fps", status.Preset);
+        pad.Submit("d", new MRPacket.GamepadState(MRGamepadProfile.Auto, 1, 0, 0, 0, 0, 0, 0, 0), 1);
+        pad.Submit("d", new MRPacket.GamepadState(MRGamepadProfile.Auto, 1, 0, 0, 0, 0, 0, 0, 0), 0);
+        var metrics = pad.GetMetrics();
+        Assert.Equal((2L, 1L, 1L, 1.0, 0L), (metrics.PacketsReceived, metrics.PacketsSubmitted, metrics.InlineFastPathCount, metrics.InlineHitRate, metrics.IoctlCount));
+        Assert.True(metrics.SubmitMaxUs > 0 && metrics.SubmitP50Us == metrics.SubmitMaxUs && metrics.SubmitAvgUs == metrics.SubmitMaxUs);
+    }
 }

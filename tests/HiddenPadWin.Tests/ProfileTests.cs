@@ -14,4 +14,12 @@ public class ProfileTests
         Assert.NotEqual(AppProfile.HiddenPad.MutexName, AppProfile.HiddenPadDev.MutexName);
         Assert.Throws<ArgumentException>(() => AppProfile.Resolve("beta"));
     }
+
+    [Fact]
+    public void ProfileArgumentPicksTheEditionAndItsAbsenceTheRelease()
+    {
+        Assert.Same(AppProfile.HiddenPadDev, Program.ProfileFromArgs(["--replace", "--profile", "dev"]));
+        Assert.Same(AppProfile.HiddenPad, Program.ProfileFromArgs(["--profile"]));
+        Assert.Same(AppProfile.HiddenPad, Program.ProfileFromArgs(["--profile", ""]));
+    }
 }
