@@ -6,7 +6,9 @@
  * link enter through ProcessExternalUdpDatagram with a send callback for the replies. Server to
  * device packets (acks, clipboard changes, cursor terrain, speaker audio) are sealed with the next
  * server sequence from DeviceStore and go back to the endpoint the device last used; a heartbeat
- * also brings the session state (desktop or locked) whenever it changed.
+ * also brings the session state (desktop or locked) whenever it changed. The pointer device also
+ * gets terrain patches: the field of the window under the cursor in full after each field scan,
+ * then the cursor anchor while it stays inside that field.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -38,6 +40,9 @@ public sealed class UdpRealtimeServer : IDisposable
     private string? _speakerDeviceId;
     private long _packetsReceived;
     private bool _terrainEnabled = true;
+    private WinLocalTerrainSnapshot? _terrainField;
+    private Win32Native.POINT _terrainAnchor;
+    private uint _terrainEpoch, _terrainSeq, _terrainKey;
 
     public ushort BoundPort { get; private set; }
     public bool IsRunning => _socket is not null && !(_cts?.IsCancellationRequested ?? true);
@@ -89,6 +94,7 @@ public sealed class UdpRealtimeServer : IDisposable
             {
                 if (_pointerDeviceId is { } id) Send(id, new MRPacket.CursorTerrain(kind, edgeMask));
             });
+            _terrain.SetFieldSnapshotCallback(OnTerrainSnapshot);
             _terrain.SetEnabled(_terrainEnabled);
         }
         _ = Task.Run(() => ReceiveLoopAsync(socket, cts.Token));
@@ -156,7 +162,7 @@ public sealed class UdpRealtimeServer : IDisposable
         lock (_lock) _endpoints[deviceId] = (remote, transport, DateTimeOffset.UtcNow, send);
         Activity?.Invoke(new UdpActivitySnapshot(deviceId, transport, null, Interlocked.Increment(ref _packetsReceived)));
         try { Dispatch(deviceId, packet, transport, frameSeq); }
-        catch (Exception) when (!OperatingSystem.IsWindows()) { } // Input and audio need Windows; the frame still counts.
+        catch (Exception) { } // A failing handler drops only this frame; the frame still counts and the loop goes on.
     }
 
     private void Dispatch(string deviceId, MRPacket packet, MRTransportKind transport, ulong frameSeq)
@@ -178,7 +184,11 @@ public sealed class UdpRealtimeServer : IDisposable
                 _pointerDeviceId = deviceId;
                 _input.Move(m.Dx, m.Dy, m.DtMs);
                 if (_terrain is not null && Win32Native.GetCursorPos(out var pt))
-                    _terrain.ScheduleProbe(pt, 0, MRCursorTerrainKind.None, Environment.TickCount64);
+                {
+                    var scale = WinInputEngine.DisplayScaleAt(pt);
+                    _terrain.ScheduleProbe(pt, 0, MRCursorTerrainKind.None, Environment.TickCount64, scale);
+                    UpdateTerrainField(deviceId, pt, scale);
+                }
                 break;
             case MRPacket.Button b:
                 if (b.Action == MRButtonAction.Down) lock (_lock) _lastClick[deviceId] = DateTimeOffset.UtcNow;
@@ -213,11 +223,45 @@ public sealed class UdpRealtimeServer : IDisposable
         catch (ObjectDisposedException) { }
     }
 
+    /// <summary>
+    /// Inside the last field only the anchor (cursor and the element it ends on) goes out; outside
+    /// it the window under the cursor is scanned again under a new epoch.
+    /// </summary>
+    private void UpdateTerrainField(string deviceId, Win32Native.POINT pt, double scale)
+    {
+        if (!_terrainEnabled) return;
+        if (_terrainField is { } field && field.ContainsPoint(pt.X, pt.Y))
+        {
+            _terrainKey = WinTerrainSegmentSolver.Solve(_terrainAnchor.X, _terrainAnchor.Y, pt.X, pt.Y, field.Items, _terrainKey).EndElementKey;
+            _terrainAnchor = pt;
+            Send(deviceId, new MRPacket.CursorTerrainPatch(WinTerrainPatchCodec.EncodeAnchor(field.Epoch,
+                Interlocked.Increment(ref _terrainSeq), (uint)Environment.TickCount64, pt.X, pt.Y, (float)field.EffectiveScale, _terrainKey)));
+        }
+        else if (WinTerrainFieldScanner.TryInspectRootWindow(pt, Environment.ProcessId, out var root, out var pid, out var frame, out var occluders))
+        {
+            _terrainField = null;
+            _terrainAnchor = pt;
+            _terrain?.ScheduleUiaFieldScan(root, pid, pt, frame, occluders, scale, ++_terrainEpoch);
+        }
+    }
+
+    /// <summary>The probe's field scan for the latest epoch, sent whole and sealed to the pointer device.</summary>
+    internal void OnTerrainSnapshot(WinLocalTerrainSnapshot snapshot)
+    {
+        if (!_terrainEnabled || snapshot.Epoch != _terrainEpoch || _pointerDeviceId is not { } id) return;
+        _terrainKey = snapshot.SmallestContainingCell(_terrainAnchor.X, _terrainAnchor.Y)?.KeyHash ?? 0;
+        if (WinTerrainPatchCodec.EncodeFull(snapshot.Epoch, Interlocked.Increment(ref _terrainSeq), (uint)snapshot.CapturedMs,
+                _terrainAnchor.X, _terrainAnchor.Y, (float)snapshot.EffectiveScale, _terrainKey, snapshot.Region, snapshot.Items) is not { } patch) return;
+        _terrainField = snapshot;
+        Send(id, new MRPacket.CursorTerrainPatch(patch));
+    }
+
     /// <summary>The phone turns cursor terrain feedback on or off (either spelling of the flag).</summary>
     public void ApplySensoryConfig(SensoryConfigRequest config)
     {
         if ((config.TerrainEnabled ?? config.TerrainEnabledSnake) is not { } enabled) return;
         _terrainEnabled = enabled;
+        _terrainField = null;
         _terrain?.SetEnabled(enabled);
     }
 

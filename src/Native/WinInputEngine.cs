@@ -81,9 +81,20 @@ public sealed class WinInputEngine : IDisposable
     {
         HeadlessCursorGuard?.OnPointerInput();
         Win32Native.SystemParametersInfoW(Win32Native.SPI_GETMOUSESPEED, 0, out uint speed, 0);
-        if (!_cursor.StepRelative(dx, dy, dtMs, null, 1.0, WinCursorPhysics.WindowsMouseSpeedMultiplier((int)speed),
+        double displayScale = Win32Native.GetCursorPos(out var at) ? DisplayScaleAt(at) : 1.0;
+        if (!_cursor.StepRelative(dx, dy, dtMs, null, displayScale, WinCursorPhysics.WindowsMouseSpeedMultiplier((int)speed),
                 Environment.TickCount64, out int relX, out int relY)) return;
         Send([Mouse(Win32Native.MOUSEEVENTF_MOVE, relX, relY, 0)]);
+    }
+
+    /// <summary>The cursor scale of the monitor nearest the point; 1.0 when the monitor cannot be read.</summary>
+    public static double DisplayScaleAt(Win32Native.POINT pt)
+    {
+        var monitor = Win32Native.MonitorFromPoint(pt, Win32Native.MONITOR_DEFAULTTONEAREST);
+        var info = new Win32Native.MONITORINFOEXW { cbSize = Marshal.SizeOf<Win32Native.MONITORINFOEXW>() };
+        if (monitor == nint.Zero || !Win32Native.GetMonitorInfoW(monitor, ref info)) return 1.0;
+        uint dpi = Win32Native.GetDpiForMonitor(monitor, Win32Native.MDT_EFFECTIVE_DPI, out uint dpiX, out _) == 0 ? dpiX : 96;
+        return WinCursorPhysics.ComputeDisplayCursorScale(dpi, info.rcMonitor.Width, info.rcMonitor.Height);
     }
 
     public void Button(MRMouseButton button, MRButtonAction action, byte clickState)

@@ -100,6 +100,29 @@ public class UdpRealtimeServerTests
     }
 
     [Fact]
+    public async Task TerrainSnapshotGoesToThePointerDeviceAsAPatchUntilTerrainIsTurnedOff()
+    {
+        using var h = new Harness();
+        await h.SendAsync(new MRPacket.Heartbeat(1, 1).SealFrame(h.Hash, 40, h.Key, MRPacketDirection.ClientToServer));
+        Assert.IsType<MRPacket.Ack>(await h.ReceiveAsync());
+        await h.SendAsync(new MRPacket.Move(3, 4, 8).SealFrame(h.Hash, 41, h.Key, MRPacketDirection.ClientToServer));
+        for (int i = 0; i < 50 && h.Activity.Count < 2; i++) await Task.Delay(20);
+
+        var button = new WinTerrainCell(7, MRCursorTerrainKind.Pointer, new WinTerrainRect(-10, -10, 40, 20));
+        var snapshot = new WinLocalTerrainSnapshot(0, 99, 1, new WinTerrainRect(-100, -100, 400, 300), new WinTerrainRect(-100, -100, 400, 300), 5000, 1.5, [button]);
+        h.Server.OnTerrainSnapshot(snapshot);
+        var patch = Assert.IsType<MRPacket.CursorTerrainPatch>(await h.ReceiveAsync());
+        Assert.True(WinTerrainPatchCodec.TryDecode(patch.Payload, out var flags, out _, out _, out _, out _, out _, out var scale, out var key, out var region, out var items));
+        Assert.Equal((WinTerrainPatchCodec.FlagCursorInside, 1.5f, 7u), ((byte)(flags & WinTerrainPatchCodec.FlagCursorInside), scale, key));
+        Assert.Equal(snapshot.Region, region);
+        Assert.Equal(button, Assert.Single(items));
+
+        h.Server.ApplySensoryConfig(new SensoryConfigRequest(TerrainEnabledSnake: false));
+        h.Server.OnTerrainSnapshot(snapshot);
+        Assert.Null(await h.ReceiveAsync());
+    }
+
+    [Fact]
     public void SpeakerGoesOnlyToFreshLocalEndpoints()
     {
         var now = DateTimeOffset.UtcNow;
