@@ -594,6 +594,12 @@ public sealed partial class HttpControlServer : IDisposable
             return Err("unauthorized", 403, true);
         }
 
+        return await FinishUploadAsync(head, dstPath, written, ct);
+    }
+
+    /// <summary>Once the bytes are on disk: clipboard, smart paste and vault as the query asks, then the upload reply.</summary>
+    private async Task<HttpResp> FinishUploadAsync(ParsedHead head, string dstPath, long written, CancellationToken ct)
+    {
         var clip = head.Query.GetValueOrDefault("clip") == "0";
         var smart = head.Query.GetValueOrDefault("smart") == "1";
         var sync = head.Query.GetValueOrDefault("sync") == "1";

@@ -368,16 +368,12 @@ public sealed partial class HttpControlServer : IDisposable
         if (!path.StartsWith("/api/v2/", StringComparison.Ordinal))
             return new WANInnerResponse(inner.ReqId, 400, "application/json", null, "bad_path");
 
-        var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        if (inner.Headers != null)
-            foreach (var (k, v) in inner.Headers) if (!string.IsNullOrWhiteSpace(k) && v != null) headers[k.Trim().ToLowerInvariant()] = v;
-
         HttpResp resp;
         try
         {
             // Enters the same routing core as LAN requests, tagged with the Relay transport kind.
             // A missing body becomes an empty array.
-            resp = await RouteRequestAsync(new ParsedHead(method, inner.PathAndQuery, path, ParseQueryString(inner.Query ?? ""), "HTTP/1.1", headers, false), inner.Body ?? Array.Empty<byte>(), deviceId, null, false, MRTransportKind.Relay, "relay", true, false).ConfigureAwait(false);
+            resp = await RouteRequestAsync(WanHead(inner, method), inner.Body ?? Array.Empty<byte>(), deviceId, null, false, MRTransportKind.Relay, "relay", true, false).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -425,5 +421,42 @@ public sealed partial class HttpControlServer : IDisposable
         {
             Headers = resp.ExtraHeaders ?? new Dictionary<string, string>()
         };
+    }
+
+    private static ParsedHead WanHead(WANInnerRequest inner, string method)
+    {
+        var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        if (inner.Headers != null)
+            foreach (var (k, v) in inner.Headers) if (!string.IsNullOrWhiteSpace(k) && v != null) headers[k.Trim().ToLowerInvariant()] = v;
+        return new ParsedHead(method, inner.PathAndQuery, inner.Path ?? "", ParseQueryString(inner.Query ?? ""), "HTTP/1.1", headers, false);
+    }
+
+    /// <summary>
+    /// An upload over a WAN pipe: each chunk is file bytes, written to the uploads folder until the
+    /// pipe ends cleanly, then handed on as the streaming upload does. A broken pipe keeps no file.
+    /// </summary>
+    public async Task<WANInnerResponse> ReceiveWanUploadAsync(WANInnerRequest inner, Func<Task<byte[]?>> nextChunk, CancellationToken ct)
+    {
+        var head = WanHead(inner, "POST");
+        string dstPath = "";
+        long written = 0;
+        try
+        {
+            Directory.CreateDirectory(_uploadDir);
+            (dstPath, var fileStream) = ClaimUniqueFile(_uploadDir, SafeFileName(head.Query.GetValueOrDefault("name") ?? head.Headers.GetValueOrDefault("x-file-name") ?? "upload.bin"));
+            await using (fileStream)
+                for (var chunk = await nextChunk(); chunk is not null; chunk = await nextChunk())
+                {
+                    if ((written += chunk.Length) > MaxStreamingUploadBytes) throw new InvalidDataException("file too large");
+                    await fileStream.WriteAsync(chunk, ct);
+                }
+        }
+        catch (Exception ex)
+        {
+            try { if (dstPath.Length > 0) File.Delete(dstPath); } catch { }
+            return new WANInnerResponse(inner.ReqId, 400, "application/json", null, ex.Message);
+        }
+        var resp = await FinishUploadAsync(head, dstPath, written, ct);
+        return new WANInnerResponse(inner.ReqId, resp.StatusCode, resp.ContentType, Convert.ToBase64String(resp.Body));
     }
 }

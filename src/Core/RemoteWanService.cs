@@ -6,9 +6,16 @@
  * a base64 envelope sealed with that device's secret: a wan_probe is answered with a sealed
  * {"ts","reqId"}, a wan_rpc is opened, checked for a fresh timestamp and handed to the attached
  * dispatcher, and the sealed reply goes back as wan_rpc_result. Binary messages are realtime frames
- * for the UDP server, answered on the same socket. When no signal URL is saved, HIDDENPADWIN_SIGNAL_URL stands in for the setting.
+ * for the UDP server, answered on the same socket. A wan_punch names the phone's public UDP
+ * endpoint: sealed punch packets go there until the phone's own comes back, the outcome goes back
+ * as wan_punch_result, and a reached peer then carries realtime frames directly (p2p). A
+ * wan_pipe_open opens a second WebSocket, {relay}/pipe?topic=…&reqId=…, that carries sealed pipe
+ * frames: a planned file stream to the phone, or an upload from it. Links and pipes go through the
+ * saved relay endpoint, else the signal URL. When no signal URL is saved, HIDDENPADWIN_SIGNAL_URL
+ * stands in for the setting.
  */
 using System.Buffers.Binary;
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -27,6 +34,10 @@ public sealed class RemoteWanService : IDisposable
 {
     private const string SignalUrlEnvironmentVariable = "HIDDENPADWIN_SIGNAL_URL";
     private const int MaxPipeFrameBytes = 4 * 1024 * 1024;
+    private const int PipeChunkBytes = 256 * 1024;
+    private const int PunchPackets = 10;
+    private const int PunchIntervalMs = 200;
+    private const int PunchedPeerIdleMs = 15_000;
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(6) };
 
     private readonly AppProfile _profile;
@@ -44,6 +55,7 @@ public sealed class RemoteWanService : IDisposable
     private int _liveLinks;
     private string _activeClient = "", _activeTransport = "";
     private long _activeAtTicks;
+    private readonly ConcurrentDictionary<string, UdpClient> _punchedPeers = new(StringComparer.Ordinal);
 
     public event Action? StatusChanged;
 
@@ -66,8 +78,8 @@ public sealed class RemoteWanService : IDisposable
     }
     public string RelayBaseUrl { get { lock (_lock) return _settings.CustomRelayEndpoint; } }
 
-    /// <summary>off with remote access disabled, relay while a link is up, ipv6 with a public address, else standby.</summary>
-    public string WanLinkState => !RemoteAccessEnabled ? "off" : Volatile.Read(ref _liveLinks) > 0 ? "relay" : PublicIPv6.Length > 0 ? "ipv6" : "standby";
+    /// <summary>off with remote access disabled, p2p while a punched peer is live, relay while a link is up, ipv6 with a public address, else standby.</summary>
+    public string WanLinkState => !RemoteAccessEnabled ? "off" : !_punchedPeers.IsEmpty ? "p2p" : Volatile.Read(ref _liveLinks) > 0 ? "relay" : PublicIPv6.Length > 0 ? "ipv6" : "standby";
 
     /// <summary>The last remote client stays active for two minutes after its last request.</summary>
     public string ActiveRemoteClientName => IsRemoteClientActive ? _activeClient : "";
@@ -223,10 +235,7 @@ public sealed class RemoteWanService : IDisposable
             try
             {
                 using var ws = new ClientWebSocket();
-                var baseUrl = SignalBaseUrl;
-                var wsUrl = (baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? "wss://" + baseUrl[8..] : "ws://" + baseUrl[(baseUrl.IndexOf("://", StringComparison.Ordinal) + 3)..])
-                            + "/ws?topic=" + MRCrypto.DeriveWanTopic(secret, WanHostId);
-                await ws.ConnectAsync(new Uri(wsUrl), ct);
+                await ws.ConnectAsync(new Uri(RelayWebSocketUrl("/ws", secret)), ct);
                 Interlocked.Increment(ref _liveLinks);
                 StatusChanged?.Invoke();
                 try { await PumpLinkAsync(ws, deviceId, secret, name, ct); }
@@ -274,15 +283,34 @@ public sealed class RemoteWanService : IDisposable
             WANSignalPayload? payload;
             try { payload = JsonSerializer.Deserialize<WANSignalPayload>(message.ToArray(), MRJson.Options); }
             catch (JsonException) { continue; }
-            var reply = payload is null ? null : await HandleSignalAsync(payload, deviceId, secret, name);
-            if (reply is not null)
+            if (payload is null) continue;
+            var handling = HandleSignalAsync(payload, deviceId, secret, name, ct);
+            // Punches and pipes take their time: they answer when done while the link reads on, and a failure ends only them.
+            if (payload.Kind is WANSignalPayload.KindPunch or WANSignalPayload.KindPipeOpen)
+                _ = Task.Run(async () => { try { await ReplyAsync(handling); } catch { } });
+            else
+                await ReplyAsync(handling);
+        }
+
+        async Task ReplyAsync(Task<WANSignalPayload?> handling)
+        {
+            if (await handling is { } reply)
                 await SendAsync(JsonSerializer.SerializeToUtf8Bytes(reply, MRJson.Options), WebSocketMessageType.Text);
         }
     }
 
-    private async Task<WANSignalPayload?> HandleSignalAsync(WANSignalPayload payload, string deviceId, string secret, string name)
+    /// <summary>Links and pipes go through the saved relay endpoint, or the signal URL when none is saved.</summary>
+    private string RelayWebSocketUrl(string path, string secret)
     {
-        if (payload.Kind is not (WANSignalPayload.KindProbe or WANSignalPayload.KindRpc) || string.IsNullOrEmpty(payload.Data)) return null;
+        var baseUrl = MRConstants.NormalizeSignalUrl(RelayBaseUrl) ?? SignalBaseUrl;
+        return (baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? "wss://" + baseUrl[8..] : "ws://" + baseUrl[(baseUrl.IndexOf("://", StringComparison.Ordinal) + 3)..])
+               + path + "?topic=" + MRCrypto.DeriveWanTopic(secret, WanHostId);
+    }
+
+    private async Task<WANSignalPayload?> HandleSignalAsync(WANSignalPayload payload, string deviceId, string secret, string name, CancellationToken ct)
+    {
+        if (payload.Kind is not (WANSignalPayload.KindProbe or WANSignalPayload.KindRpc or WANSignalPayload.KindPunch or WANSignalPayload.KindPipeOpen)
+            || string.IsNullOrEmpty(payload.Data)) return null;
         byte[] plain;
         try
         {
@@ -290,7 +318,8 @@ public sealed class RemoteWanService : IDisposable
         }
         catch (FormatException) { return null; }
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        string Seal(object value) => Convert.ToBase64String(MRCrypto.SealWanEnvelope(JsonSerializer.SerializeToUtf8Bytes(value, MRJson.Options), secret));
+        byte[] SealBytes(object value) => MRCrypto.SealWanEnvelope(JsonSerializer.SerializeToUtf8Bytes(value, MRJson.Options), secret);
+        string Seal(object value) => Convert.ToBase64String(SealBytes(value));
 
         if (payload.Kind == WANSignalPayload.KindProbe)
         {
@@ -299,10 +328,26 @@ public sealed class RemoteWanService : IDisposable
             return new WANSignalPayload(WANSignalPayload.KindProbeResult, WanHostId, deviceId, payload.ReqId, now, Seal(probe));
         }
 
+        if (payload.Kind == WANSignalPayload.KindPunch)
+        {
+            // A punch is a probe that also names the phone's public UDP endpoint: {"ts","reqId","peer"}.
+            if (payload.ReqId is null || !RemoteAccessEnabled || !IsValidProbe(plain, payload.ReqId, now) || ReadPunchPeer(plain) is not { } peer) return null;
+            var outcome = await PunchAsync(deviceId, peer, SealBytes(new Dictionary<string, object> { ["ts"] = now, ["reqId"] = payload.ReqId }), secret, ct);
+            var result = new Dictionary<string, object> { ["ts"] = now, ["reqId"] = payload.ReqId, ["reached"] = outcome.Reached, ["peer"] = outcome.Peer, ["sent_packets"] = outcome.SentPackets };
+            return new WANSignalPayload(WANSignalPayload.KindPunchResult, WanHostId, deviceId, payload.ReqId, now, Seal(result));
+        }
+
         WANInnerRequest? inner;
         try { inner = JsonSerializer.Deserialize<WANInnerRequest>(plain, MRJson.Options); }
         catch (JsonException) { return null; }
         if (inner is null || _dispatcher is null || !RemoteAccessEnabled) return null;
+        if (payload.Kind == WANSignalPayload.KindPipeOpen)
+        {
+            if (_httpServer is null || !MRConstants.IsFreshWanTimestamp(inner.Ts, now)) return null;
+            NoteRemoteRequest(deviceId, name, "relay");
+            var upload = await RunPipeAsync(inner, secret, ct);
+            return upload is null ? null : new WANSignalPayload(WANSignalPayload.KindRpcResult, WanHostId, deviceId, inner.ReqId, now, Seal(upload));
+        }
         WANInnerResponse response;
         if (!MRConstants.IsFreshWanTimestamp(inner.Ts, now))
             response = new WANInnerResponse(inner.ReqId, 403, "application/json", null, "stale_ts", now);
@@ -312,6 +357,127 @@ public sealed class RemoteWanService : IDisposable
             if (!(response.Status == 409 && response.Error == "replay")) NoteRemoteRequest(deviceId, name, "relay");
         }
         return new WANSignalPayload(WANSignalPayload.KindRpcResult, WanHostId, deviceId, inner.ReqId, now, Seal(response));
+    }
+
+    // ---------- pipes and punches ----------
+
+    /// <summary>
+    /// An upload (POST /api/v2/upload) is read frame by frame until the phone closes the pipe and
+    /// answered as an RPC result. Anything else is planned as a stream: a head frame (the plan's
+    /// status, type, error and lengths), then the planned bytes in frames, then the pipe closes.
+    /// </summary>
+    private async Task<WANInnerResponse?> RunPipeAsync(WANInnerRequest inner, string secret, CancellationToken ct)
+    {
+        var key = MRCrypto.DeriveWanKey(secret);
+        using var ws = new ClientWebSocket();
+        await ws.ConnectAsync(new Uri(RelayWebSocketUrl("/pipe", secret) + "&reqId=" + Uri.EscapeDataString(inner.ReqId)), ct);
+        await using var pipe = WebSocketStream.Create(ws, WebSocketMessageType.Binary, TimeSpan.FromSeconds(5));
+        if (string.Equals(inner.Method, "POST", StringComparison.OrdinalIgnoreCase) && inner.Path == "/api/v2/upload")
+            return await _httpServer!.ReceiveWanUploadAsync(inner, () => ReadPipeFrameAsync(pipe, key), ct);
+
+        var plan = _httpServer!.TryPlanWanStream(inner.Path, inner.Query);
+        var head = new WANInnerResponse(inner.ReqId, plan.Status, plan.ContentType ?? "application/octet-stream", null, plan.Error);
+        if (plan.FilePath is not null) head.Headers["Content-Length"] = plan.Length.ToString();
+        if (plan.Status == 206) head.Headers["Content-Range"] = $"bytes {plan.Offset}-{plan.Offset + plan.Length - 1}/*";
+        await pipe.WriteAsync(SealPipeFrame(JsonSerializer.SerializeToUtf8Bytes(head, MRJson.Options), key), ct);
+        if (plan.FilePath is null) return null;
+        using var file = new FileStream(plan.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, PipeChunkBytes, useAsync: true);
+        file.Seek(plan.Offset, SeekOrigin.Begin);
+        var chunk = new byte[PipeChunkBytes];
+        for (long left = plan.Length; left > 0;)
+        {
+            int read = await file.ReadAsync(chunk.AsMemory(0, (int)Math.Min(left, chunk.Length)), ct);
+            if (read <= 0) break;
+            await pipe.WriteAsync(SealPipeFrame(chunk.AsSpan(0, read), key), ct);
+            left -= read;
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Punch packets go toward the peer from a fresh UDP socket until the phone's own punch (a
+    /// datagram from the peer that opens with the device's key) comes back.
+    /// </summary>
+    private async Task<WanPunchOutcome> PunchAsync(string deviceId, IPEndPoint peer, byte[] punch, string secret, CancellationToken ct)
+    {
+        var udp = new UdpClient(peer.AddressFamily);
+        int sent = 0;
+        try
+        {
+            while (sent < PunchPackets)
+            {
+                await udp.SendAsync(punch, peer, ct);
+                sent++;
+                using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                wait.CancelAfter(PunchIntervalMs);
+                if (await ReceivePunchAsync(udp, peer, secret, wait.Token))
+                {
+                    _ = ServePunchedPeerAsync(deviceId, udp, peer, ct);
+                    return new WanPunchOutcome(true, peer.ToString(), sent);
+                }
+            }
+        }
+        catch (Exception ex) when (ex is SocketException or OperationCanceledException) { }
+        udp.Dispose();
+        return new WanPunchOutcome(false, peer.ToString(), sent);
+    }
+
+    private static async Task<bool> ReceivePunchAsync(UdpClient udp, IPEndPoint peer, string secret, CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                var got = await udp.ReceiveAsync(ct);
+                if (got.RemoteEndPoint.Equals(peer) && MRCrypto.TryOpenWanEnvelope(got.Buffer, secret, ReadOnlySpan<byte>.Empty, out _)) return true;
+            }
+            catch (SocketException) { } // an ICMP answer to an earlier punch; keep waiting
+            catch (OperationCanceledException) { }
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// While the punched peer keeps sending, its datagrams go to the UDP server as realtime frames
+    /// with the replies sent straight back, and the link reads p2p. Silence, a newer punch from the
+    /// device or Stop ends it.
+    /// </summary>
+    private async Task ServePunchedPeerAsync(string deviceId, UdpClient udp, IPEndPoint peer, CancellationToken ct)
+    {
+        var older = _punchedPeers.GetValueOrDefault(deviceId);
+        _punchedPeers[deviceId] = udp;
+        older?.Dispose();
+        StatusChanged?.Invoke();
+        try
+        {
+            while (true)
+            {
+                using var idle = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                idle.CancelAfter(PunchedPeerIdleMs);
+                var got = await udp.ReceiveAsync(idle.Token);
+                if (got.RemoteEndPoint.Equals(peer))
+                    _realtimeHandler?.Invoke(got.Buffer, frame => { try { udp.Send(frame, frame.Length, peer); } catch { } });
+            }
+        }
+        catch { }
+        finally
+        {
+            _punchedPeers.TryRemove(KeyValuePair.Create(deviceId, udp));
+            udp.Dispose();
+            StatusChanged?.Invoke();
+        }
+    }
+
+    /// <summary>The phone's public UDP endpoint in a punch request, "peer": "address:port".</summary>
+    private static IPEndPoint? ReadPunchPeer(byte[] json)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            return doc.RootElement.TryGetProperty("peer", out var p) && p.ValueKind == JsonValueKind.String
+                && IPEndPoint.TryParse(p.GetString()!, out var peer) && peer.Port > 0 ? peer : null;
+        }
+        catch (JsonException) { return null; }
     }
 
     // ---------- helpers ----------
@@ -359,6 +525,16 @@ public sealed class RemoteWanService : IDisposable
                 && MRConstants.IsFreshWanTimestamp(ts, now);
         }
         catch (JsonException) { return false; }
+    }
+
+    /// <summary>Seals one pipe frame as ReadPipeFrameAsync reads it, with a fresh random nonce.</summary>
+    public static byte[] SealPipeFrame(ReadOnlySpan<byte> plain, byte[] key)
+    {
+        var frame = new byte[4 + 12 + plain.Length + 16];
+        BinaryPrimitives.WriteInt32BigEndian(frame, frame.Length - 4);
+        RandomNumberGenerator.Fill(frame.AsSpan(4, 12));
+        ChaCha20Poly1305Aead.Encrypt(key, frame.AsSpan(4, 12), plain, frame.AsSpan(16, plain.Length), frame.AsSpan(16 + plain.Length), ReadOnlySpan<byte>.Empty);
+        return frame;
     }
 
     /// <summary>

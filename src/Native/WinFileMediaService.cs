@@ -86,8 +86,8 @@ public sealed class WinFileMediaService
     /// Looked up once for the whole process. When it is null, thumbnails are saved with the default
     /// JPEG settings and the quality argument has no effect.
     /// </summary>
-    private static readonly ImageCodecInfo? JpegEncoder = ImageCodecInfo.GetImageEncoders()
-        .FirstOrDefault(c => c.FormatID == ImageFormat.Jpeg.Guid);
+    private static readonly Lazy<ImageCodecInfo?> JpegEncoder = new(() => ImageCodecInfo.GetImageEncoders()
+        .FirstOrDefault(c => c.FormatID == ImageFormat.Jpeg.Guid));
 
     /// <summary>
     /// Maps a file token to its absolute path. ScanEntries is the only writer, and every
@@ -1243,12 +1243,12 @@ public sealed class WinFileMediaService
                 g.DrawImage(src, 0, 0, w, h);
             }
             using var thumbStream = new MemoryStream();
-            if (JpegEncoder is not null)
+            if (JpegEncoder.Value is not null)
             {
                 using var encoderParameters = new EncoderParameters(1);
                 using var qualityParam = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, q);
                 encoderParameters.Param[0] = qualityParam;
-                dst.Save(thumbStream, JpegEncoder, encoderParameters);
+                dst.Save(thumbStream, JpegEncoder.Value, encoderParameters);
             }
             else
             {

@@ -28,7 +28,7 @@ public sealed class HttpServerHarness : IDisposable
         var input = new WinInputEngine(windows);
         var clipboard = new WinClipboardService();
         var audio = new WasapiAudioEngine();
-        Files = new WinFileMediaService(clipboard, input);
+        Files = new WinFileMediaService(clipboard, input, [("desktop", Directory.CreateDirectory(Path.Combine(Dir, "files")).FullName)]);
         Server = new HttpControlServer(AppProfile.CompileTimeDefault, Store, input, windows, new WinScreenCaptureService(Dir),
             clipboard, audio, Files, WpfFreeExtras(), () => 4242, Path.Combine(Dir, "uploads"));
         var port = Server.Start(0);
