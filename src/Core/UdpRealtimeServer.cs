@@ -42,6 +42,7 @@ public sealed class UdpRealtimeServer : IDisposable
     private bool _terrainEnabled = true;
     private WinLocalTerrainSnapshot? _terrainField;
     private Win32Native.POINT _terrainAnchor;
+    private nint _terrainRoot;
     private uint _terrainEpoch, _terrainSeq, _terrainKey;
 
     public ushort BoundPort { get; private set; }
@@ -225,7 +226,8 @@ public sealed class UdpRealtimeServer : IDisposable
 
     /// <summary>
     /// Inside the last field only the anchor (cursor and the element it ends on) goes out; outside
-    /// it the window under the cursor is scanned again under a new epoch.
+    /// it the window under the cursor is scanned again, under a new epoch only when that window
+    /// changed, so a scan still running for it is not made stale by the moves that follow.
     /// </summary>
     private void UpdateTerrainField(string deviceId, Win32Native.POINT pt, double scale)
     {
@@ -241,7 +243,8 @@ public sealed class UdpRealtimeServer : IDisposable
         {
             _terrainField = null;
             _terrainAnchor = pt;
-            _terrain?.ScheduleUiaFieldScan(root, pid, pt, frame, occluders, scale, ++_terrainEpoch);
+            if (root != _terrainRoot) { _terrainRoot = root; _terrainEpoch++; }
+            _terrain?.ScheduleUiaFieldScan(root, pid, pt, frame, occluders, scale, _terrainEpoch);
         }
     }
 
