@@ -186,9 +186,8 @@ public sealed class UdpRealtimeServer : IDisposable
                 _input.Move(m.Dx, m.Dy, m.DtMs);
                 if (_terrain is not null && Win32Native.GetCursorPos(out var pt))
                 {
-                    var scale = WinInputEngine.DisplayScaleAt(pt);
-                    _terrain.ScheduleProbe(pt, 0, MRCursorTerrainKind.None, Environment.TickCount64, scale);
-                    UpdateTerrainField(deviceId, pt, scale);
+                    _terrain.ScheduleProbe(pt, 0, MRCursorTerrainKind.None, Environment.TickCount64, _input.DisplayScale);
+                    UpdateTerrainField(deviceId, pt, _input.DisplayScale);
                 }
                 break;
             case MRPacket.Button b:

@@ -67,6 +67,8 @@ public sealed class WinInputEngine : IDisposable
     public bool IsRunningElevated { get; } = OperatingSystem.IsWindows()
         && new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
     public bool IsInputBlockedByUipi => _uipi.IsBlocked;
+    /// <summary>The cursor scale of the monitor the last move started on.</summary>
+    public double DisplayScale { get; private set; } = 1.0;
     public string UipiBlockedAppName => _uipi.BlockedAppName;
 
     /// <summary>Re-reads the foreground window and its elevation.</summary>
@@ -81,14 +83,14 @@ public sealed class WinInputEngine : IDisposable
     {
         HeadlessCursorGuard?.OnPointerInput();
         Win32Native.SystemParametersInfoW(Win32Native.SPI_GETMOUSESPEED, 0, out uint speed, 0);
-        double displayScale = Win32Native.GetCursorPos(out var at) ? DisplayScaleAt(at) : 1.0;
-        if (!_cursor.StepRelative(dx, dy, dtMs, null, displayScale, WinCursorPhysics.WindowsMouseSpeedMultiplier((int)speed),
+        DisplayScale = Win32Native.GetCursorPos(out var at) ? DisplayScaleAt(at) : 1.0;
+        if (!_cursor.StepRelative(dx, dy, dtMs, null, DisplayScale, WinCursorPhysics.WindowsMouseSpeedMultiplier((int)speed),
                 Environment.TickCount64, out int relX, out int relY)) return;
         Send([Mouse(Win32Native.MOUSEEVENTF_MOVE, relX, relY, 0)]);
     }
 
     /// <summary>The cursor scale of the monitor nearest the point; 1.0 when the monitor cannot be read.</summary>
-    public static double DisplayScaleAt(Win32Native.POINT pt)
+    private static double DisplayScaleAt(Win32Native.POINT pt)
     {
         var monitor = Win32Native.MonitorFromPoint(pt, Win32Native.MONITOR_DEFAULTTONEAREST);
         var info = new Win32Native.MONITORINFOEXW { cbSize = Marshal.SizeOf<Win32Native.MONITORINFOEXW>() };
