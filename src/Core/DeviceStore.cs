@@ -64,6 +64,12 @@ public sealed class DeviceStore
 
     /// <summary>Serializes writers of devices.json and pair.json.</summary>
     private readonly object _diskWriteLock = new();
+    /// <summary>
+    /// Numbers each devices snapshot under _lock; the number last written is kept under
+    /// _diskWriteLock, so an older snapshot reaching the disk lock late is not written.
+    /// </summary>
+    private long _devicesSnapshotGen;
+    private long _devicesPersistedGen;
 
     private readonly string _dataDir;
     private readonly string _devicesFile;
@@ -982,6 +988,7 @@ public sealed class DeviceStore
             try
             {
                 List<(string Id, StoredDeviceRecord Rec, ulong Floor)> snapshot;
+                long gen;
                 lock (_lock)
                 {
                     // The flag is cleared under the lock before the snapshot, so any change made
@@ -990,11 +997,12 @@ public sealed class DeviceStore
                     snapshot = _devices
                         .Select(kv => (kv.Key, kv.Value, _serverSeqFloor.TryGetValue(kv.Key, out var fl) ? fl : 0UL))
                         .ToList();
+                    gen = ++_devicesSnapshotGen;
                 }
 
                 // File I/O runs outside _lock and is serialized with other writers by
-                // _diskWriteLock.
-                PersistDevicesSnapshot(snapshot);
+                // _diskWriteLock; a newer synchronous save written meanwhile wins.
+                PersistDevicesSnapshot(snapshot, gen);
             }
             catch
             {
@@ -1104,16 +1112,18 @@ public sealed class DeviceStore
                 kv.Value,
                 _serverSeqFloor.TryGetValue(kv.Key, out var fl) ? fl : 0UL))
             .ToList();
-        PersistDevicesSnapshot(snapshot);
+        PersistDevicesSnapshot(snapshot, ++_devicesSnapshotGen);
     }
 
-    /// <summary>Writes <paramref name="snapshot"/> to devices.json; concurrent writers are serialized by <see cref="_diskWriteLock"/>.</summary>
-    private void PersistDevicesSnapshot(List<(string Id, StoredDeviceRecord Rec, ulong Floor)> snapshot)
+    /// <summary>Writes <paramref name="snapshot"/> to devices.json unless a newer one was written; concurrent writers are serialized by <see cref="_diskWriteLock"/>.</summary>
+    private void PersistDevicesSnapshot(List<(string Id, StoredDeviceRecord Rec, ulong Floor)> snapshot, long gen)
     {
         // Each call re-encrypts every secret, so the file never holds plaintext even when it was
         // loaded from a legacy one.
         lock (_diskWriteLock)
         {
+            if (gen < _devicesPersistedGen) return;
+            _devicesPersistedGen = gen;
             try
             {
                 var dict = new Dictionary<string, DiskDeviceEntry>(snapshot.Count);

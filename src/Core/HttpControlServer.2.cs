@@ -456,9 +456,6 @@ public sealed partial class HttpControlServer : IDisposable
             return JsonResp(new UploadResponse(false, new(), null, false, null, ex.Message), 500, null, true);
         }
 
-        if (head.ExpectsContinue)
-            await stream.WriteAsync("HTTP/1.1 100 Continue\r\n\r\n"u8.ToArray(), ct);
-
         long written = 0;
         string? streamErr = null;
         var errStatus = 400;
@@ -467,6 +464,9 @@ public sealed partial class HttpControlServer : IDisposable
         try
         {
             await using var fs = fileStream;
+            // Inside the try, so a connection lost before 100 Continue still closes and deletes the file.
+            if (head.ExpectsContinue)
+                await stream.WriteAsync("HTTP/1.1 100 Continue\r\n\r\n"u8.ToArray(), ct);
             async Task<bool> Consume(long n)
             {
                 while (n > 0)

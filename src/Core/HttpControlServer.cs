@@ -245,11 +245,12 @@ public sealed partial class HttpControlServer : IDisposable
                 var isLoopback = HiddenPadWin.Core.NetworkInterfaces.IsLoopback(peerIp);
                 var isPrivatePeer = HiddenPadWin.Core.NetworkInterfaces.IsPrivateOrLoopback(peerIp);
                 var transport = HiddenPadWin.Core.NetworkInterfaces.DetectTransport(peerIp);
-                // Counts only global IPv6 peers, excluding loopback, link-local and site-local
-                // addresses; any other peer gets the "relay" label passed to the router.
+                // Counts only global IPv6 peers, excluding loopback, IPv4-mapped, link-local and
+                // site-local addresses; any other peer gets the "relay" label passed to the router.
                 var isIpv6 = peerIp is not null
                     && peerIp.AddressFamily == AddressFamily.InterNetworkV6
                     && !isLoopback
+                    && !peerIp.IsIPv4MappedToIPv6
                     && !peerIp.IsIPv6LinkLocal
                     && !peerIp.IsIPv6SiteLocal;
                 var wanTransportLabel = isIpv6 ? "ipv6" : "relay";

@@ -152,7 +152,11 @@ public sealed class MdnsResponder : IDisposable
             JoinActiveInterfacesLocked(sock);
         }
 
-        Volatile.Write(ref _udp, new UdpClient { Client = sock });
+        // The parameterless client opens a socket of its own, closed here before it is replaced.
+        var udp = new UdpClient();
+        udp.Client.Dispose();
+        udp.Client = sock;
+        Volatile.Write(ref _udp, udp);
         var cts = new CancellationTokenSource();
         // The source is also kept in a local variable, so both tasks hold this session's token
         // even after a later Stop or Start replaces the field.
@@ -345,8 +349,33 @@ public sealed class MdnsResponder : IDisposable
         catch { /* cts.Token peut lancer ObjectDisposedException si Stop() vient d'être appelé */ }
     }
 
-    public byte[] BuildAnnouncementPacket(uint ttl = 120, IPAddress? overrideIp = null)
+    /// <summary>
+    /// Legacy unicast reply (RFC 6762 section 6.7): the query's ID and question section, then the
+    /// announcement records with TTL 10 and no cache-flush bit.
+    /// </summary>
+    private byte[] BuildLegacyUnicastResponse(byte[] query)
     {
+        var qd = BinaryPrimitives.ReadUInt16BigEndian(query.AsSpan(4, 2));
+        ushort questions = 0;
+        var end = 12;
+        for (var pos = 12; questions < qd; questions++)
+        {
+            if (!TryReadDomainName(query, ref pos, out _) || pos + 4 > query.Length) break;
+            end = pos += 4;
+        }
+        var answers = BuildAnnouncementPacket(10, cacheFlush: false);
+        var reply = new byte[answers.Length + end - 12];
+        answers.AsSpan(0, 12).CopyTo(reply);
+        query.AsSpan(0, 2).CopyTo(reply);
+        BinaryPrimitives.WriteUInt16BigEndian(reply.AsSpan(4, 2), questions);
+        query.AsSpan(12, end - 12).CopyTo(reply.AsSpan(12));
+        answers.AsSpan(12).CopyTo(reply.AsSpan(end));
+        return reply;
+    }
+
+    public byte[] BuildAnnouncementPacket(uint ttl = 120, IPAddress? overrideIp = null, bool cacheFlush = true)
+    {
+        var flush = cacheFlush ? ClassInFlush : ClassIn;
         // Without an override, the A record and the TXT ip entry use the best LAN address and fall
         // back to loopback when there is none.
         var ip = overrideIp ?? NetworkInterfaces.BestLanIPv4Address() ?? IPAddress.Loopback;
@@ -360,20 +389,20 @@ public sealed class MdnsResponder : IDisposable
             (MetaServiceType, TypePtr, ClassIn, ttl, EncodeDomainName(_tcpServiceFqdn)),
             (MetaServiceType, TypePtr, ClassIn, ttl, EncodeDomainName(_udpServiceFqdn)),
             (_tcpServiceFqdn, TypePtr, ClassIn, ttl, EncodeDomainName(_tcpInstanceFqdn)),
-            (_tcpInstanceFqdn, TypeSrv, ClassInFlush, ttl, EncodeSrv(0, 0, _tcpPort, _hostFqdn)),
-            (_tcpInstanceFqdn, TypeTxt, ClassInFlush, ttl, EncodeTxt(
+            (_tcpInstanceFqdn, TypeSrv, flush, ttl, EncodeSrv(0, 0, _tcpPort, _hostFqdn)),
+            (_tcpInstanceFqdn, TypeTxt, flush, ttl, EncodeTxt(
                 "os=win", "v=2.1",
                 $"tp={_tcpPort}", $"up={_udpPort}",
                 $"tcp={_tcpPort}", $"udp={_udpPort}",
                 $"ip={ip}", "n=" + _instanceName, "m=" + mode)),
             (_udpServiceFqdn, TypePtr, ClassIn, ttl, EncodeDomainName(_udpInstanceFqdn)),
-            (_udpInstanceFqdn, TypeSrv, ClassInFlush, ttl, EncodeSrv(0, 0, _udpPort, _hostFqdn)),
-            (_udpInstanceFqdn, TypeTxt, ClassInFlush, ttl, EncodeTxt(
+            (_udpInstanceFqdn, TypeSrv, flush, ttl, EncodeSrv(0, 0, _udpPort, _hostFqdn)),
+            (_udpInstanceFqdn, TypeTxt, flush, ttl, EncodeTxt(
                 "os=win", "v=2.1",
                 $"tp={_tcpPort}", $"up={_udpPort}",
                 "n=" + _instanceName,
                 "m=" + mode)),
-            (_hostFqdn, TypeA, ClassInFlush, ttl, ip.GetAddressBytes()),
+            (_hostFqdn, TypeA, flush, ttl, ip.GetAddressBytes()),
         };
         return BuildDnsResponsePacket(records);
     }
@@ -423,7 +452,7 @@ public sealed class MdnsResponder : IDisposable
                     {
                         try
                         {
-                            var unicastResponse = BuildAnnouncementPacket(120);
+                            var unicastResponse = BuildLegacyUnicastResponse(packet);
                             await _udp!.SendAsync(unicastResponse, res.RemoteEndPoint, ct);
                         }
                         catch { /* endpoint inaccessible ; la réponse suivante peut passer */ }

@@ -956,6 +956,8 @@ internal sealed partial class WinCursorTerrainProbe : IDisposable
                                     break;
                                 child = next;
                             }
+                            // A count past 64 means the sibling fetched last was not taken.
+                            if (count > 64) SafeRelease(child);
                             // Pushing in reverse makes the first child pop first, which keeps the
                             // depth-first walk in tree order.
                             for (int i = children.Count - 1; i >= 0; i--)

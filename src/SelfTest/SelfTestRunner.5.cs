@@ -149,9 +149,17 @@ public static partial class SelfTestRunner
                                       pairResult.UdpPort == udpPort &&
                                       pairResult.Platform == "windows";
 
+                        // A refused pairing has no secret for the steps below, so it is reported
+                        // as the end-to-end result and the run stops here.
+                        if (string.IsNullOrEmpty(pairResult?.Secret))
+                        {
+                            record("LiveHTTP_UDP_V1EndToEnd", false, $"profile={profile.Id}, ping={pingOk}, caps={capsOk}, csrf={originBlocked}, pair=False");
+                            return;
+                        }
+
                         // Stored in the static _secret before any signed request, WAN request or
                         // UDP key derivation below.
-                        _secret = pairResult!.Secret!;
+                        _secret = pairResult.Secret;
 
                         // 3. Authenticated (X-MR local header-signed API, served under /api/v2).
                         // Fixed nonce for this request so we can verify the X-MR-Server-Proof response

@@ -363,19 +363,20 @@ namespace HiddenPadWin.UI
             DevicesEmptyState.Visibility = Visibility.Collapsed;
             DevicesScroller.Visibility = Visibility.Visible;
             bool zh = _runtime.IsChinese;
+            // Current time in epoch seconds with a millisecond fraction, compared against
+            // `LastSeen` to get each offline device's age.
+            double nowEpoch = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
             // The signature captures everything a row shows. For example, zh false, nothing
-            // pending and one online phone give "False||A:Pad:True:lan:1200". `LastSeen` is cast
-            // to long, so fractional-second changes alone do not trigger a rebuild.
+            // pending and one online phone give "False||A:Pad:True:lan:1200:". `LastSeen` is cast
+            // to long, so fractional-second changes alone do not trigger a rebuild; an offline
+            // row's age text is part of it, so the row is rebuilt when that text changes.
             string signature = $"{zh}|{_pendingUnlinkDeviceId}|" + string.Join(";",
-                devices.Select(d => $"{d.DeviceId}:{d.Name}:{d.IsOnline}:{d.Transport}:{(long)d.LastSeen}"));
+                devices.Select(d => $"{d.DeviceId}:{d.Name}:{d.IsOnline}:{d.Transport}:{(long)d.LastSeen}:{(d.IsOnline ? "" : FormatLastSeen(nowEpoch - d.LastSeen, zh))}"));
             // The signature is identical, so the existing rows are kept and no rebuild happens.
             if (signature == _lastDevicesSignature) return;
             _lastDevicesSignature = signature;
 
             DevicesPanel.Children.Clear();
-            // Current time in epoch seconds with a millisecond fraction, compared against
-            // `LastSeen` to get each offline device's age.
-            double nowEpoch = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
             foreach (var d in devices)
             {
                 // Ordinal comparison, so only an exact id match marks the row as pending.

@@ -87,4 +87,25 @@ public class DeviceStoreTests
         Assert.True(packet.AsSpan().IndexOf(port) > 0);
         Assert.True(packet.AsSpan().IndexOf(new byte[] { 192, 168, 1, 20 }) > 0);
     }
+
+    [Fact]
+    public async Task OneShotMdnsQueryGetsAUnicastReplyItsResolverAccepts()
+    {
+        var profile = AppProfile.CompileTimeDefault;
+        using var mdns = new MdnsResponder(profile, "Test PC", 19801, 19802, () => MRSessionMode.Desktop);
+        mdns.Start();
+        var question = MdnsResponder.EncodeDomainName(profile.BonjourTcpService + ".local").Concat(new byte[] { 0, 12, 0, 1 }).ToArray();
+        var query = new byte[] { 0x12, 0x34, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0 }.Concat(question).ToArray();
+        using var resolver = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        await resolver.SendAsync(query, new IPEndPoint(IPAddress.Loopback, MdnsResponder.MulticastPort));
+        var reply = (await resolver.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5))).Buffer;
+
+        Assert.Equal(new byte[] { 0x12, 0x34 }, reply[..2]);
+        Assert.Equal(1, reply[5]);
+        Assert.Equal(question, reply[12..(12 + question.Length)]);
+        var firstAnswer = 12 + question.Length + MdnsResponder.EncodeDomainName("_services._dns-sd._udp.local").Length;
+        Assert.Equal(new byte[] { 0, 12, 0, 1, 0, 0, 0, 10 }, reply[firstAnswer..(firstAnswer + 8)]);
+        // The host's A record closes the reply: class IN without the cache-flush bit, TTL 10.
+        Assert.Equal(new byte[] { 0, 1, 0, 0, 0, 10 }, reply[^12..^6]);
+    }
 }
