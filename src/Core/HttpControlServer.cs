@@ -380,9 +380,9 @@ public sealed partial class HttpControlServer : IDisposable
 
                         // Requests on this direct HTTP path are never marked as end-to-end
                         // encrypted WAN traffic.
-                        var response2 = await RouteRequestAsync(parsed, bodyRaw, auth.DeviceId, auth.Nonce, isLoopback, transport, wanTransportLabel, wanIsE2ee: false, isPrivatePeer);
-                        var keepAlive = parsed.WantsKeepAlive && !response2.ForceClose;
-                        var sent = await SendResponseAsync(stream, response2, keepAlive, ct);
+                        var routedResponse = await RouteRequestAsync(parsed, bodyRaw, auth.DeviceId, auth.Nonce, isLoopback, transport, wanTransportLabel, wanIsE2ee: false, isPrivatePeer);
+                        var keepAlive = parsed.WantsKeepAlive && !routedResponse.ForceClose;
+                        var sent = await SendResponseAsync(stream, routedResponse, keepAlive, ct);
                         // A failed send closes the connection even when keep-alive was requested.
                         if (!sent || !keepAlive) return;
                     }
@@ -422,8 +422,8 @@ public sealed partial class HttpControlServer : IDisposable
             var sig = head.Headers.GetValueOrDefault("X-MR-Sig".ToLowerInvariant(), "");
             // A whitespace-only nonce counts as absent. Nonce presence later decides whether a
             // body must carry a declared hash.
-            var nonce = head.Headers.TryGetValue("X-MR-Nonce".ToLowerInvariant(), out var nRaw) && !string.IsNullOrWhiteSpace(nRaw) ? nRaw.Trim() : (string?)null;
-            var bodySha = head.Headers.TryGetValue("X-MR-Body-SHA256".ToLowerInvariant(), out var bRaw) && !string.IsNullOrWhiteSpace(bRaw) ? bRaw.Trim() : null;
+            var nonce = head.Headers.TryGetValue("X-MR-Nonce".ToLowerInvariant(), out var nonceRaw) && !string.IsNullOrWhiteSpace(nonceRaw) ? nonceRaw.Trim() : null;
+            var bodySha = head.Headers.TryGetValue("X-MR-Body-SHA256".ToLowerInvariant(), out var bodyShaRaw) && !string.IsNullOrWhiteSpace(bodyShaRaw) ? bodyShaRaw.Trim() : null;
 
             var (status, _) = _deviceStore.VerifyHttpRequest(deviceId, ts, head.Method, head.RawTarget, sig, nonce, bodySha);
             // Only a stale timestamp sent with a nonce gets the server time and proof; without a

@@ -157,13 +157,13 @@ public sealed class WinAutoUpdateService
 
             // A SHA-256 digest is 32 bytes, so exactly 64 hex characters must remain after
             // trimming.
-            var signALower = (manifest.Sha256 ?? "").Trim();
-            if (signALower.Length != 64)
+            var expectedHex = (manifest.Sha256 ?? "").Trim();
+            if (expectedHex.Length != 64)
                 return (false, "Update manifest missing valid SHA-256 digest.");
             byte[] expectedSha256;
             try
             {
-                expectedSha256 = Convert.FromHexString(signALower);
+                expectedSha256 = Convert.FromHexString(expectedHex);
             }
             catch (FormatException)
             {

@@ -10,7 +10,7 @@ using HiddenPadWin.Native;
 namespace HiddenPadWin.Profiles;
 
 /// <summary>
-/// D1 双应用隔离 — Profile 抽象 / AppProfile Abstraction
+/// 双应用隔离 — Profile 抽象 / AppProfile Abstraction
 ///
 /// 同一份源码提供两个 Profile 实例：
 ///

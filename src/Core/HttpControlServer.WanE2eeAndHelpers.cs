@@ -643,9 +643,9 @@ public sealed partial class HttpControlServer : IDisposable
     private static List<(string filename, byte[] data)> ParseMultipart(byte[] body, string contentType)
     {
         var parts = new List<(string, byte[])>();
-        var bIdx = contentType.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase);
-        if (bIdx < 0) return parts;
-        var boundary = contentType[(bIdx + 9)..];
+        var boundaryIdx = contentType.IndexOf("boundary=", StringComparison.OrdinalIgnoreCase);
+        if (boundaryIdx < 0) return parts;
+        var boundary = contentType[(boundaryIdx + 9)..];
         var semi = boundary.IndexOf(';');
         if (semi >= 0) boundary = boundary[..semi];
         boundary = boundary.Trim(' ', '"');
@@ -713,11 +713,11 @@ public sealed partial class HttpControlServer : IDisposable
             {
                 // Only the quoted filename="..." form is read here, and an empty pair of quotes
                 // keeps "file".
-                var fn2 = headerStr.IndexOf("filename=\"", StringComparison.OrdinalIgnoreCase);
-                if (fn2 >= 0)
+                var quotedFnIdx = headerStr.IndexOf("filename=\"", StringComparison.OrdinalIgnoreCase);
+                if (quotedFnIdx >= 0)
                 {
-                    var fnEnd = headerStr.IndexOf('"', fn2 + 10);
-                    if (fnEnd > fn2 + 10) filename = headerStr[(fn2 + 10)..fnEnd];
+                    var fnEnd = headerStr.IndexOf('"', quotedFnIdx + 10);
+                    if (fnEnd > quotedFnIdx + 10) filename = headerStr[(quotedFnIdx + 10)..fnEnd];
                 }
             }
             parts.Add((filename, fileData));

@@ -547,8 +547,8 @@ public sealed partial class HttpControlServer : IDisposable
                     }
                     if (!await Consume(size))
                         break;
-                    var tl2 = await ReadCrLfLineAsync(buf, stream, ct);
-                    if (tl2 is null || tl2.Length > 0)
+                    var chunkTerminator = await ReadCrLfLineAsync(buf, stream, ct);
+                    if (chunkTerminator is null || chunkTerminator.Length > 0)
                     {
                         streamErr = "bad chunk terminator";
                         break;

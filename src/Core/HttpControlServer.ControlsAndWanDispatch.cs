@@ -38,7 +38,7 @@ public sealed partial class HttpControlServer : IDisposable
             Directory.CreateDirectory(_uploadDir);
             // Sums as long, so three 1 GB parts (about 3e9 bytes) do not overflow int. Zero-length
             // parts count here even though they are skipped below.
-            if (!HasUploadDiskHeadroom(_uploadDir, files.Sum(f => (long)f.Item2.Length)))
+            if (!HasUploadDiskHeadroom(_uploadDir, files.Sum(f => (long)f.data.Length)))
                 return JsonResp(new UploadResponse(false, new(), null, false, null, "insufficient disk space"), 507);
             var uploaded = new List<UploadedFileInfo>();
             bool clip = false; string? cerr = null; string? savedName = null;
@@ -52,18 +52,18 @@ public sealed partial class HttpControlServer : IDisposable
                 var (path, candidate) = ClaimUniqueFile(_uploadDir, SafeFileName(rawName));
                 using (candidate) { candidate.Write(data); }
                 var prepared = _clipboard.PrepareUploadedFile(path);
-                clip = prepared.Item2; cerr = prepared.Item3;
-                if (prepared.Item1 == "image")
+                clip = prepared.Ok; cerr = prepared.Message;
+                if (prepared.Kind == "image")
                 {
                     // If RecordReceivedImage returns null, the earlier id is kept, so with several
                     // images the last non-null id is reported.
                     savedName = WinMediaVaultStore.Shared.RecordReceivedImage(path, source, data.Length)?.Id ?? savedName;
                 }
-                uploaded.Add(new UploadedFileInfo(Path.GetFileName(path), data.Length, prepared.Item1, prepared.Item2));
+                uploaded.Add(new UploadedFileInfo(Path.GetFileName(path), data.Length, prepared.Kind, prepared.Ok));
             }
             // The clipboard sequence number is read once after all parts and only when the last
             // part set the clipboard.
-            int? seq = clip ? _clipboard.CurrentSequenceNumber() : (int?)null;
+            int? seq = clip ? _clipboard.CurrentSequenceNumber() : null;
             // uploaded stays empty when every part had zero length, which gives 400 "empty files"
             // rather than a successful empty upload.
             return uploaded.Count == 0
