@@ -78,7 +78,7 @@ public sealed class HPGamepadMailbox
         return (pkt.Flags & FlagReleaseState) != 0 || (pkt.Flags & (1 << 0)) == 0;
     }
 
-    // D4 合并带谓词 —— 触发位带 + 摇杆区域 + 归零切换：
+    // 合并带谓词 —— 触发位带 + 摇杆区域 + 归零切换：
     //   合并仅在以下条件同时满足时发生：
     //     1. 上一帧和当前帧都不是 release；
     //     2. Profile、Flags、按键相同；

@@ -218,7 +218,7 @@ public sealed class WinClipboardService : IDisposable
         }, (fallbackSeq, (byte)0, (byte)0, (ulong)0));
     }
 
-    /// <summary>P0-6：显式释放缓存的 PNG 截图内存。
+    /// <summary>显式释放缓存的 PNG 截图内存。
     /// 置 _cachedImageChangeCount=-1 会使下一次 ReadFull 的缓存命中判定失败，自动重编码。</summary>
     public void TrimCachedImage()
     {
@@ -311,7 +311,7 @@ public sealed class WinClipboardService : IDisposable
         // RunContinuationsAsynchronously keeps TrySetResult from running the waiter's
         // continuations on the STA thread.
         var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        // P1-6：STA 线程停转或卡住时执行体可能永不跑完 → 等待 10s 超时后回落 fallback，避免调用方无限阻塞。
+        // STA 线程停转或卡住时执行体可能永不跑完 → 等待 10s 超时后回落 fallback，避免调用方无限阻塞。
         try
         {
             _staQueue.Enqueue(() =>
@@ -712,8 +712,8 @@ public sealed class WinClipboardService : IDisposable
                 col.Add(pth);
             }
             // CF_HDROP 文件列表；单个图片文件另附 Bitmap + "PNG"（C-2）
-            var dob = new System.Windows.Forms.DataObject();
-            dob.SetFileDropList(col);
+            var dataObject = new System.Windows.Forms.DataObject();
+            dataObject.SetFileDropList(col);
             System.Drawing.Bitmap? bmp = null;
             System.IO.MemoryStream? pngMs = null;
             try
@@ -732,15 +732,15 @@ public sealed class WinClipboardService : IDisposable
                             var (decBmp, decPng) = DecodeClipboardImage(bytes);
                             bmp = decBmp;
                             pngMs = decPng;
-                            dob.SetData(System.Windows.Forms.DataFormats.Bitmap, true, bmp);
-                            dob.SetData("PNG", false, pngMs);
+                            dataObject.SetData(System.Windows.Forms.DataFormats.Bitmap, true, bmp);
+                            dataObject.SetData("PNG", false, pngMs);
                         }
                     }
                     catch { /* 图片解码失败 → 纯 HDROP */ }
                 }
                 // The finally block disposes the bitmap and stream only after SetDataObject has
                 // been called.
-                System.Windows.Forms.Clipboard.SetDataObject(dob, true);
+                System.Windows.Forms.Clipboard.SetDataObject(dataObject, true);
                 RecordSyncOriginIfRequested(markSyncOrigin);
                 return (true, (string?)null);
             }
@@ -767,7 +767,7 @@ public sealed class WinClipboardService : IDisposable
                 TrimCachedImage();   // 写入前丢弃缓存 PNG
                 try
                 {
-                    // P1 安全：限制 UI 侧位图解码 + PNG 重编码的文件大小。
+                    // 安全：限制 UI 侧位图解码 + PNG 重编码的文件大小。
                     var fi = new FileInfo(filePath);
                     // A 0-byte file or one over 32 MiB throws straight into the catch, which
                     // writes a file list instead.
@@ -775,8 +775,8 @@ public sealed class WinClipboardService : IDisposable
                     {
                         throw new InvalidOperationException("image too large");
                     }
-                    var bytes0 = File.ReadAllBytes(filePath);
-                    var (bmp, pngMs) = DecodeClipboardImage(bytes0);
+                    var imageBytes = File.ReadAllBytes(filePath);
+                    var (bmp, pngMs) = DecodeClipboardImage(imageBytes);
                     using (bmp)
                     using (pngMs)
                     {

@@ -425,7 +425,6 @@ internal sealed partial class WinCursorTerrainProbe : IDisposable
                 FieldScanRequest? reqField = null;
                 Action<WinLocalTerrainSnapshot>? fieldCb = null;
                 ProbeRequest? req = null;
-                long now2;
                 lock (_reqLock)
                 {
                     // Field scans take priority; a motion request left in _pending makes the next
@@ -450,7 +449,7 @@ internal sealed partial class WinCursorTerrainProbe : IDisposable
                         }
                         // The throttle is measured from when a probe is taken, not from when it
                         // finishes.
-                        _lastRunMs = now2 = Environment.TickCount64;
+                        _lastRunMs = Environment.TickCount64;
                     }
                     else if (_hasSettlePending)
                     {

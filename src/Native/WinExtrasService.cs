@@ -352,9 +352,9 @@ public sealed class WinExtrasService : IDisposable
 
         // The cache changes only after a real write, so a failed attempt leaves the last known
         // value in place.
-        if (applied && appliedValue is double applied2)
+        if (applied && appliedValue is double appliedLevel)
         {
-            _lastBrightness = applied2;
+            _lastBrightness = appliedLevel;
         }
         return (applied && appliedValue is double v ? v : _lastBrightness, applied);
     }
@@ -582,10 +582,10 @@ public sealed class WinExtrasService : IDisposable
 
                 // SetWindowPos runs again after Show so the final placement is the physical screen
                 // rectangle even if WPF changed the window's position or size while showing it.
-                nint h2 = new System.Windows.Interop.WindowInteropHelper(w).Handle;
-                if (h2 != nint.Zero)
+                nint shownHwnd = new System.Windows.Interop.WindowInteropHelper(w).Handle;
+                if (shownHwnd != nint.Zero)
                 {
-                    Win32Native.SetWindowPos(h2, Win32Native.HWND_TOPMOST, physBounds.Left, physBounds.Top, physBounds.Width, physBounds.Height, Win32Native.SWP_SHOWWINDOW);
+                    Win32Native.SetWindowPos(shownHwnd, Win32Native.HWND_TOPMOST, physBounds.Left, physBounds.Top, physBounds.Width, physBounds.Height, Win32Native.SWP_SHOWWINDOW);
                 }
 
                 // Tracked so the next SetPrivacyShield call or Teardown can close it.

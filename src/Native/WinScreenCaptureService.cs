@@ -373,7 +373,7 @@ public sealed class WinScreenCaptureService : IDisposable
                 }
                 catch { }
 
-                var primary = (miex.dwFlags & 1u) != 0;
+                var primary = (miex.dwFlags & Win32Native.MONITORINFOF_PRIMARY) != 0;
                 // Strips the \\.\ prefix, so a device such as \\.\DISPLAY1 shows as DISPLAY1.
                 var name = string.IsNullOrWhiteSpace(miex.szDevice)
                     ? $"Display {idx + 1}"
