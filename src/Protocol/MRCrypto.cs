@@ -21,11 +21,7 @@ namespace HiddenPadWin.Protocol;
 /// </summary>
 public static class MRCrypto
 {
-    /// <summary>
-    /// Twelve serves both as the number of HMAC bytes kept for a WAN topic and as the
-    /// ChaCha20-Poly1305 nonce length in WAN envelopes and the pair seal, so changing it changes
-    /// all three wire formats.
-    /// </summary>
+    /// <summary>The number of HMAC bytes kept for a WAN topic.</summary>
     private const int WanTopicDigestBytes = 12;
 
     /// <summary>HKDF salt for the UDP session key.</summary>
@@ -192,20 +188,20 @@ public static class MRCrypto
             wrapKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 32, PairSealSalt, unwrapInfo);
 
             // nonce(12) + ciphertext + Poly1305 tag(16).
-            var topicMaterial = RandomNumberGenerator.GetBytes(WanTopicDigestBytes);
+            var nonce = RandomNumberGenerator.GetBytes(ChaCha20Poly1305Aead.NonceSize);
             plain = Encoding.UTF8.GetBytes(secret);
             // The sealed layout is nonce ‖ ciphertext ‖ tag; a 44-character base64 secret gives 12
             // + 44 + 16 = 72 bytes.
-            var sealed_ = new byte[topicMaterial.Length + plain.Length + 16];
+            var sealedBytes = new byte[nonce.Length + plain.Length + ChaCha20Poly1305Aead.TagSize];
             // The random 12 bytes act as the nonce and are stored in front so the receiver can
             // read them back.
-            Buffer.BlockCopy(topicMaterial, 0, sealed_, 0, topicMaterial.Length);
+            Buffer.BlockCopy(nonce, 0, sealedBytes, 0, nonce.Length);
             ChaCha20Poly1305Aead.Encrypt(
                 wrapKey,
-                topicMaterial,
+                nonce,
                 plain,
-                sealed_.AsSpan(topicMaterial.Length, plain.Length),
-                sealed_.AsSpan(topicMaterial.Length + plain.Length, 16),
+                sealedBytes.AsSpan(nonce.Length, plain.Length),
+                sealedBytes.AsSpan(nonce.Length + plain.Length, ChaCha20Poly1305Aead.TagSize),
                 aad: default);
 
             var serverParams = server.ExportParameters(includePrivateParameters: false);
@@ -221,7 +217,7 @@ public static class MRCrypto
             Buffer.BlockCopy(serverParams.Q.X, 0, serverRaw, 1, 32);
             Buffer.BlockCopy(serverParams.Q.Y, 0, serverRaw, 33, 32);
 
-            return (Convert.ToBase64String(serverRaw), Convert.ToBase64String(sealed_));
+            return (Convert.ToBase64String(serverRaw), Convert.ToBase64String(sealedBytes));
         }
         catch
         {
@@ -407,7 +403,7 @@ public static class MRCrypto
         var key = DeriveWanKey(secretBase64);
         try
         {
-            Span<byte> nonceBuf = stackalloc byte[WanTopicDigestBytes];
+            Span<byte> nonceBuf = stackalloc byte[ChaCha20Poly1305Aead.NonceSize];
             // With no nonce supplied a random one is drawn; a supplied nonce must be exactly 12
             // bytes and is copied in as is.
             if (nonce.IsEmpty)
@@ -416,7 +412,7 @@ public static class MRCrypto
             }
             else
             {
-                if (nonce.Length != WanTopicDigestBytes)
+                if (nonce.Length != ChaCha20Poly1305Aead.NonceSize)
                 {
                     throw new ArgumentException("Nonce must be 12 bytes.", nameof(nonce));
                 }
@@ -426,16 +422,16 @@ public static class MRCrypto
 
             // A 100-byte plaintext produces 12 + 100 + 16 = 128 bytes, the layout
             // TryOpenWanEnvelope splits back apart.
-            var sealed_ = new byte[WanTopicDigestBytes + plaintext.Length + 16];
-            nonceBuf.CopyTo(sealed_);
+            var sealedBytes = new byte[ChaCha20Poly1305Aead.NonceSize + plaintext.Length + ChaCha20Poly1305Aead.TagSize];
+            nonceBuf.CopyTo(sealedBytes);
             ChaCha20Poly1305Aead.Encrypt(
                 key,
                 nonceBuf,
                 plaintext,
-                sealed_.AsSpan(WanTopicDigestBytes, plaintext.Length),
-                sealed_.AsSpan(WanTopicDigestBytes + plaintext.Length, 16),
+                sealedBytes.AsSpan(ChaCha20Poly1305Aead.NonceSize, plaintext.Length),
+                sealedBytes.AsSpan(ChaCha20Poly1305Aead.NonceSize + plaintext.Length, ChaCha20Poly1305Aead.TagSize),
                 aad);
-            return sealed_;
+            return sealedBytes;
         }
         finally
         {
@@ -450,7 +446,7 @@ public static class MRCrypto
         out byte[] plaintext)
     {
         plaintext = Array.Empty<byte>();
-        const int overhead = WanTopicDigestBytes + 16;
+        const int overhead = ChaCha20Poly1305Aead.NonceSize + ChaCha20Poly1305Aead.TagSize;
         // Anything shorter than nonce plus tag (28 bytes) cannot be an envelope; exactly 28 bytes
         // opens to an empty plaintext.
         if (sealedEnvelope.Length < overhead)
@@ -477,9 +473,9 @@ public static class MRCrypto
             // The aad must equal what the sealer passed, or the tag check fails.
             var ok = ChaCha20Poly1305Aead.TryDecrypt(
                 key,
-                sealedEnvelope[..WanTopicDigestBytes],
-                sealedEnvelope.Slice(WanTopicDigestBytes, ctLength),
-                sealedEnvelope[^16..],
+                sealedEnvelope[..ChaCha20Poly1305Aead.NonceSize],
+                sealedEnvelope.Slice(ChaCha20Poly1305Aead.NonceSize, ctLength),
+                sealedEnvelope[^ChaCha20Poly1305Aead.TagSize..],
                 pt,
                 aad);
             // On failure plaintext stays empty; the decrypt buffer is handed out only after

@@ -374,10 +374,10 @@ public abstract record MRPacket(MRPacketType PacketType)
                 }
                 case MRPacketType.Button:
                 {
-                    var mb = ReadEnum<MRMouseButton>(data, ref pos);
+                    var button = ReadEnum<MRMouseButton>(data, ref pos);
                     var action = ReadEnum<MRButtonAction>(data, ref pos);
-                    var cs = ReadByte(data, ref pos);
-                    packet = new Button(mb, action, cs);
+                    var clickState = ReadByte(data, ref pos);
+                    packet = new Button(button, action, clickState);
                     break;
                 }
                 case MRPacketType.WinDrag:
@@ -390,20 +390,20 @@ public abstract record MRPacket(MRPacketType PacketType)
                 }
                 case MRPacketType.TypeDelta:
                 {
-                    var bs = ReadUInt16BE(data, ref pos);
+                    var backspaces = ReadUInt16BE(data, ref pos);
                     // The helper reads the return flag before the text, matching the encoder's
                     // order of flag then string.
-                    var t = ReadStringAtEnd(data, ref pos, out var pressRet);
-                    packet = new TypeDelta(bs, t, pressRet);
+                    var text = ReadStringAtEnd(data, ref pos, out var pressReturn);
+                    packet = new TypeDelta(backspaces, text, pressReturn);
                     break;
                 }
                 case MRPacketType.KeyCombo:
                 {
                     // The repeat byte is read before the spec string, which is the wire order
                     // rather than the constructor order.
-                    var rep = ReadByte(data, ref pos);
+                    var repeatCount = ReadByte(data, ref pos);
                     var spec = ReadStringBE(data, ref pos);
-                    packet = new KeyCombo(spec, rep);
+                    packet = new KeyCombo(spec, repeatCount);
                     break;
                 }
                 case MRPacketType.Heartbeat:
