@@ -37,7 +37,7 @@ public sealed class WinClipboardService : IDisposable
     private readonly Thread _staThread;
     // Dispose 之后 RunOnSta 直接返回 fallback，STA 循环随之退出。
     private volatile bool _disposed;
-    // 同步写剪贴板期间计数，供其他线程判断当前变更是否来自本应用自己的写入。见 C-1。
+    // 同步写剪贴板期间计数，供其他线程判断当前变更是否来自本应用自己的写入。
     private int _syncWriteInProgress;                                   // 原子计数（Interlocked）
     /// <summary>
     /// Starts at -1, which no uint sequence number can equal, so IsSyncOriginSequence stays false
@@ -114,7 +114,7 @@ public sealed class WinClipboardService : IDisposable
         return false;
     }
 
-    /// <summary>只读当前剪贴板变更序号（C-3）：调用方借此判断剪贴板是否变化，
+    /// <summary>只读当前剪贴板变更序号：调用方借此判断剪贴板是否变化，
     /// 未变化时免去读取内容；变了再调 ReadFull。</summary>
     public int CurrentSequenceNumber()
     {
@@ -124,14 +124,14 @@ public sealed class WinClipboardService : IDisposable
         return (int)Win32Native.GetClipboardSequenceNumber();
     }
 
-    /// <summary>是否处于自己的剪贴板写入窗口（C-1）。</summary>
+    /// <summary>是否处于自己的剪贴板写入窗口。</summary>
     public bool IsSyncWriteInProgress => Volatile.Read(ref _syncWriteInProgress) > 0;
 
-    /// <summary>该序号是否是本应用自己通过同步写入的（C-1）。
+    /// <summary>该序号是否是本应用自己通过同步写入的。
     /// 对另一线程调用安全（Volatile.Read）。</summary>
     public bool IsSyncOriginSequence(uint seq) => Volatile.Read(ref _lastSyncOriginSeq) == seq;
 
-    /// <summary>C-1 抑制包装：markSyncOrigin=false 时直接 RunOnSta；=true 时在写入窗口计数内执行。</summary>
+    /// <summary>抑制包装：markSyncOrigin=false 时直接 RunOnSta；=true 时在写入窗口计数内执行。</summary>
     private T RunWithSyncGuard<T>(bool markSyncOrigin, Func<T> func, T fallback)
     {
         if (!markSyncOrigin)
@@ -363,7 +363,7 @@ public sealed class WinClipboardService : IDisposable
         {
             uint seq = Win32Native.GetClipboardSequenceNumber();
             int si = (int)seq;
-            // 敏感内容，或按需跳过自己同步写入的序号（C-1）
+            // 敏感内容，或按需跳过自己同步写入的序号
             if (IsSensitiveClipboardActiveOnSta() || (skipSyncOrigin && IsSyncOriginSequence(seq)))
             {
             // The final true together with the "sensitive_skipped" reason marks a skipped read;
@@ -711,7 +711,7 @@ public sealed class WinClipboardService : IDisposable
             {
                 col.Add(pth);
             }
-            // CF_HDROP 文件列表；单个图片文件另附 Bitmap + "PNG"（C-2）
+            // CF_HDROP 文件列表；单个图片文件另附 Bitmap + "PNG"
             var dataObject = new System.Windows.Forms.DataObject();
             dataObject.SetFileDropList(col);
             System.Drawing.Bitmap? bmp = null;

@@ -46,7 +46,7 @@ public static partial class SelfTestRunner
             MRCrypto.SealWanEnvelope(JsonSerializer.SerializeToUtf8Bytes(inner, MRJson.Options), _secret))), MRJson.Options);
 
     /// <summary>Posts the envelope and opens the sealed reply; false when the HTTP call or the opening fails.</summary>
-    private static async Task<(bool, WANInnerResponse?)> InvokeWanRequestAsync(string wanBody)
+    private static async Task<(bool Ok, WANInnerResponse? Response)> InvokeWanRequestAsync(string wanBody)
     {
         using var resp = await _http.PostAsync("/api/v2/wan_e2ee", new StringContent(wanBody, Encoding.UTF8, "application/json"));
         if (!resp.IsSuccessStatusCode) return (false, null);

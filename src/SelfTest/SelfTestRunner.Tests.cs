@@ -103,7 +103,7 @@ namespace HiddenPadWin.SelfTest
                 Checked(record, VerifyWinLocalTerrainFieldAndWire);
                 Checked(record, VerifyWinEditModeAndNativeLiveRestore);
                 Checked(record, VerifyUdpHotPathNonBlockingGuards);
-                await CheckedAsync(record, VerifyR2DeepAuditRegressionsAsync);
+                await CheckedAsync(record, VerifyDeepAuditRegressionsAsync);
                 await CheckedAsync(record, VerifyMsixStoreCertificationGuardsAsync);
                 await CheckedAsync(record, VerifyLiveServersAsync);
                 await CheckedAsync(record, VerifyScreenCaptureAndRecordingMemoryReleaseAsync);

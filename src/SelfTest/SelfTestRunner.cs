@@ -224,10 +224,10 @@ public static partial class SelfTestRunner
                        && Math.Abs(gains[3] - expectedG10) < 1e-6;
 
         // Pointer velocity must match between 8ms and 17ms polling intervals.
-        double velAt60 = WinCursorPhysics.ComputeAcceleratedLogicalDelta(2.0, 0.0, 8, null).Item3;
+        double velAt60 = WinCursorPhysics.ComputeAcceleratedLogicalDelta(2.0, 0.0, 8, null).Gain;
         // The inputs are 2 units over 8 ms (0.25 per ms) and 4 units over 17 ms (about 0.235 per
-        // ms). The velocities returned in Item3 must agree within 0.08.
-        double velAt120 = WinCursorPhysics.ComputeAcceleratedLogicalDelta(4.0, 0.0, 17, null).Item3;
+        // ms). The velocities returned as Gain must agree within 0.08.
+        double velAt120 = WinCursorPhysics.ComputeAcceleratedLogicalDelta(4.0, 0.0, 17, null).Gain;
         bool fpsIndependentOk = Math.Abs(velAt60 - velAt120) < 0.08;
 
         // DPI-aware per-display cursor scale.
@@ -240,9 +240,9 @@ public static partial class SelfTestRunner
         // In-range pixels and boundaries of two desktop layouts must
         // round-trip exactly through the normalized virtual desktop.
         bool normRoundTrip = new[] { 0, 1, 2, 1919, 1920, 3838, 3839 }.All(px =>
-            (WinCursorPhysics.PixelToNormalizedVirtualDesktop(px, 0, 0, 0, 3840, 2160).Item1 * 3840 >> 16) == px)
+            (WinCursorPhysics.PixelToNormalizedVirtualDesktop(px, 0, 0, 0, 3840, 2160).X * 3840 >> 16) == px)
             && new[] { -3840, -3839, -1, 0, 1, 3839 }.All(px =>
-                (-3840 + ((WinCursorPhysics.PixelToNormalizedVirtualDesktop(px, 0, -3840, 0, 7680, 2160).Item1 * 7680) >> 16)) == px);
+                (-3840 + ((WinCursorPhysics.PixelToNormalizedVirtualDesktop(px, 0, -3840, 0, 7680, 2160).X * 7680) >> 16)) == px);
 
         // Sub-pixel packets must accumulate instead of vanishing.
         var metrics1080 = new List<DisplayCursorMetrics> { new(0, 0, 1920, 1080, 96, 1.0) };

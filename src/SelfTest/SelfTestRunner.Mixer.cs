@@ -15,11 +15,11 @@ using HiddenPadWin.Protocol;
 
 namespace HiddenPadWin.SelfTest;
 
-/// <summary>补充自测：A06a 混音器串行化（独立单线程 + 序号闸）、speaker 精确端点目标选择。</summary>
+/// <summary>补充自测：混音器串行化（独立单线程 + 序号闸）、speaker 精确端点目标选择。</summary>
 public static partial class SelfTestRunner
 {
     /// <summary>
-    /// 核对 A06a/A06b：①音量与静音的下发次序及失败报告；
+    /// 核对：①音量与静音的下发次序及失败报告；
     /// ②speaker 精确端点的地址资格与目标选择；
     /// ③亮度 UDP 连发合并、HTTP 最终值围栏、stale seq 丢弃、相对增量各只累计一次。
     /// 仅测本地合成路径（无真正 COM/端点），符合自测边界。

@@ -40,12 +40,12 @@ public static partial class SelfTestRunner
 
         // Each TryReadDomainName call advances its own ref offset, so every case gets a separate
         // counter that starts at zero.
-        int oc = 0, it = 0, np = 0;
+        int loopOffset = 0, truncatedOffset = 0, nameOffset = 0;
         // The first two hand-built byte arrays must be rejected. A name produced by
         // EncodeDomainName must then read back unchanged from offset 0.
-        bool mdnsLoopGuard = !MdnsResponder.TryReadDomainName(new byte[] { 0xC0, 0x00 }, ref oc, out _)
-                             && !MdnsResponder.TryReadDomainName(new byte[] { 1, (byte)'a', 0xC0, 0x00 }, ref it, out _)
-                             && MdnsResponder.TryReadDomainName(MdnsResponder.EncodeDomainName("_hiddenpad._tcp.local"), ref np, out string instance)
+        bool mdnsLoopGuard = !MdnsResponder.TryReadDomainName(new byte[] { 0xC0, 0x00 }, ref loopOffset, out _)
+                             && !MdnsResponder.TryReadDomainName(new byte[] { 1, (byte)'a', 0xC0, 0x00 }, ref truncatedOffset, out _)
+                             && MdnsResponder.TryReadDomainName(MdnsResponder.EncodeDomainName("_hiddenpad._tcp.local"), ref nameOffset, out string instance)
                              && instance == "_hiddenpad._tcp.local";
 
         bool jpegClip = false;
@@ -271,89 +271,89 @@ public static partial class SelfTestRunner
                                 && partialFailResult.stuck;
 
         // 8) 非提升前台下的失败发送，随后切到提升前台 → 阻断成立
-        var t9a = new WinUipiBlockTracker();
-        t9a.UpdateForeground(w3, false, "msedge");
+        var misFailTracker = new WinUipiBlockTracker();
+        misFailTracker.UpdateForeground(w3, false, "msedge");
         // This overload also returns the send tick. A failed send under a non-elevated foreground
         // must not block at once, yet must still become a block once the elevated window takes the
         // foreground.
-        bool ua = t9a.RecordSendOutcome(0, 1, false, w1, false, null, 2000, 6000, true, 5900, false, 0, 0, false,
-            out bool uaOutcome, out long uaTick, false);
-        bool becameElevated = t9a.UpdateForeground(w1, true, "ZeroCastWinHost");
-        bool misFail = !ua && uaOutcome && uaTick > 0 && becameElevated && t9a.IsBlocked && t9a.BlockedAppName == "ZeroCastWinHost";
+        bool immediateBlock = misFailTracker.RecordSendOutcome(0, 1, false, w1, false, null, 2000, 6000, true, 5900, false, 0, 0, false,
+            out bool misFailOutcome, out long misFailTick, false);
+        bool becameElevated = misFailTracker.UpdateForeground(w1, true, "ZeroCastWinHost");
+        bool misFail = !immediateBlock && misFailOutcome && misFailTick > 0 && becameElevated && misFailTracker.IsBlocked && misFailTracker.BlockedAppName == "ZeroCastWinHost";
 
         // 9) 待验证窗口内的时间守卫
-        var t9b = new WinUipiBlockTracker();
-        t9b.UpdateForeground(w1, true, "ZeroCastWinHost");
+        var ageGuardTracker = new WinUipiBlockTracker();
+        ageGuardTracker.UpdateForeground(w1, true, "ZeroCastWinHost");
         // The send at tick 3000 leaves a pending verification and returns its tick in pend1.
-        t9b.RecordSendOutcome(1, 1, false, w1, true, "ZeroCastWinHost", 3000, 7000,
+        ageGuardTracker.RecordSendOutcome(1, 1, false, w1, true, "ZeroCastWinHost", 3000, 7000,
             true, 6900, true, 100, 100, true, out _, out long pend1, true);
         // At tick 3006 verification must not complete. It leaves the block clear, keeps the
         // pending entry and reports age0 of at least 26.
-        bool delivered0 = t9b.CompleteDeferredVerify(w1, true, "ZeroCastWinHost", false, true, 6900, true, 100, 100,
+        bool delivered0 = ageGuardTracker.CompleteDeferredVerify(w1, true, "ZeroCastWinHost", false, true, 6900, true, 100, 100,
                               3006, out int age0, null);
-        bool unblockedB = !t9b.IsBlocked;
-        bool retained = t9b.HasPendingVerify;
+        bool unblockedB = !ageGuardTracker.IsBlocked;
+        bool retained = ageGuardTracker.HasPendingVerify;
         // At tick 3036 the same evidence must complete verification, set the block and report age1
         // as 0.
-        bool delivered1 = t9b.CompleteDeferredVerify(w1, true, "ZeroCastWinHost", false, true, 6900, true, 100, 100,
+        bool delivered1 = ageGuardTracker.CompleteDeferredVerify(w1, true, "ZeroCastWinHost", false, true, 6900, true, 100, 100,
                               3036, out int age1, null);
-        bool t9bOk = pend1 > 0 && !delivered0 && unblockedB && age0 >= 26 && retained && delivered1 && t9b.IsBlocked && age1 == 0;
+        bool ageGuardOk = pend1 > 0 && !delivered0 && unblockedB && age0 >= 26 && retained && delivered1 && ageGuardTracker.IsBlocked && age1 == 0;
 
         // 10) 连续两次发送：后一次样本接续前一次并完成验证
-        var t9c = new WinUipiBlockTracker();
-        t9c.UpdateForeground(w1, true, "ZeroCastWinHost");
-        t9c.RecordSendOutcome(1, 1, false, w1, true, "ZeroCastWinHost", 4000, 8000,
+        var chainTracker = new WinUipiBlockTracker();
+        chainTracker.UpdateForeground(w1, true, "ZeroCastWinHost");
+        chainTracker.RecordSendOutcome(1, 1, false, w1, true, "ZeroCastWinHost", 4000, 8000,
             true, 7900, true, 100, 100, true, out _, out long firstTick, true);
         // A second send at 4050 while verification is still pending must chain, returning a later
         // tick than the first send.
-        t9c.RecordSendOutcome(2, 2, false, w1, true, "ZeroCastWinHost", 4050, 8050,
+        chainTracker.RecordSendOutcome(2, 2, false, w1, true, "ZeroCastWinHost", 4050, 8050,
             true, 8005, true, 110, 100, false, out bool chained, out long secondTick, true);
-        bool delivered2 = t9c.CompleteDeferredVerify(w1, true, "ZeroCastWinHost", false, true, 8005, true, 110, 100,
+        bool delivered2 = chainTracker.CompleteDeferredVerify(w1, true, "ZeroCastWinHost", false, true, 8005, true, 110, 100,
                               4090, out _, null);
-        bool t9cOk = chained && secondTick > firstTick && delivered2 && t9c.IsBlocked;
+        bool chainRecOk = chained && secondTick > firstTick && delivered2 && chainTracker.IsBlocked;
 
         // 11) 点击序列全部失败 → stuck
-        var he = WinInputEngine.ExecuteClickSequence(true, 0x0002u, 0x0004u, _ => 0);
-        bool heOk = he.size == 0 && !he.downSkipped && he.stuck;
+        var allFailResult = WinInputEngine.ExecuteClickSequence(true, 0x0002u, 0x0004u, _ => 0);
+        bool stuckAllFail = allFailResult.size == 0 && !allFailResult.downSkipped && allFailResult.stuck;
 
         // 12) 以最新样本 tick 作为证据 → 判定阻断
-        var hf = new WinUipiBlockTracker();
-        hf.UpdateForeground(w1, true, "ZeroCastWinHost");
-        hf.RecordSendOutcome(2, 2, false, w1, true, "ZeroCastWinHost", 5000, 9010, true, 9000, false, 0, 0, false, out _, out long efFirstTick, true);
-        hf.RecordSendOutcome(2, 2, false, w1, true, "ZeroCastWinHost", 5018, 9028, true, 9000, false, 0, 0, false, out bool ef, out long efTick, true);
-        // The last argument is efTick, the tick from the second send, and with it verification at
+        var decUpgradeTracker = new WinUipiBlockTracker();
+        decUpgradeTracker.UpdateForeground(w1, true, "ZeroCastWinHost");
+        decUpgradeTracker.RecordSendOutcome(2, 2, false, w1, true, "ZeroCastWinHost", 5000, 9010, true, 9000, false, 0, 0, false, out _, out long upgradeFirstTick, true);
+        decUpgradeTracker.RecordSendOutcome(2, 2, false, w1, true, "ZeroCastWinHost", 5018, 9028, true, 9000, false, 0, 0, false, out bool upgradeChained, out long upgradeTick, true);
+        // The last argument is upgradeTick, the tick from the second send, and with it verification at
         // 5055 must detect a block.
-        bool hfDetect = hf.CompleteDeferredVerify(w1, true, "ZeroCastWinHost", false, true, 9000, false, 0, 0,
-                                5055, out _, efTick);
-        bool hfOk = ef && efTick > efFirstTick && hfDetect && hf.IsBlocked;
+        bool upgradeDetected = decUpgradeTracker.CompleteDeferredVerify(w1, true, "ZeroCastWinHost", false, true, 9000, false, 0, 0,
+                                5055, out _, upgradeTick);
+        bool decUpgradeOk = upgradeChained && upgradeTick > upgradeFirstTick && upgradeDetected && decUpgradeTracker.IsBlocked;
 
         // 13) 样本绑定：旧样本证据不得完成验证，最新样本证据验证成功
-        var hg = new WinUipiBlockTracker();
-        hg.UpdateForeground(w1, true, "ZeroCastWinHost");
-        hg.RecordSendOutcome(2, 2, false, w1, true, "ZeroCastWinHost", 6000, 10010, true, 10000, false, 0, 0, false, out _, out long cgFirstTick, true);
-        hg.RecordSendOutcome(2, 2, false, w1, true, "ZeroCastWinHost", 6018, 10028, true, 10000, false, 0, 0, false, out _, out long cgEvidenceTick, true);
+        var sampleBindTracker = new WinUipiBlockTracker();
+        sampleBindTracker.UpdateForeground(w1, true, "ZeroCastWinHost");
+        sampleBindTracker.RecordSendOutcome(2, 2, false, w1, true, "ZeroCastWinHost", 6000, 10010, true, 10000, false, 0, 0, false, out _, out long bindFirstTick, true);
+        sampleBindTracker.RecordSendOutcome(2, 2, false, w1, true, "ZeroCastWinHost", 6018, 10028, true, 10000, false, 0, 0, false, out _, out long bindEvidenceTick, true);
         // Evidence from the older send must not complete verification. The pending entry stays,
         // and PendingSampleId stays equal to the newer send's tick.
-        bool cgPreGen = !hg.CompleteDeferredVerify(w1, true, "ZeroCastWinHost", false, true, 10005, false, 0, 0,
-                            6060, out _, cgFirstTick) && hg.HasPendingVerify && hg.PendingSampleId == cgEvidenceTick;
-        bool cgVerified = hg.CompleteDeferredVerify(w1, true, "ZeroCastWinHost", false, true, 10000, false, 0, 0,
-                            6060, out _, cgEvidenceTick) && hg.IsBlocked;
-        bool cgOk = cgPreGen && cgVerified && hg.BlockedWindow == w1;
+        bool staleSampleRefused = !sampleBindTracker.CompleteDeferredVerify(w1, true, "ZeroCastWinHost", false, true, 10005, false, 0, 0,
+                            6060, out _, bindFirstTick) && sampleBindTracker.HasPendingVerify && sampleBindTracker.PendingSampleId == bindEvidenceTick;
+        bool bindVerified = sampleBindTracker.CompleteDeferredVerify(w1, true, "ZeroCastWinHost", false, true, 10000, false, 0, 0,
+                            6060, out _, bindEvidenceTick) && sampleBindTracker.IsBlocked;
+        bool sampleBindOk = staleSampleRefused && bindVerified && sampleBindTracker.BlockedWindow == w1;
         // A switch to another foreground window must reset BlockedWindow to zero.
-        hg.UpdateForeground(w2, true, "Other");
-        cgOk = cgOk && hg.BlockedWindow == IntPtr.Zero;
+        sampleBindTracker.UpdateForeground(w2, true, "Other");
+        sampleBindOk = sampleBindOk && sampleBindTracker.BlockedWindow == IntPtr.Zero;
 
         // Every scenario flag must hold for the check to pass, and each flag is also written into
         // the detail string passed to record.
         bool pass = noClaim && noSameTickFP && silentDrop && deliveryClears && partial && newElev && normalRec
                     && clickNormal && clickStuck && clickPartialComp && clickPartialFail
-                    && misFail && t9bOk && t9cOk && heOk && hfOk && cgOk;
+                    && misFail && ageGuardOk && chainRecOk && stuckAllFail && decUpgradeOk && sampleBindOk;
 
         record("UipiEvidenceAndClickIntegrity", pass,
             $"noClaim={noClaim}, noSameTickFP={noSameTickFP}, silentDrop={silentDrop}, deliveryClears={deliveryClears}, " +
             $"partial={partial}, newElev={newElev}, normalRec={normalRec}, clickNorm={clickNormal}, clickStuck={clickStuck}, " +
             $"clickPartComp={clickPartialComp}, clickPartFail={clickPartialFail}, " +
-            $"stuckAllFail={heOk}, misFail={misFail}, ageGuard={t9bOk}, " +
-            $"chainRec={t9cOk}, decUpgrade={hfOk}, sampleBind={cgOk}");
+            $"stuckAllFail={stuckAllFail}, misFail={misFail}, ageGuard={ageGuardOk}, " +
+            $"chainRec={chainRecOk}, decUpgrade={decUpgradeOk}, sampleBind={sampleBindOk}");
     }
 }

@@ -100,7 +100,7 @@ public static partial class SelfTestRunner
     /// </summary>
     private static void VerifyNativeUiaAndNetwork(Action<string, bool, string> record)
     {
-        // 1. Native Input Engine Structure / Spec Check (HiddenPadWin-0h8)
+        // 1. Native Input Engine Structure / Spec Check
         // This strictly asserts that the native Win32 INPUT library binding matches the expected, stable size depending on process architecture (32-bit vs 64-bit)
         bool inputSizeOk = WinInputEngine.NativeInputStructSize == (IntPtr.Size == 8 ? 40 : 28);
 

@@ -185,9 +185,9 @@ public static partial class SelfTestRunner
                         var wanStatusRequest = CreateInnerRequest("GET", "/api/v2/status");
                         string wanStatusBody = WanBody(wanStatusRequest);
                         var wanStatus = await InvokeWanRequestAsync(wanStatusBody);
-                        // The tuple's first item must be true and the inner response must carry
-                        // status 200 with a non-empty base64 body.
-                        bool wanStatusOk = wanStatus.Item1 && wanStatus.Item2 is { Status: 200 } && !string.IsNullOrEmpty(wanStatus.Item2.BodyBase64);
+                        // Ok must be true and the inner response must carry status 200 with a
+                        // non-empty base64 body.
+                        bool wanStatusOk = wanStatus.Ok && wanStatus.Response is { Status: 200 } && !string.IsNullOrEmpty(wanStatus.Response.BodyBase64);
 
                         // Same local gate guards the WAN inner dispatcher.
                         var gatedWanStatus = await runtime.HttpServer.DispatchWanRequestAsync(wanStatusRequest, "HP-TEST-IPHONE");
@@ -199,7 +199,7 @@ public static partial class SelfTestRunner
                         var speakerJson = """{"active":false,"mute_host":false}""";
                         var wanSpeaker = await InvokeWanRequestAsync(WanBody(CreateInnerRequest("POST", "/api/v2/speaker", speakerJson)));
                         string wanSpeakerBody = "";
-                        string? wanSpeakerEncoded = wanSpeaker.Item2?.BodyBase64;
+                        string? wanSpeakerEncoded = wanSpeaker.Response?.BodyBase64;
                         if (!string.IsNullOrEmpty(wanSpeakerEncoded))
                         {
                             // A body that is not valid base64 leaves wanSpeakerBody empty, so the
@@ -207,7 +207,7 @@ public static partial class SelfTestRunner
                             try { wanSpeakerBody = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(wanSpeakerEncoded)); }
                             catch (FormatException) { }
                         }
-                        bool wanLanOnlyOk = wanSpeaker.Item1 && wanSpeaker.Item2 is { Status: 403 } &&
+                        bool wanLanOnlyOk = wanSpeaker.Ok && wanSpeaker.Response is { Status: 403 } &&
                                             wanSpeakerBody.Contains("wan_lan_only", StringComparison.Ordinal);
                         // The stream planner must apply the same LAN-only rule as request
                         // dispatch, returning status 403 and the error wan_lan_only for the
