@@ -149,7 +149,7 @@ namespace HiddenPadWin.UI
         }
 
         /// <summary>
-        /// Fingerprints only the first paired credential's key (`Item2`). An empty list or any
+        /// Fingerprints only the first paired credential's key (its Secret). An empty list or any
         /// exception yields "", which every caller treats as unpaired.
         /// </summary>
         private string CurrentFingerprint()
@@ -157,7 +157,7 @@ namespace HiddenPadWin.UI
             try
             {
                 var creds = _runtime.RemoteWan.PairedCredentials();
-                return creds.Count == 0 ? "" : RemoteWanService.ComputeKeyFingerprint(creds[0].Item2);
+                return creds.Count == 0 ? "" : RemoteWanService.ComputeKeyFingerprint(creds[0].Secret);
             }
             catch { return ""; }
         }
