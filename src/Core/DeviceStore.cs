@@ -305,7 +305,7 @@ public sealed class DeviceStore
     /// discarding its failed-attempt count, and pair.json is rewritten. Example: a call at unix
     /// time 1000.0 with the default TTL expires at 1300.0.
     /// </summary>
-    public PairingTokenRecord RefreshPairingCode(double ttlSeconds = 300.0)
+    public PairingTokenRecord RefreshPairingCode(double ttlSeconds = MRConstants.PairingTtlSeconds)
     {
         double now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
         var rec = new PairingTokenRecord(
@@ -332,7 +332,7 @@ public sealed class DeviceStore
         {
             if (_activePairing is not { Used: false, } rec || rec.IsExpired() || string.IsNullOrEmpty(rec.Pin))
             {
-                return RefreshPairingCode(300.0);
+                return RefreshPairingCode(MRConstants.PairingTtlSeconds);
             }
 
             return rec;

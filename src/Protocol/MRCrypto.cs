@@ -709,7 +709,7 @@ public static class MRCrypto
         string signatureBase64,
         string secretBase64,
         DateTimeOffset? now = null,
-        double maxSkewSeconds = 300,
+        double maxSkewSeconds = MRConstants.HmacMaxSkewSeconds,
         string? nonce = null,
         string? bodySha256 = null)
     {
@@ -767,7 +767,7 @@ public static class MRCrypto
             }
 
             // NaN, infinity or a negative limit fall back to 300 seconds; zero is kept as is.
-            var skew = double.IsFinite(maxSkewSeconds) && maxSkewSeconds >= 0 ? maxSkewSeconds : 300;
+            var skew = double.IsFinite(maxSkewSeconds) && maxSkewSeconds >= 0 ? maxSkewSeconds : MRConstants.HmacMaxSkewSeconds;
             var current = now ?? DateTimeOffset.UtcNow;
             // Milliseconds keep the fraction: with timestamp 1000, a current time of 1300.5 s
             // differs by 300.5 and gives StaleTimestamp, while 1300.0 s is still Valid; the absolute

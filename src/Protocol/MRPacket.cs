@@ -128,7 +128,7 @@ public abstract record MRPacket(MRPacketType PacketType)
                 // The 4096-byte cap is checked before any field is written. It also guarantees
                 // that the (ushort) length cast below never truncates, and the decoder enforces
                 // the same limit.
-                if (pcm16.Length > 4096)
+                if (pcm16.Length > MRConstants.MaxAudioPayloadBytes)
                     throw new ArgumentOutOfRangeException(
                         nameof(AudioPcm.Pcm16), "AudioPcm payload exceeds 4096 bytes.");
                 // Layout: stream id (2), seq (4), sample rate (4), byte length (2), then the raw
@@ -237,7 +237,7 @@ public abstract record MRPacket(MRPacketType PacketType)
             case SpeakerAudio(var seq, var sampleRate, var channels, var codec, var flags, var payload):
                 // This uses the same 4096-byte cap as AudioPcm, but this case writes its integers
                 // little-endian.
-                if (payload.Length > 4096)
+                if (payload.Length > MRConstants.MaxAudioPayloadBytes)
                     throw new ArgumentOutOfRangeException(
                         nameof(SpeakerAudio.Payload), "SpeakerAudio payload exceeds 4096 bytes.");
                 // Layout after the type byte: seq (4, LE), sample rate (4, LE), channels, codec,
@@ -448,7 +448,7 @@ public abstract record MRPacket(MRPacketType PacketType)
                     var length = ReadUInt16BE(data, ref pos);
                     // This is checked before reading the bytes, so an oversize length prefix fails
                     // even when enough data follows it.
-                    if (length > 4096) return false;
+                    if (length > MRConstants.MaxAudioPayloadBytes) return false;
                     var pcm = ReadBytes(data, ref pos, length);
                     packet = new AudioPcm(streamId, seq, rate, pcm);
                     break;
@@ -578,7 +578,7 @@ public abstract record MRPacket(MRPacketType PacketType)
                     var length = ReadUInt16LE(data, ref pos);
                     // This is the same cap the encoder enforces, checked before the payload bytes
                     // are copied.
-                    if (length > 4096) return false;
+                    if (length > MRConstants.MaxAudioPayloadBytes) return false;
                     var payload = ReadBytes(data, ref pos, length);
                     packet = new SpeakerAudio(seq, sampleRate, channels, codec, flags, payload);
                     break;

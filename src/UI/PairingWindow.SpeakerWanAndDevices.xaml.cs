@@ -251,7 +251,7 @@ namespace HiddenPadWin.UI
             foreach (var d in _runtime.DeviceStore.ListDevices())
                 _runtime.DeviceStore.RemoveDevice(d.DeviceId);
             // fresh pairing code so devices re-pair cleanly
-            _runtime.DeviceStore.RefreshPairingCode(300);
+            _runtime.DeviceStore.RefreshPairingCode(MRConstants.PairingTtlSeconds);
             // A forced QR refresh shows the new 300-second pairing code at once, and
             // `RefreshStatus` then redraws the rest of the window.
             RefreshQr(true);
