@@ -533,24 +533,24 @@ public sealed class TrayApplication : ApplicationContext
 
         // The gallery count appears in the label only when above zero.
         var mediaCount = WinMediaVaultStore.Shared.Count;
-        Ox(_openItem, zh ? "打开配对窗口" : "Open Pairing Window");
-        Ox(_galleryItem, mediaCount > 0
+        SetTextIfChanged(_openItem, zh ? "打开配对窗口" : "Open Pairing Window");
+        SetTextIfChanged(_galleryItem, mediaCount > 0
             ? (zh ? $"伴侣图库 ({mediaCount})" : $"Media Gallery ({mediaCount})")
             : (zh ? "伴侣图库" : "Media Gallery"));
-        Ox(_copyUriItem, reachable
+        SetTextIfChanged(_copyUriItem, reachable
             ? (zh ? "复制配对链接" : "Copy Pair URI")
             : (zh ? "复制配对链接（当前离线）" : "Copy Pair URI (Offline)"));
         // Besides reachability, copying needs both the HTTP and UDP servers running; only the
         // label text reflects reachability alone.
         _copyUriItem.Enabled = reachable && _runtime.HttpServer.IsRunning && _runtime.UdpServer.IsRunning;
-        Ox(_uploadsItem, zh ? "打开传输目录" : "Open Uploads Folder");
+        SetTextIfChanged(_uploadsItem, zh ? "打开传输目录" : "Open Uploads Folder");
         if (_updateItem is not null)
         {
-            Ox(_updateItem, zh ? "检查更新…" : "Check for Updates…");
+            SetTextIfChanged(_updateItem, zh ? "检查更新…" : "Check for Updates…");
         }
-        Ox(_quitItem, zh ? "退出 " + displayName : "Quit " + displayName);
+        SetTextIfChanged(_quitItem, zh ? "退出 " + displayName : "Quit " + displayName);
 
-        Ox(_speakerItem, _runtime.AudioEngine.IsStreaming
+        SetTextIfChanged(_speakerItem, _runtime.AudioEngine.IsStreaming
             ? (zh ? "无线扬声器：直播中 (" + (_runtime.AudioEngine.MuteHost ? "本机已静音" : "双端播放") + ")" : "Wireless Speaker: Live (" + (_runtime.AudioEngine.MuteHost ? "PC Muted" : "Dual Audio") + ")")
             : (zh ? "无线扬声器：待机" : "Wireless Speaker: Standby"));
 
@@ -714,7 +714,7 @@ public sealed class TrayApplication : ApplicationContext
     /// <summary>
     /// Assigns the text only when it differs, so repeated refreshes leave unchanged items alone.
     /// </summary>
-    internal static void Ox(ToolStripMenuItem item, string text)
+    internal static void SetTextIfChanged(ToolStripMenuItem item, string text)
     {
         if (item.Text != text)
         {
