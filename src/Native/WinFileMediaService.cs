@@ -1029,7 +1029,6 @@ public sealed class WinFileMediaService
 
         var discovered = new List<MacFolderEntry>();
         var seenCanonical = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var allRootsForDiscovery = allRoots;
 
         // Called with depth 1 for a root's children, it recurses once more for grandchildren,
         // since it recurses only while depth is below 2. Each directory's children are taken in
@@ -1092,7 +1091,7 @@ public sealed class WinFileMediaService
             }
         }
 
-        foreach (var root in allRootsForDiscovery)
+        foreach (var root in allRoots)
         {
             if (discovered.Count >= MaxSelectableSubfolders) break;
             // Roots keyed "pictures" contribute no subfolder entries.
@@ -1152,8 +1151,7 @@ public sealed class WinFileMediaService
                 var full = Path.GetFullPath(path);
                 if (!File.Exists(full)) continue;
                 if (!IsPathSafelyContained(full, isDirectory: false, cachedRoots)) continue;
-                var identity = full;
-                if (!unique.Add(identity)) continue;
+                if (!unique.Add(full)) continue;
                 paths.Add(full);
             }
             catch
