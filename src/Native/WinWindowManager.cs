@@ -62,7 +62,6 @@ public sealed class WinWindowManager : IDisposable
         return true;
     }
 
-    /// <summary>"preview" brings the window forward; other actions are refused.</summary>
     /// <summary>begin and end bracket a peek on the phone; preview raises the named window, if any.</summary>
     public bool HandleWindowPeek(string action, string? windowId)
     {
