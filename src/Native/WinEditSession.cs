@@ -144,8 +144,8 @@ public sealed class WinEditSession
         bool plainEdit = cls.ToString().Equals("Edit", StringComparison.OrdinalIgnoreCase) || cls.ToString().StartsWith("RichEdit", StringComparison.OrdinalIgnoreCase);
         var editable = _input.ProbeEditable();
         _input.RefreshUipiStatus();
-        var cursor = new CURSORINFO { cbSize = Marshal.SizeOf<CURSORINFO>() };
-        bool hasCursor = GetCursorInfo(ref cursor);
+        var cursor = new Win32Native.CURSORINFO { cbSize = Marshal.SizeOf<Win32Native.CURSORINFO>() };
+        bool hasCursor = Win32Native.GetCursorInfo(ref cursor);
         bool ibeam = hasCursor && cursor.hCursor == LoadCursorW(0, 32513); // IDC_IBEAM
         bool hitsFocus = hasCursor && focus != 0 && Win32Native.WindowFromPoint(cursor.ptScreenPos) == focus;
         return (new StrictEditSignals(
@@ -171,12 +171,6 @@ public sealed class WinEditSession
         Win32Native.GetGUIThreadInfo(Win32Native.GetWindowThreadProcessId(fg.Hwnd, out _), ref info);
         return (fg, info.hwndFocus);
     }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct CURSORINFO { public int cbSize; public int flags; public nint hCursor; public Win32Native.POINT ptScreenPos; }
-
-    [DllImport("user32.dll")]
-    private static extern bool GetCursorInfo(ref CURSORINFO pci);
 
     [DllImport("user32.dll")]
     private static extern nint LoadCursorW(nint hInstance, int lpCursorName);

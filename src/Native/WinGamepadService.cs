@@ -159,40 +159,22 @@ public sealed class WinGamepadService : IDisposable
             if ((p.Buttons & 1) != 0) wanted.Add(0x20);
         }
         var inputs = new List<Win32Native.INPUT>();
-        foreach (var k in _heldKeys.Where(k => !wanted.Contains(k)).ToList()) { inputs.Add(Key(k, true)); _heldKeys.Remove(k); }
-        foreach (var k in wanted.Where(k => _heldKeys.Add(k))) inputs.Add(Key(k, false));
-        SetMouse(0, p != null && p.RightTrigger >= TriggerThreshold, 0x0002, 0x0004, inputs);
-        SetMouse(1, p != null && p.LeftTrigger >= TriggerThreshold, 0x0008, 0x0010, inputs);
+        foreach (var k in _heldKeys.Where(k => !wanted.Contains(k)).ToList()) { inputs.Add(WinInputEngine.Key(k, true)); _heldKeys.Remove(k); }
+        foreach (var k in wanted.Where(k => _heldKeys.Add(k))) inputs.Add(WinInputEngine.Key(k, false));
+        SetMouse(MRMouseButton.Left, p != null && p.RightTrigger >= TriggerThreshold, inputs);
+        SetMouse(MRMouseButton.Right, p != null && p.LeftTrigger >= TriggerThreshold, inputs);
         if (p != null && (Math.Abs((int)p.RightX) >= StickThreshold || Math.Abs((int)p.RightY) >= StickThreshold))
-        {
-            inputs.Add(new Win32Native.INPUT
-            {
-                type = Win32Native.INPUT_MOUSE,
-                U = new Win32Native.InputUnion { mi = new Win32Native.MOUSEINPUT
-                {
-                    dx = (int)(p.RightX / (double)short.MaxValue * MouseGain),
-                    dy = (int)(-p.RightY / (double)short.MaxValue * MouseGain),
-                    dwFlags = Win32Native.MOUSEEVENTF_MOVE,
-                } },
-            });
-        }
+            inputs.Add(WinInputEngine.Mouse(Win32Native.MOUSEEVENTF_MOVE,
+                (int)(p.RightX / (double)short.MaxValue * MouseGain), (int)(-p.RightY / (double)short.MaxValue * MouseGain), 0));
         if (inputs.Count > 0) Win32Native.SendInput((uint)inputs.Count, inputs.ToArray(), WinInputEngine.NativeInputStructSize);
     }
 
-    private void SetMouse(int i, bool down, uint downFlag, uint upFlag, List<Win32Native.INPUT> inputs)
+    /// <summary>Presses or releases the button once when its held state changes.</summary>
+    private void SetMouse(MRMouseButton button, bool down, List<Win32Native.INPUT> inputs)
     {
-        if (_heldMouse[i] == down) return;
-        _heldMouse[i] = down;
-        inputs.Add(new Win32Native.INPUT
-        {
-            type = Win32Native.INPUT_MOUSE,
-            U = new Win32Native.InputUnion { mi = new Win32Native.MOUSEINPUT { dwFlags = down ? downFlag : upFlag } },
-        });
+        if (_heldMouse[(int)button] == down) return;
+        _heldMouse[(int)button] = down;
+        var (downFlag, upFlag) = WinInputEngine.ButtonFlags(button);
+        inputs.Add(WinInputEngine.Mouse(down ? downFlag : upFlag, 0, 0, 0));
     }
-
-    private static Win32Native.INPUT Key(ushort vk, bool up) => new()
-    {
-        type = Win32Native.INPUT_KEYBOARD,
-        U = new Win32Native.InputUnion { ki = new Win32Native.KEYBDINPUT { wVk = vk, dwFlags = up ? Win32Native.KEYEVENTF_KEYUP : 0 } },
-    };
 }

@@ -9,19 +9,7 @@ namespace HiddenPadWin.Native;
 
 public sealed class WinHeadlessCursorGuard : IDisposable
 {
-    [StructLayout(LayoutKind.Sequential)]
-    private struct CURSORINFO
-    {
-        public int cbSize;
-        public int flags;
-        public nint hCursor;
-        public Win32Native.POINT ptScreenPos;
-    }
-
     private const int CURSOR_SHOWING = 0x1;
-
-    [DllImport("user32.dll")]
-    private static extern bool GetCursorInfo(ref CURSORINFO pci);
 
     [DllImport("user32.dll")]
     private static extern bool SetCursorPos(int x, int y);
@@ -36,8 +24,8 @@ public sealed class WinHeadlessCursorGuard : IDisposable
     public void OnPointerInput()
     {
         if (!Enabled) return;
-        var info = new CURSORINFO { cbSize = Marshal.SizeOf<CURSORINFO>() };
-        if (GetCursorInfo(ref info) && (info.flags & CURSOR_SHOWING) == 0)
+        var info = new Win32Native.CURSORINFO { cbSize = Marshal.SizeOf<Win32Native.CURSORINFO>() };
+        if (Win32Native.GetCursorInfo(ref info) && (info.flags & CURSOR_SHOWING) == 0)
             SetCursorPos(info.ptScreenPos.X, info.ptScreenPos.Y);
     }
 

@@ -313,20 +313,20 @@ public sealed class WinInputEngine : IDisposable
         }
     }
 
-    private static (uint down, uint up) ButtonFlags(MRMouseButton button) => button switch
+    internal static (uint down, uint up) ButtonFlags(MRMouseButton button) => button switch
     {
         MRMouseButton.Right => (0x0008u, 0x0010u),
         MRMouseButton.Middle => (0x0020u, 0x0040u),
         _ => (0x0002u, 0x0004u),
     };
 
-    private static Win32Native.INPUT Mouse(uint flags, int dx, int dy, int data) => new()
+    internal static Win32Native.INPUT Mouse(uint flags, int dx, int dy, int data) => new()
     {
         type = Win32Native.INPUT_MOUSE,
         U = new Win32Native.InputUnion { mi = new Win32Native.MOUSEINPUT { dx = dx, dy = dy, mouseData = data, dwFlags = flags } },
     };
 
-    private static Win32Native.INPUT Key(ushort vk, bool up) => new()
+    internal static Win32Native.INPUT Key(ushort vk, bool up) => new()
     {
         type = Win32Native.INPUT_KEYBOARD,
         U = new Win32Native.InputUnion { ki = new Win32Native.KEYBDINPUT { wVk = vk, dwFlags = up ? Win32Native.KEYEVENTF_KEYUP : 0 } },
