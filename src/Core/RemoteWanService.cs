@@ -544,28 +544,16 @@ public sealed class RemoteWanService : IDisposable
     public static async Task<byte[]?> ReadPipeFrameAsync(Stream stream, byte[] key)
     {
         var lengthBytes = new byte[4];
-        int got = await ReadFullyAsync(stream, lengthBytes);
+        int got = await stream.ReadAtLeastAsync(lengthBytes, lengthBytes.Length, throwOnEndOfStream: false);
         if (got == 0) return null;
         if (got < 4) throw new EndOfStreamException();
         int length = BinaryPrimitives.ReadInt32BigEndian(lengthBytes);
         if (length < 28 || length > MaxPipeFrameBytes) throw new InvalidDataException("bad pipe frame length");
         var frame = new byte[length];
-        if (await ReadFullyAsync(stream, frame) < length) throw new EndOfStreamException();
+        if (await stream.ReadAtLeastAsync(frame, length, throwOnEndOfStream: false) < length) throw new EndOfStreamException();
         var plain = new byte[length - 28];
         if (!ChaCha20Poly1305Aead.TryDecrypt(key, frame.AsSpan(0, 12), frame.AsSpan(12, plain.Length), frame.AsSpan(length - 16), plain, ReadOnlySpan<byte>.Empty))
             throw new CryptographicException("pipe frame authentication failed");
         return plain;
-    }
-
-    private static async Task<int> ReadFullyAsync(Stream stream, byte[] buffer)
-    {
-        int filled = 0;
-        while (filled < buffer.Length)
-        {
-            int n = await stream.ReadAsync(buffer.AsMemory(filled));
-            if (n <= 0) break;
-            filled += n;
-        }
-        return filled;
     }
 }
