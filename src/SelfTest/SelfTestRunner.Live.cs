@@ -17,8 +17,12 @@ public static partial class SelfTestRunner
     private static HttpClient _http = null!;
     private static bool _revokeFired;
 
-    /// <summary>Signs method, path and query, a fresh (or given) nonce and the body hash with the paired secret.</summary>
-    private static Task<HttpResponseMessage> SignedReq(HttpMethod method, string pathAndQuery, string? body = null, string? nonce = null, string? rangeHeader = null)
+    private static Task<HttpResponseMessage> SignedReq(HttpMethod method, string pathAndQuery, string? body = null, string? nonce = null, string? rangeHeader = null) =>
+        _http.SendAsync(BuildSignedRequest(method, pathAndQuery, SelfTestDeviceId, _secret, body, nonce, rangeHeader));
+
+    /// <summary>Signs method, path and query, a fresh (or given) nonce and the body hash with the device's secret.</summary>
+    internal static HttpRequestMessage BuildSignedRequest(HttpMethod method, string pathAndQuery, string deviceId, string secret,
+        string? body = null, string? nonce = null, string? rangeHeader = null)
     {
         var req = new HttpRequestMessage(method, pathAndQuery);
         var ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -32,12 +36,12 @@ public static partial class SelfTestRunner
             req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             req.Headers.Add(MRConstants.HeaderBodySha256, bodySha);
         }
-        req.Headers.Add(MRConstants.HeaderDevice, SelfTestDeviceId);
+        req.Headers.Add(MRConstants.HeaderDevice, deviceId);
         req.Headers.Add(MRConstants.HeaderTimestamp, ts.ToString());
         req.Headers.Add(MRConstants.HeaderNonce, nonce);
-        req.Headers.Add(MRConstants.HeaderSignature, MRCrypto.SignControlRequest(SelfTestDeviceId, ts, method.Method, pathAndQuery, _secret, nonce, bodySha));
+        req.Headers.Add(MRConstants.HeaderSignature, MRCrypto.SignControlRequest(deviceId, ts, method.Method, pathAndQuery, secret, nonce, bodySha));
         if (rangeHeader is not null) req.Headers.TryAddWithoutValidation("Range", rangeHeader);
-        return _http.SendAsync(req);
+        return req;
     }
 
     /// <summary>The wan_e2ee body: the inner request sealed with the paired secret, as base64.</summary>

@@ -1,11 +1,11 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using HiddenPadWin.Core;
 using HiddenPadWin.Native;
 using HiddenPadWin.Profiles;
 using HiddenPadWin.Protocol;
+using HiddenPadWin.SelfTest;
 using Xunit;
 
 namespace HiddenPadWin.Tests;
@@ -49,27 +49,8 @@ public sealed class HttpServerHarness : IDisposable
         return resp;
     }
 
-    public Task<HttpResponseMessage> SignedAsync(HttpMethod method, string target, string? json = null, string? nonce = null, string? range = null)
-    {
-        var req = new HttpRequestMessage(method, target);
-        var ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        nonce ??= MRCrypto.GenerateHexToken(16);
-        string? bodySha = null;
-        if (json is not null)
-        {
-            var bytes = Encoding.UTF8.GetBytes(json);
-            bodySha = MRCrypto.Sha256Hex(bytes);
-            req.Content = new ByteArrayContent(bytes);
-            req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            req.Headers.Add(MRConstants.HeaderBodySha256, bodySha);
-        }
-        req.Headers.Add(MRConstants.HeaderDevice, DeviceId);
-        req.Headers.Add(MRConstants.HeaderTimestamp, ts.ToString());
-        req.Headers.Add(MRConstants.HeaderNonce, nonce);
-        req.Headers.Add(MRConstants.HeaderSignature, MRCrypto.SignControlRequest(DeviceId, ts, method.Method, target, Secret, nonce, bodySha));
-        if (range is not null) req.Headers.Add("Range", range);
-        return Http.SendAsync(req);
-    }
+    public Task<HttpResponseMessage> SignedAsync(HttpMethod method, string target, string? json = null, string? nonce = null, string? range = null) =>
+        Http.SendAsync(SelfTestRunner.BuildSignedRequest(method, target, DeviceId, Secret, json, nonce, range));
 
     public void Dispose()
     {
